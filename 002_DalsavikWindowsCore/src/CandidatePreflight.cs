@@ -186,7 +186,7 @@ public sealed class CandidatePreflight : IDisposable
 
         // before the state flips, so a waiter woken by the flip reads the elapsed value
         elapsed[key] = clock.ElapsedMilliseconds;
-        states[key] = outcome ? CandidateReachability.Pass : CandidateReachability.Fail;
+        states[key] = outcome ? CandidateReachability.Ok : CandidateReachability.Fail;
     }
 
     static async Task Connect(string host, int port, CancellationToken ct)

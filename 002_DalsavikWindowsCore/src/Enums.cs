@@ -17,7 +17,9 @@ public enum ConnectStage
 
 /// <summary>
 /// System.Text.Json writes enums as numbers by default, so these values are the wire format shared
-/// with the service.
+/// with the service. The service and the app name some states differently; each alias is the
+/// same number, so both ends read one state: a stopped or failed tunnel is Disconnected, a start
+/// is Connecting, and a tunnel whose traffic checks are failing is Recovering.
 /// </summary>
 public enum ConnectionState
 {
@@ -26,6 +28,12 @@ public enum ConnectionState
     Connected = 2,
     Disconnecting = 3,
     Recovering = 4,
+    Idle = Disconnected,
+    Stopped = Disconnected,
+    Error = Disconnected,
+    Starting = Connecting,
+    Degraded = Recovering,
+    Reconnecting = Recovering,
 }
 
 public enum NotificationTarget
@@ -48,4 +56,5 @@ public enum TunnelFailurePhase
     ProxyStart = 3,
     TunStart = 4,
     TrafficProbe = 5,
+    Runtime = 6,
 }

@@ -50,23 +50,23 @@ namespace Dalsavik.Windows.Core
 					string[] array3 = ap;
 					foreach (string path in array3)
 					{
-						list.Add(new KillSwitchRule(v6, inbound, allow: true, "app", path));
+						list.Add(new KillSwitchRule(v6, inbound, Permit: true, "app", path));
 					}
-					list.Add(new KillSwitchRule(v6, inbound, allow: true, "loopback"));
-					list.Add(new KillSwitchRule(v6, inbound, allow: true, "local", v6 ? TunnelV6 : TunnelV4));
+					list.Add(new KillSwitchRule(v6, inbound, Permit: true, "loopback"));
+					list.Add(new KillSwitchRule(v6, inbound, Permit: true, "local", v6 ? TunnelV6 : TunnelV4));
 					// DNS on port 53 is allowed outbound only.
 					if (!inbound)
 					{
-						list.Add(new KillSwitchRule(v6, inbound, allow: true, "remote_port", "53"));
+						list.Add(new KillSwitchRule(v6, inbound, Permit: true, "remote_port", "53"));
 					}
 					// DHCP: port 67 for IPv4, 547 for IPv6.
-					list.Add(new KillSwitchRule(v6, inbound, allow: true, "remote_port", v6 ? "547" : "67"));
+					list.Add(new KillSwitchRule(v6, inbound, Permit: true, "remote_port", v6 ? "547" : "67"));
 					if (v6)
 					{
 						string[] housekeepingV = HousekeepingV6;
 						foreach (string value in housekeepingV)
 						{
-							list.Add(new KillSwitchRule(v6, inbound, allow: true, "remote_net", value));
+							list.Add(new KillSwitchRule(v6, inbound, Permit: true, "remote_net", value));
 						}
 					}
 					if (localDirect)
@@ -74,7 +74,7 @@ namespace Dalsavik.Windows.Core
 						string[] array4 = ((!v6) ? PrivateV4 : PrivateV6);
 						foreach (string value2 in array4)
 						{
-							list.Add(new KillSwitchRule(v6, inbound, allow: true, "remote_net", value2));
+							list.Add(new KillSwitchRule(v6, inbound, Permit: true, "remote_net", value2));
 						}
 					}
 					// Extra hosts are IPv4-only, so they appear only in the IPv4 groups.
@@ -83,11 +83,11 @@ namespace Dalsavik.Windows.Core
 						string[] array5 = extra;
 						foreach (string value3 in array5)
 						{
-							list.Add(new KillSwitchRule(v6, inbound, allow: true, "remote", value3));
+							list.Add(new KillSwitchRule(v6, inbound, Permit: true, "remote", value3));
 						}
 					}
 					// Added last, after all allows of this direction and family.
-					list.Add(new KillSwitchRule(v6, inbound, allow: false, "all"));
+					list.Add(new KillSwitchRule(v6, inbound, Permit: false, "all"));
 				}
 			}
 			return list;

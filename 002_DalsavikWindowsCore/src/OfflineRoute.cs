@@ -22,7 +22,7 @@ public sealed record OfflineRoute(
     JsonObject Config,
     bool Free = false,
     string? ServerCountry = null,
-    string Source = Verified)
+    string Source = OfflineRoute.Verified)
 {
     /// <summary>
     /// Rows count as alive for seven days from SavedAt. For a paid row, ValidUntil is the earlier

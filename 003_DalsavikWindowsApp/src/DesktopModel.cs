@@ -283,7 +283,7 @@ public sealed partial class DesktopModel : IDisposable
 	private static async Task<CandidateReachability> Reachability(JsonObject config, ConnectionPolicy policy, CandidatePreflight? batch, bool tunnelUp, CancellationToken ct)
 	{
 		string key = CandidatePreflightPolicy.TargetKey(config);
-		if (!CandidatePreflightPolicy.MayCheck(policy.PreflightEnabled, tunnelUp, key)) return CandidateReachability.Usable;
+		if (!CandidatePreflightPolicy.MayCheck(policy.PreflightEnabled, tunnelUp, key)) return CandidateReachability.NotApplicable;
 		try
 		{
 			if (batch != null && batch.Knows(key))
@@ -302,7 +302,7 @@ public sealed partial class DesktopModel : IDisposable
 			return single.State(key);
 		}
 		catch (OperationCanceledException) { throw; }
-		catch (Exception) { return CandidateReachability.Usable; }
+		catch (Exception) { return CandidateReachability.NotApplicable; }
 	}
 	public SaveOffer? Promo { get; private set; }
 	// An action asked for the save offer before its data arrived.
