@@ -59,35 +59,45 @@ public sealed class TunnelWorker : Microsoft.Extensions.Hosting.BackgroundServic
         catch (SemaphoreFullException) { }
     }
 
-    public TunnelWorker(SecurityIdentifier owner) => this.owner = owner;
+    public TunnelWorker(SecurityIdentifier? owner) => this.owner = owner;
 
     /// <summary>Publishes named-pipe requests from Local Service shell without granting it direct tunnel control.</summary>
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
+        if (OperatingSystem.IsWindows()) ValidateInstallDirectory();
         // The watchdog runs beside the pipe loop and is awaited only after shutdown.
         var watchdog = Watchdog(stoppingToken);
+        // Other systems have no pipe ACL: the same pipe stands there without one.
+        NamedPipeServerStream Listen() => OperatingSystem.IsWindows() ? NamedPipeServerStreamAcl.Create(
+                TunnelIpc.PipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
+                PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 0, 0, PipeAccess())
+                : new NamedPipeServerStream(TunnelIpc.PipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
+                PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 0, 0);
+        var pipe = Listen();
         while (!stoppingToken.IsCancellationRequested)
         {
-            // Each connection serves a single request and then gets a new server instance.
-            var pipe = NamedPipeServerStreamAcl.Create(
-                TunnelIpc.PipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
-                PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 0, 0, PipeAccess());
+            // Each connection serves a single request and then gets a new server instance, made
+            // before the used one closes so a client already waiting is kept.
             string? stateOperation = null;
             var clientGone = false;
             try
             {
                 using var watch = CancellationTokenSource.CreateLinkedTokenSource(stoppingToken);
                 // On a client hang-up, the callback flags clientGone and cancels the linked token,
-                // so a pending wait, read or command is abandoned.
-                var watcher = WatchClient(pipe, watch.Token, () => { clientGone = true; try { watch.Cancel(); } catch (ObjectDisposedException) { } });
+                // so a pending wait, read or command is abandoned. It starts once the request line is
+                // read, so it neither reads an unconnected pipe nor takes the request's first byte.
+                Task? watcher = null;
                 await pipe.WaitForConnectionAsync(watch.Token);
                 if (!pipe.IsConnected || Volatile.Read(ref clientGone)) { await StopWatching(watch, watcher); watch.Dispose(); continue; }
                 var line = await ReadBoundedLine(pipe, watch.Token);
+                watcher = WatchClient(pipe, watch.Token, () => { clientGone = true; try { watch.Cancel(); } catch (ObjectDisposedException) { } });
                 if (!pipe.IsConnected || Volatile.Read(ref clientGone)) { await StopWatching(watch, watcher); watch.Dispose(); continue; }
                 var request = System.Text.Json.JsonSerializer.Deserialize<TunnelRequest>(line);
-                // AwaitClient is a heartbeat that leaves the reported state untouched. Every other
-                // command is recorded as the running operation before dispatch.
-                stateOperation = request?.Command == TunnelCommand.AwaitClient ? null : request?.Command.ToString();
+                // Any request shows the client is alive. Status and the AwaitClient heartbeat leave the
+                // reported state untouched; Connect, Disconnect and Applying are recorded as the
+                // running operation before dispatch.
+                if (request != null) lastClient = DateTimeOffset.UtcNow;
+                stateOperation = request?.Command is TunnelCommand.Connect or TunnelCommand.Disconnect or TunnelCommand.Applying ? request.Command : null;
                 if (stateOperation != null) status = new TunnelStatus(ConnectionState.Starting, null, Operation: stateOperation);
                 try
                 {
@@ -107,7 +117,7 @@ public sealed class TunnelWorker : Microsoft.Extensions.Hosting.BackgroundServic
                                 throw new TimeoutException("connect_timeout");
                             }
                             break;
-                        case TunnelCommand.Disconnect: await Stop(request.KillSwitch); break;
+                        case TunnelCommand.Disconnect: await Stop(request.KillSwitch); status = new TunnelStatus(ConnectionState.Stopped, null, Blocked: shield != null); break;
                         case TunnelCommand.Applying:
                             status = new TunnelStatus(ConnectionState.Degraded, null, Operation: stateOperation);
                             killSwitch = request.KillSwitch;
@@ -135,10 +145,12 @@ public sealed class TunnelWorker : Microsoft.Extensions.Hosting.BackgroundServic
                 }
                 catch (Exception error) when (request?.Command == TunnelCommand.Connect)
                 {
+                    int? runtimeExit = singBox is { HasExited: true } ended ? ended.ExitCode : null;
+                    var adapter = AdapterState(); var runtimeLog = singTail?.Text();
                     await Stop();
                     // failurePhase holds the last step Connect reached, so the phase names where
-                    // the attempt stopped.
-                    var phase = error is TimeoutException ? TunnelFailurePhase.Timeout : failurePhase;
+                    // the attempt stopped, a timeout included.
+                    var phase = failurePhase;
                     var message = error switch
                     {
                         TunnelVerificationFailedException => "traffic_verification_failed",
@@ -148,7 +160,7 @@ public sealed class TunnelWorker : Microsoft.Extensions.Hosting.BackgroundServic
                         TimeoutException => "connect_timeout",
                         _ => "connect_failed"
                     };
-                    status = new TunnelStatus(ConnectionState.Error, message, Phase: phase, FailureDetail: error.Message, RestrictedNetworkMode: restrictedProbes, PreferredExit: policy.PreferredExitCountryCode, ProbeResults: lastProbes, Runtime: RuntimeKind, TechnicalCode: message);
+                    status = new TunnelStatus(ConnectionState.Error, message, FailurePhase: phase, Detail: error is TimeoutException ? TunnelFailureDetail.Timeout(phase, lastProbeFailure) : TunnelFailureDetail.Describe(error), RestrictedNetworkMode: restrictedProbes, PreferredExit: policy.PreferredExitCountryCode, Probes: lastProbes, Runtime: RuntimeKind, RuntimeExit: runtimeExit, RuntimeLog: runtimeLog, Adapter: adapter, TechnicalCode: message);
                     if (!Volatile.Read(ref clientGone)) await WriteStatus(pipe, status, watch.Token);
                     await StopWatching(watch, watcher);
                 }
@@ -163,7 +175,7 @@ public sealed class TunnelWorker : Microsoft.Extensions.Hosting.BackgroundServic
                 if (operation != null)
                 {
                     await Stop();
-                    var phase = error is TimeoutException ? TunnelFailurePhase.Timeout : failurePhase;
+                    var phase = failurePhase;
                     var message = error switch
                     {
                         TunnelVerificationFailedException => "traffic_verification_failed",
@@ -173,14 +185,16 @@ public sealed class TunnelWorker : Microsoft.Extensions.Hosting.BackgroundServic
                         TimeoutException => "connect_timeout",
                         _ => "connect_failed"
                     };
-                    status = new TunnelStatus(ConnectionState.Error, message, Phase: phase, FailureDetail: error.Message, RestrictedNetworkMode: restrictedProbes, PreferredExit: policy.PreferredExitCountryCode, ProbeResults: lastProbes, Runtime: RuntimeKind, TechnicalCode: message);
+                    status = new TunnelStatus(ConnectionState.Error, message, FailurePhase: phase, Detail: error is TimeoutException ? TunnelFailureDetail.Timeout(phase, lastProbeFailure) : TunnelFailureDetail.Describe(error), RestrictedNetworkMode: restrictedProbes, PreferredExit: policy.PreferredExitCountryCode, Probes: lastProbes, Runtime: RuntimeKind, TechnicalCode: message);
                 }
             }
-            finally { try { if (!System.Threading.Volatile.Read(ref clientGone)) pipe.Disconnect(); } catch (IOException) { } catch (ObjectDisposedException) { } catch (InvalidOperationException) { } pipe.Dispose(); }
+            finally { try { if (!System.Threading.Volatile.Read(ref clientGone)) pipe.Disconnect(); } catch (IOException) { } catch (ObjectDisposedException) { } catch (InvalidOperationException) { } var used = pipe; pipe = Listen(); used.Dispose(); }
         }
+        pipe.Dispose();
         await watchdog;
     }
 
+    [System.Runtime.Versioning.SupportedOSPlatform("windows")]
     private PipeSecurity PipeAccess()
     {
         var security = new PipeSecurity();
@@ -197,6 +211,17 @@ public sealed class TunnelWorker : Microsoft.Extensions.Hosting.BackgroundServic
         // teardown of the previous tunnel, so there is no unblocked gap between the old and new
         // runtimes. Without a kill switch, teardown removes it.
         await Stop(!request.KillSwitch);
+        // The last attempt's diagnostics are cleared first, so an early failure never reports them.
+        failedProbes = 0;
+        status = new TunnelStatus(ConnectionState.Starting, null);
+        lastProbes = null;
+        lastProbeFailure = null;
+        restrictedProbes = false;
+        failurePhase = null;
+        activePlan = null;
+        activeEndpoint = null;
+        activeXrayPath = null;
+        boundInterface = null;
         killSwitch = request.KillSwitch;
         if (killSwitch) Shield(request.LocalNetworksDirect);
         // The deadline must lie in the future and at most OfflineRoute.Lifetime plus 5 min ahead.
@@ -205,13 +230,6 @@ public sealed class TunnelWorker : Microsoft.Extensions.Hosting.BackgroundServic
             throw new InvalidDataException("offline_access_expired");
         offlineValidUntil = request.OfflineValidUntil;
         policy = (request.Policy ?? ConnectionPolicy.Standard).Clamped();
-        failedProbes = 0;
-        status = new TunnelStatus(ConnectionState.Starting, null);
-        lastProbes = null;
-        activePlan = null;
-        activeEndpoint = null;
-        activeXrayPath = null;
-        boundInterface = null;
         failurePhase = TunnelFailurePhase.Configuration;
         var issued = request.Config ?? throw new InvalidDataException("configuration_missing");
         var host = JsonFields.String(issued["server"], "host") ?? throw new InvalidDataException("endpoint_missing");
@@ -235,7 +253,7 @@ public sealed class TunnelWorker : Microsoft.Extensions.Hosting.BackgroundServic
         Directory.CreateDirectory(runDirectory);
         var singPath = Path.Combine(runDirectory, "sing-box.json");
         await File.WriteAllTextAsync(singPath, plan.SingBox.ToJsonString(), ct);
-        failurePhase = TunnelFailurePhase.ValidationSyntax;
+        failurePhase = TunnelFailurePhase.RuntimeCheck;
         // sing-box is checked even when Xray carries the traffic, because sing-box always runs the
         // TUN.
         await Check("sing-box.exe", new[] { "check", "-c", singPath }, ct);
@@ -245,20 +263,20 @@ public sealed class TunnelWorker : Microsoft.Extensions.Hosting.BackgroundServic
             xrayConfigPath = Path.Combine(runDirectory, "xray.json");
             await File.WriteAllTextAsync(xrayConfigPath, plan.Xray.ToJsonString(), ct);
             await Check("xray.exe", new[] { "run", "-test", "-config", xrayConfigPath }, ct);
-            failurePhase = TunnelFailurePhase.RuntimeStart;
+            failurePhase = TunnelFailurePhase.ProxyStart;
             // Xray must accept on SocksPort before sing-box starts. The plan was built with that
             // same port.
             xray = StartRuntime("xray.exe", new[] { "run", "-config", xrayConfigPath });
             await WaitSocks(xray, ct);
         }
-        failurePhase = TunnelFailurePhase.Adapter;
+        failurePhase = TunnelFailurePhase.TunStart;
         singTail = new RuntimeLogTail(4);
         singBox = StartRuntime("sing-box.exe", new[] { "run", "-c", singPath }, singTail);
         // The lambda captures this process rather than the field, which Stop may null.
         var started = singBox;
         await TunReadiness.Wait(static () => AdapterReady(), () => started.HasExited, (time, token) => Task.Delay(time, token), ct);
         singTail.Close();
-        failurePhase = TunnelFailurePhase.TrafficVerification;
+        failurePhase = TunnelFailurePhase.TrafficProbe;
         restrictedProbes = RestrictedNetwork.UsesRestrictedProbes(request.PolicyCountry, issued);
         probeTargets = TrafficReadiness.Targets(policy, restrictedProbes, request.PolicyCountry);
         // A settle delay of 500 ms in restricted mode and 1000 ms otherwise precedes the first
@@ -279,12 +297,12 @@ public sealed class TunnelWorker : Microsoft.Extensions.Hosting.BackgroundServic
         catch (TrafficNotReady failed)
         {
             lastProbes = TrafficReadiness.Summary(failed.Results);
-            throw;
+            throw new TunnelVerificationFailedException("traffic_verification_failed", failed);
         }
         lastProbes = TrafficReadiness.Summary(probeResults);
         // A runtime that died during the probes must not be reported as Connected.
         if (singBox.HasExited || xray?.HasExited == true) throw new IOException("runtime_exited");
-        status = new TunnelStatus(ConnectionState.Connected, null, probeResults.FirstOrDefault(r => r.Exit != null)?.Exit, ProbeResults: lastProbes, Runtime: RuntimeKind);
+        status = new TunnelStatus(ConnectionState.Connected, null, probeResults.FirstOrDefault(r => r.Exit != null)?.Exit, Probes: lastProbes, Runtime: RuntimeKind);
         lastClient = DateTimeOffset.UtcNow;
         lastHealthProbe = DateTimeOffset.UtcNow;
         // The active values are set only after full success. RebindXrayIfNeeded does nothing while
@@ -379,7 +397,7 @@ public sealed class TunnelWorker : Microsoft.Extensions.Hosting.BackgroundServic
         }
     }
 
-    private static async Task StopWatching(CancellationTokenSource watch, Task watcher)
+    private static async Task StopWatching(CancellationTokenSource watch, Task? watcher)
     {
         if (watcher == null) return;
         try { watch.Cancel(); } catch (ObjectDisposedException) { }
@@ -604,6 +622,7 @@ public sealed class TunnelWorker : Microsoft.Extensions.Hosting.BackgroundServic
         }
     }
 
+    [System.Runtime.Versioning.SupportedOSPlatform("windows")]
     private static void ValidateInstallDirectory()
     {
         var directory = new DirectoryInfo(AppContext.BaseDirectory);
@@ -667,9 +686,9 @@ public sealed class TunnelWorker : Microsoft.Extensions.Hosting.BackgroundServic
                     if ((status.State == ConnectionState.Connected || status.State == ConnectionState.Degraded) && xray != null && await RebindXrayIfNeeded(ct)) continue;
                     // Offline access expiry always unblocks, whatever the kill switch setting.
                     if ((status.State == ConnectionState.Connected || status.State == ConnectionState.Degraded) && offlineValidUntil is { } deadline && DateTimeOffset.UtcNow >= deadline) { await Stop(unblock: true); status = new(ConnectionState.Stopped, "offline_access_expired"); continue; }
-                    // lastClient is refreshed only when an AwaitClient request or a successful
-                    // connect arrives, so the app must re-issue AwaitClient within 35 s or a kill
-                    // switch left on while stopped is lifted.
+                    // lastClient is refreshed by every request and a successful connect, so the app
+                    // must send a request (status or AwaitClient) within 35 s or a kill switch left
+                    // on while stopped is lifted.
                     if (shield != null && status.State == ConnectionState.Stopped && DateTimeOffset.UtcNow - lastClient > TimeSpan.FromSeconds(35))
                     { killSwitch = false; Unshield(); status = new(ConnectionState.Stopped, status.Error); continue; }
                     // This is true also when singBox is null.
@@ -686,9 +705,9 @@ public sealed class TunnelWorker : Microsoft.Extensions.Hosting.BackgroundServic
                         && (DateTimeOffset.UtcNow - lastHealthProbe) >= TimeSpan.FromSeconds(policy.HealthCheckInterval) - TimeSpan.FromMilliseconds(250))
                     {
                         lastHealthProbe = DateTimeOffset.UtcNow;
-                        try { var exit = await HealthProbe(ct); failedProbes = 0; status = new TunnelStatus(ConnectionState.Connected, null, exit, ProbeResults: lastProbes, Runtime: RuntimeKind); }
+                        try { var exit = await HealthProbe(ct); failedProbes = 0; status = new TunnelStatus(ConnectionState.Connected, null, exit, Probes: lastProbes, Runtime: RuntimeKind); }
                         catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
-                        catch { if (++failedProbes >= policy.HealthFailuresBeforeRecovery) await Lost("traffic_verification_failed", killSwitch); else status = new TunnelStatus(ConnectionState.Degraded, null, ProbeResults: lastProbes, Runtime: RuntimeKind); continue; }
+                        catch { if (++failedProbes >= policy.HealthFailuresBeforeRecovery) await Lost("traffic_verification_failed", killSwitch); else status = new TunnelStatus(ConnectionState.Degraded, null, Probes: lastProbes, Runtime: RuntimeKind); continue; }
                     }
                 }
                 finally { gate.Release(); }
@@ -723,7 +742,7 @@ public sealed class TunnelWorker : Microsoft.Extensions.Hosting.BackgroundServic
             var exit = await HealthProbe(ct);
             failedProbes = 0;
             lastHealthProbe = DateTimeOffset.UtcNow;
-            status = new TunnelStatus(ConnectionState.Connected, null, exit, ProbeResults: lastProbes, Runtime: RuntimeKind);
+            status = new TunnelStatus(ConnectionState.Connected, null, exit, Probes: lastProbes, Runtime: RuntimeKind);
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
         catch (Exception) { await Lost("network_changed", killSwitch); }

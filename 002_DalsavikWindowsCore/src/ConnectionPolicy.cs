@@ -35,6 +35,8 @@ public sealed record ConnectionPolicy
     /// </summary>
     public double PreflightTimeoutSeconds { get; init; } = 2.5;
     public double PreflightFirstWaitSeconds { get; init; } = 1.0;
+    /// <summary>Exit country the client asks for; no built-in or observed setting names one.</summary>
+    public string? PreferredExitCountryCode { get; init; }
 
     /// <summary>
     /// MaxCandidates, AttemptBudgetSeconds and RecommendDeadlineSeconds stay 0 here. Clamped keeps
@@ -98,6 +100,9 @@ public sealed record ConnectionPolicy
             CandidateBudgetSeconds > 0 && double.IsFinite(CandidateBudgetSeconds)
                 ? Math.Clamp(CandidateBudgetSeconds, 15, 120)
                 : FullPassSeconds);
+
+    /// <summary>The service's connect budget in milliseconds, before its own 2 s margin.</summary>
+    public int ConnectTimeoutMs => (int)ConnectRequestTimeout.TotalMilliseconds;
 
     /// <summary>Request timeout for the last candidate in the list.</summary>
     public TimeSpan FinalCandidateTimeout =>

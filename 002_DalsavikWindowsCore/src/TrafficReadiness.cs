@@ -30,7 +30,7 @@ public static class TrafficReadiness
     public static readonly HashSet<string> RussianLabels = ["mail", "ok", "ya", "ozon"];
     public static readonly string[] FastLabels = ["cloudflareIP", "cloudflare204", "apple"];
 
-    public static IReadOnlyList<ProbeTarget> Targets(ConnectionPolicy policy, bool restricted, string? policyCountry)
+    public static IReadOnlyList<ProbeTarget> Targets(ConnectionPolicy policy, bool restricted, string? policyCountry = null)
     {
         var from = Parse(restricted ? policy.RestrictedProbes : policy.StandardProbes);
         // A policy list replaces the built-ins only when at least two entries survive parsing.

@@ -21,7 +21,11 @@ public sealed record TunnelStatus(ConnectionState State,
     string? Interrupt = null,
     int? RuntimeExit = null,
     string? RuntimeLog = null,
-    string? Adapter = null);
+    string? Adapter = null,
+    string? Operation = null,
+    bool RestrictedNetworkMode = false,
+    string? PreferredExit = null,
+    string? TechnicalCode = null);
 
 // Named-pipe client for the tunnel service. One exchange per connection.
 public sealed class TunnelClient
