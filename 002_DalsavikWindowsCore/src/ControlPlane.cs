@@ -26,13 +26,13 @@ public sealed class ControlPlane : IDisposable
         Endpoints = book ?? new EndpointBook(baseUrls, null);
     }
 
-    public Task<JsonNode?> Get(string path, CancellationToken ct) => Send(HttpMethod.Get, path, null, ct);
+    public Task<JsonNode?> Get(string path, CancellationToken ct = default) => Send(HttpMethod.Get, path, null, ct);
 
     public Task<JsonNode?> GetAuthenticated(string path, string token, CancellationToken ct) => Send(HttpMethod.Get, path, null, ct, token);
 
     public Task<JsonNode?> PostAuthenticated(string path, object body, string token, CancellationToken ct) => Send(HttpMethod.Post, path, body, ct, token);
 
-    public Task<JsonNode?> Post(string path, object body, CancellationToken ct) => Send(HttpMethod.Post, path, body, ct);
+    public Task<JsonNode?> Post(string path, object body, CancellationToken ct = default) => Send(HttpMethod.Post, path, body, ct);
 
     // Pre-identification: never attach the installation identity.
     public Task<JsonNode?> PostAnonymous(string path, object body, CancellationToken ct)
@@ -56,7 +56,7 @@ public sealed class ControlPlane : IDisposable
     public Task<JsonNode?> DesktopQuota(DeviceIdentity identity, CancellationToken ct)
         => Post("desktop/quota", identity.Request(null), ct);
 
-    public Task<JsonNode?> PostMultipart(string path, MultipartFormDataContent form, CancellationToken ct)
+    public Task<JsonNode?> PostMultipart(string path, MultipartFormDataContent form, CancellationToken ct = default)
         => Send(HttpMethod.Post, path, form, ct);
 
     // Fetches bytes from a server-provided image URL (host attachment preview). Only

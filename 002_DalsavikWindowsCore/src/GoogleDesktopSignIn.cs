@@ -68,7 +68,7 @@ public sealed class GoogleDesktopSignIn(GoogleDesktopClient config, HttpClient h
   }
   // One connection carrying only the redirect; anything else (scanners, a browser prefetch) is
   // answered and ignored.
-  private static async Task<string> Receive(TcpListener listener, GoogleOAuthAttempt attempt, CancellationToken ct) {
+  internal static async Task<string> Receive(TcpListener listener, GoogleOAuthAttempt attempt, CancellationToken ct) {
     // The loop only ends with a code or a cancellation. A rejected connection gets its reply and
     // the next one is accepted.
     for (;;) {

@@ -40,6 +40,17 @@ public static class PremiumPlans
         => wanted is not null && Periods.Contains(wanted) && Amount(catalog, wanted) is not null
             ? wanted : Periods.FirstOrDefault(p => Amount(catalog, p) is not null);
 
+    /// <summary>One row of the plan picker: the price as Label, the period as Code and Title.</summary>
+    public sealed record PremiumPlanChoice(string Label, string Code, string Title, bool IsSelected, bool IsEnabled);
+
+    /// <summary>
+    /// The priced periods in Periods order. The wanted one (or the first priced) is selected, and
+    /// none can be picked while a checkout is busy.
+    /// </summary>
+    public static IReadOnlyList<PremiumPlanChoice> Choices(JsonNode? catalog, string? wanted, bool busy)
+        => Periods.Where(p => Amount(catalog, p) is not null)
+            .Select(p => new PremiumPlanChoice(Price(catalog, p)!, p, p, p == Selected(catalog, wanted), !busy)).ToList();
+
     /// A timestamp from the backend; null when there is no parsable expiry.
     public static DateTimeOffset? Until(string? raw)
         => DateTimeOffset.TryParse(raw, System.Globalization.CultureInfo.InvariantCulture,

@@ -166,6 +166,71 @@ public sealed class RoutePlanner(ControlPlane api, ConnectionPolicyStore? polici
     }
 
     /// <summary>
+    /// The ordered attempts for one connect. The recommendation names the client's network and
+    /// policy; a relay plan or a restricted network puts the restricted core route first, one
+    /// attempt per relay SNI, and the issued config with its alternates follows. Recently failed
+    /// routes go last, and the queue is cut to its limit. A failed core route falls back to the
+    /// issued config only while AdaptiveFallback holds.
+    /// </summary>
+    public async Task<IReadOnlyList<JsonObject>> Plan(Region? region, long? selected, string? selectedTransport, string profile,
+        Func<CancellationToken, Task<JsonNode?>> issue, Func<long, bool>? exitAllowed, CancellationToken ct)
+    {
+        JsonNode recommendation = new JsonObject();
+        try
+        {
+            recommendation = await api.Get(Query("restricted-core/recommendation", new Dictionary<string, string?>
+            {
+                ["platform"] = "windows", ["tier"] = tier, ["country"] = region?.Country, ["region"] = region?.Country
+            }), ct) ?? recommendation;
+        }
+        catch (ApiFailure ex) when (!Refused(ex)) { LastError = ex; }
+        policies?.Remember(recommendation);
+        ClientCountry = JsonFields.String(recommendation, "client_country") ?? SavedServerCountry;
+        PolicyCountry = RestrictedNetwork.PolicyCountry(ClientCountry, profile, region?.Country);
+        RestrictedQueue = RestrictedNetwork.UsesRestrictedQueue(PolicyCountry, recommendation);
+        var context = new Context(profile, PolicyCountry, ClientCountry, RestrictedQueue);
+        var planned = new List<JsonObject>();
+        var plannedExit = JsonFields.Long(recommendation["connect_plan"]?["exit"], "node_id");
+        var entries = RelayEntries(recommendation, selectedTransport, PolicyCountry, selected is null || selected == plannedExit);
+        if (entries.Count > 0 || RestrictedNetwork.PrefersIngressQueue(RestrictedQueue, selectedTransport))
+        {
+            try
+            {
+                var core = await CoreRoute(region, selected, selectedTransport, profile, exitAllowed, ct);
+                var ingress = JsonFields.String(core, "ingress_id")!;
+                RelayIssued?.Invoke(ingress);
+                var snis = entries.FirstOrDefault(e => e.Ingress == ingress)?.Snis ?? [null];
+                foreach (var sni in snis)
+                {
+                    var labelled = (JsonObject)core.DeepClone();
+                    Label(labelled, context, "restricted_core", JsonFields.String(core, "desktop_strategy_profile"), sni);
+                    planned.Add(labelled);
+                }
+            }
+            catch (Exception ex) when (ex is ApiFailure or InvalidDataException && AdaptiveFallback)
+            {
+                if (ex is ApiFailure api) LastError = api;
+                if (ex is ApiFailure refused && Refused(refused)) throw;
+            }
+        }
+        try
+        {
+            if (await issue(ct) is JsonObject config && JsonFields.Bool(config, "ok") && RestrictedNetwork.Allows(RestrictedQueue, config))
+                foreach (var attempt in PrepareAlternates ? Attempts(config) : Attempts(config).Take(1))
+                {
+                    Label(attempt, context, "recommend", null, null);
+                    planned.Add(attempt);
+                }
+        }
+        catch (ApiFailure ex) when (planned.Count > 0 && !Refused(ex)) { LastError = ex; }
+        // A route that failed lately is tried only after every fresh one.
+        return planned.Where(x => JsonFields.String(x["server"], "host") != null)
+            .OrderBy(x => Exclude.Contains(RecentFailedRoutes.Key(JsonFields.Long(x, "node_id"), JsonFields.String(x, "transport"),
+                JsonFields.String(x, "ingress_id"), JsonFields.String(x["server"], "host"))))
+            .DistinctBy(AttemptKey).Take(RestrictedQueue ? RestrictedQueueLimit : QueueLimit).ToList();
+    }
+
+    /// <summary>
     /// Null or empty values are dropped, so an unset country or transport is absent rather than
     /// sent as "key=".
     /// </summary>

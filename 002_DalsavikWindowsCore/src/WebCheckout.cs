@@ -87,6 +87,16 @@ public static partial class WebCheckout
         return session == null ? null : new CheckoutTicket(page, token!, session);
     }
 
+    /// <summary>A checkout step that cannot go on; Reason is a short code such as "session_ended".</summary>
+    public sealed class FlowException(string reason) : Exception(reason)
+    {
+        public string Reason { get; } = reason;
+    }
+
+    // An ended or expired session has its own text; any other reason reads as a failed purchase.
+    public static string FailureKey(string reason) => reason is "session_ended" or "expired"
+        ? "checkout.session_ended" : "plans.purchase.failed";
+
     // Maps a session status to a localization key.
     public static string StatusKey(string status) => status switch
     {

@@ -8,9 +8,6 @@ using Avalonia.Media.Imaging;
 using Avalonia.Platform;
 using System;
 using System.Linq;
-using Dalsavik.Windows.Core.Models;
-using Dalsavik.Windows.Core.Security;
-using Dalsavik.Windows.Core.Services;
 
 namespace Dalsavik.Windows.App {
   public static class Atlas {
@@ -31,6 +28,12 @@ namespace Dalsavik.Windows.App {
     /// </summary>
     private static readonly Lazy<Bitmap> GoogleMark = new(() => new Bitmap(AssetLoader.Open(new Uri("avares://Dalsavik.Windows/Assets/GoogleSignInMark.png"))));
     public static readonly IBrush Info = Brush.Parse("#6CB6FF");
+    public static readonly IBrush MintTint = Brush.Parse("#262EE6D6");
+    public static readonly IBrush Fill = Brush.Parse("#0FFFFFFF");
+    public static readonly IBrush Rose = Brush.Parse("#F59C9C");
+    public static readonly IBrush SoftText = Brush.Parse("#D3E0E8");
+    public static readonly IBrush Danger = Brush.Parse("#FF857A");
+    public static readonly IBrush FailureSurface = Brush.Parse("#18FF453A");
 
     public static Border Glass(Control content, double radius = 14, Thickness? padding = null) {
       return new Border {
@@ -91,7 +94,7 @@ namespace Dalsavik.Windows.App {
     private const string AppleLogo = "M17.05 12.54c.02 2.4 2.11 3.2 2.13 3.21-.02.06-.33 1.12-1.08 2.22-.65.95-1.33 1.9-2.39 1.92-1.04.02-1.38-.62-2.58-.62-1.19 0-1.57.6-2.56.64-1.02.04-1.8-1.03-2.46-1.98-1.34-1.94-2.37-5.49-.99-7.88a3.82 3.82 0 0 1 3.25-1.97c1.02-.02 1.970.68 2.59.68.61 0 1.77-.84 2.98-.72.51.02 1.94.2 2.85 1.55-.07.04-1.71 1-1.69 2.95ZM15.15 6.76c.54-.65.9-1.55.8-2.44-.78.03-1.72.52-2.28 1.17-.5.58-.94 1.5-.82 2.37.87.07 1.76-.44 2.3-1.1Z";
 
     public static AtlasButton AppleSignIn(string label) {
-      var mark = new Path {
+      var mark = new Avalonia.Controls.Shapes.Path {
         Data = Geometry.Parse(AppleLogo),
         Fill = Brushes.White,
         Width = 18,
@@ -148,6 +151,20 @@ namespace Dalsavik.Windows.App {
       // Same as the Apple button: the name comes from the label and the id stays fixed.
       AutomationProperties.SetName(button, label);
       AutomationProperties.SetAutomationId(button, "google_sign_in");
+      return button;
+    }
+
+    /// <summary>
+    /// A plan row of the paywall: mint edge and tint when selected, dimmed when disabled.
+    /// </summary>
+    public static AtlasButton PlanButton(Control content, Action action, bool enabled, bool selected, double height, Thickness padding) {
+      var button = RowButton(content, padding);
+      button.MinHeight = height;
+      button.IsEnabled = enabled;
+      button.Background = selected ? MintTint : Fill;
+      button.BorderBrush = selected ? Mint : Edge;
+      button.BorderThickness = new Thickness(selected ? 1.5 : 1);
+      button.Click += (_, _) => action();
       return button;
     }
 

@@ -539,7 +539,7 @@ public sealed partial class DesktopModel : IDisposable
 			State = ConnectionState.Disconnecting; Notify();
 			if (OperatingSystem.IsWindows())
 			{
-				TunnelStatus status = await tunnel.Send(new TunnelRequest("disconnect"), lifetime.Token);
+				TunnelStatus status = await tunnel.Send(new TunnelRequest("disconnect", KillSwitch: true), lifetime.Token);
 				Apply(status);
 			}
 			else State = ConnectionState.Disconnected;
@@ -1168,7 +1168,7 @@ public sealed partial class DesktopModel : IDisposable
 	{
 		using HttpClient http = new(new HttpClientHandler { AllowAutoRedirect = false }) { Timeout = TimeSpan.FromSeconds(20) };
 		http.DefaultRequestHeaders.UserAgent.ParseAdd("DalsavikWindows/" + AppVersion);
-		using HttpResponseMessage response = await http.GetAsync("https://downloads.example/windows/latest.json", ct);
+		using HttpResponseMessage response = await http.GetAsync(AppUpdate.FeedUrl, ct);
 		if (!response.IsSuccessStatusCode) return null;
 		string body = await response.Content.ReadAsStringAsync(ct);
 		return body.Length > 16384 ? null : JsonNode.Parse(body);
@@ -1194,7 +1194,8 @@ public sealed partial class DesktopModel : IDisposable
 		catch (OperationCanceledException) { }
 	}
 	// Progress arrives on a worker thread; the caller marshals it.
-	public async Task<string> DownloadUpdate(AppUpdate update, Action<double> progress, CancellationToken ct)
+	public Task<string> DownloadUpdate(AppUpdate update, Action<double> progress, CancellationToken ct = default) => FetchUpdate(update, progress, ct);
+	internal static async Task<string> FetchUpdate(AppUpdate update, Action<double> progress, CancellationToken ct)
 	{
 		// The source is checked before anything touches the disk.
 		if (!AppUpdate.Trusted(update.Download)) throw new InvalidDataException("update_untrusted");

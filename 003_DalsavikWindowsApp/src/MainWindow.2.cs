@@ -231,6 +231,9 @@ public sealed partial class MainWindow : Window
             if (language.SelectedItem is LocalText.Choice c)
             {
                 LocalText.Language = c.Code;
+                model.SavePreferences();
+                lastSection = "";
+                QueueRender();
             }
         };
         var startup = Atlas.Row("refresh", LocalText.T("settings.autostart"),
@@ -238,6 +241,7 @@ public sealed partial class MainWindow : Window
             Switch(LocalText.T("settings.autostart"), model.StartWithWindows, value =>
             {
                 model.StartWithWindows = value;
+                Autostart.Apply(value);
                 model.SavePreferences();
             }));
         var inbox = model.UnreadCount > 0
@@ -248,7 +252,7 @@ public sealed partial class MainWindow : Window
                 LocalText.Language == "system" ? LocalText.F("settings.language_value_fmt", AppLanguage.NativeName(LocalText.Effective)) : LocalText.T("settings.language.sheet_title"),
                 language),
             startup,
-            NavRow("notifications", LocalText.T("settings.notifications"), LocalText.T("settings.notifications_hint"),
+            Row("notifications", LocalText.T("settings.notifications"), LocalText.T("settings.notifications_hint"),
                 "chevron", () => Navigate("notifications"), "settings_inbox", inbox)));
 
         // Connection.
@@ -262,7 +266,7 @@ public sealed partial class MainWindow : Window
             var box = new ComboBox
             {
                 ItemsSource = wire,
-                SelectedItem = wire.FirstOrDefault(c => c.Code == model.PreferredProtocol) ?? wire[0],
+                SelectedItem = wire.FirstOrDefault(c => c.Code == model.Transport) ?? wire[0],
                 IsEnabled = idle,
                 MinWidth = 180, MaxWidth = 220,
             };
@@ -271,7 +275,7 @@ public sealed partial class MainWindow : Window
             {
                 if (box.SelectedItem is LocalText.Choice c)
                 {
-                    model.PreferredProtocol = c.Code;
+                    model.Transport = c.Code == "auto" ? null : c.Code;
                     model.SavePreferences();
                 }
             };
@@ -298,9 +302,9 @@ public sealed partial class MainWindow : Window
         var rows = new List<Control>(new (string, string, string, Func<bool> get, Action<bool> set)[]
             {
                 ("home", "split.local_networks_title", "split.local_networks_body",
-                    () => model.SplitLocal, value => model.SplitLocal = value),
+                    () => model.LocalNetworksDirect, value => model.LocalNetworksDirect = value),
                 ("globe", "split.china_services_title", "split.china_services_body",
-                    () => model.SplitChina, value => model.SplitChina = value),
+                    () => model.ChinaServicesDirect, value => model.ChinaServicesDirect = value),
             }.Select(item => Atlas.Row(item.Item1, LocalText.T(item.Item2), LocalText.T(item.Item3),
                 Switch(LocalText.T(item.Item2), item.get(), value =>
                 {
@@ -322,7 +326,7 @@ public sealed partial class MainWindow : Window
 
         // Privacy.
         panels.Add(Atlas.SectionTitle(LocalText.T("settings.privacy_section")));
-        panels.Add(Atlas.Group(NavRow("lock", LocalText.T("privacy.vpn_data.settings_title"),
+        panels.Add(Atlas.Group(Row("lock", LocalText.T("privacy.vpn_data.settings_title"),
             LocalText.T("privacy.vpn_data.use_title"), "chevron", () => Navigate("privacy"), "settings_privacy", null),
             Atlas.Row("pulse", LocalText.T("privacy.vpn_data.diagnostics_title"), LocalText.T("privacy.vpn_data.diagnostics_body"),
                 Switch(LocalText.T("privacy.vpn_data.diagnostics_title"), model.ShareDiagnostics, value =>
@@ -330,14 +334,14 @@ public sealed partial class MainWindow : Window
                     model.ShareDiagnostics = value;
                     model.SavePreferences();
                 })),
-            NavRow("doc", LocalText.T("plans.legal.privacy"), "vpn.provider.example", "external", () => Open(PrivacyUrl), null, null),
-            NavRow("doc", LocalText.T("plans.legal.terms"), "vpn.provider.example", "external", () => Open(TermsUrl), null, null)));
+            Row("doc", LocalText.T("plans.legal.privacy"), "vpn.provider.example", "external", () => Open(PrivacyUrl), null, null),
+            Row("doc", LocalText.T("plans.legal.terms"), "vpn.provider.example", "external", () => Open(TermsUrl), null, null)));
 
         // About.
         panels.Add(Atlas.SectionTitle(LocalText.T("settings.about")));
         // The product name is a literal and is not localized.
         panels.Add(Atlas.Group(Atlas.Row("connection", "Dalsavik VPN", LocalText.F("settings.version_fmt", DesktopModel.AppVersion)),
-            NavRow("partners", LocalText.T("menu.partnership"), "provider.example", "external", () => Open(PartnersUrl), "settings_partners", null)));
+            Row("partners", LocalText.T("menu.partnership"), "provider.example", "external", () => Open(PartnersUrl), "settings_partners", null)));
         return Page("settings.title", "☷", panels.ToArray());
     }
 
@@ -692,6 +696,60 @@ public sealed partial class MainWindow : Window
                     Render();
                 }));
             }
+            if (mode is "login" or "register")
+            {
+                // As in ShowLogin: the legal links beside the consent, and a switch between sign-in
+                // and registration.
+                if (mode == "register") buttons.Children.Add(Legal(false));
+                buttons.Children.Add(QuietAction(mode == "login" ? "login.no_account" : "login.have_account", () =>
+                {
+                    mode = mode == "login" ? "register" : "login";
+                    failure.Text = "";
+                    Render();
+                }, Atlas.Mint));
+            }
+            if (mode == "login")
+            {
+                // The Google and Apple sign-ins ShowLogin offers, each only when it is configured.
+                async Task External(Func<Task<System.Text.Json.Nodes.JsonNode?>> signIn)
+                {
+                    if (authBusy) return;
+                    authBusy = true;
+                    failure.Text = "";
+                    try
+                    {
+                        var response = await signIn();
+                        authToken.ThrowIfCancellationRequested();
+                        await model.Accept(response!, authToken);
+                        dialog.Close();
+                    }
+                    catch (OperationCanceledException) { }
+                    catch (Exception error) { failure.Text = LocalText.Error(error); }
+                    finally { authBusy = false; }
+                }
+                static Task Browse(Uri uri) { OpenExternal(uri); return Task.CompletedTask; }
+                GoogleDesktopClient? googleConfig = null;
+                try { googleConfig = GoogleDesktopClient.Read(AppContext.BaseDirectory); }
+                catch (Exception exception) when (exception is IOException or System.Text.Json.JsonException) { }
+                if (googleConfig is { } config)
+                {
+                    var google = Atlas.GoogleSignIn(LocalText.T("login.continue_google"));
+                    google.HorizontalAlignment = HorizontalAlignment.Stretch;
+                    google.Click += async (_, _) => await External(async () => await model.Api.Post("auth/google",
+                        new { id_token = await new GoogleDesktopSignIn(config, new HttpClient()).SignIn(Browse, authToken) }, authToken));
+                    buttons.Children.Add(google);
+                }
+                var appleConfigured = false;
+                try { appleConfigured = AppleDesktopSignIn.IsConfigured(AppContext.BaseDirectory); }
+                catch (Exception exception) when (exception is IOException or System.Text.Json.JsonException or InvalidOperationException) { }
+                if (appleConfigured)
+                {
+                    var apple = Atlas.AppleSignIn(LocalText.T("login.continue_apple"));
+                    apple.HorizontalAlignment = HorizontalAlignment.Stretch;
+                    apple.Click += async (_, _) => await External(() => new AppleDesktopSignIn(model.Api).SignIn(Browse, authToken));
+                    buttons.Children.Add(apple);
+                }
+            }
             buttons.Children.Add(Atlas.Action("common.cancel", () => dialog.Close(), false));
 
             content.Children.Add(Atlas.Text(title, 24, weight: FontWeight.SemiBold));
@@ -728,8 +786,8 @@ public sealed partial class MainWindow : Window
         void Build()
         {
             list.Children.Clear();
-            var choices = PremiumPlans.Choices(model.BillingCatalog, model.CheckoutBusy, model.CheckoutNotice != null)
-                .Select(choice => new PremiumPlans.PremiumPlanChoice(PremiumPlans.LocalizedPricePill(choice.Period), choice.Period, Atlas.Text(PremiumPlans.LocalizedDuration(choice.Period), 14.5, weight: FontWeight.SemiBold), choice.IsSelected, choice.IsEnabled))
+            var choices = PremiumPlans.Choices(model.BillingCatalog, ChosenPeriod, model.CheckoutBusy)
+                .Select(choice => choice with { Title = LocalText.T(choice.Code) })
                 .ToArray();
             var portrait = ContentReady;
             // In portrait the list order is used as it is, otherwise it is reversed. The first
@@ -886,7 +944,7 @@ public sealed partial class MainWindow : Window
         // ChosenPeriod is null when no period can be selected, and then the button stays disabled.
         button.IsEnabled = ChosenPeriod != null;
         AutomationProperties.SetAutomationId(button, "buy_premium");
-        button.Click += (_, _) => Buy();
+        button.Click += (_, _) => BeginCheckout();
         return button;
     }
 

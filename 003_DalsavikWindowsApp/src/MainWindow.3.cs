@@ -25,12 +25,12 @@ public sealed partial class MainWindow : Window {
             paywall?.Close();
             ShowAuth(
                 "login",
-                onSuccess: () => {
+                signedIn: () => {
                     selectedPeriod = period;
                     ShowPaywall();
                     // ShowPaywall does nothing while another dialog is open, so Buy runs only if
                     // the paywall really reopened.
-                    if (paywall != null) Buy();
+                    if (paywall != null) BeginCheckout();
                 }
             );
             return;
@@ -96,6 +96,7 @@ public sealed partial class MainWindow : Window {
         failure.TextAlignment = TextAlignment.Center;
         failure.VerticalAlignment = VerticalAlignment.Center;
         failure.IsVisible = false;
+        StackPanel footer = null!;
         failure.PropertyChanged += (_, change) => {
             if (change.Property.Name == nameof(TextBlock.Text))
                 footer.InvalidateMeasure();
@@ -111,7 +112,8 @@ public sealed partial class MainWindow : Window {
                 : string.Empty;
             failure.Text = checkoutFailure == null ? string.Empty : LocalText.F("checkout.subscribe_failed_fmt", checkoutFailure);
             footer.InvalidateMeasure();
-            plans.Content = PlanPicker(model.CheckoutWaiting, compact: true);
+            plans.Content = PlanPicker();
+            checkout.Content = CheckoutPanel();
             // dialog is still null on the first call, made before Modal, so the width is only
             // refreshed on later calls.
             dialog?.RefreshWidth();
@@ -126,7 +128,7 @@ public sealed partial class MainWindow : Window {
         });
         dismiss.MinHeight = 38;
         dismiss.Padding = new Thickness(16, 8);
-        var panel = new StackPanel { Spacing = 5, Children = {
+        var panel = footer = new StackPanel { Spacing = 5, Children = {
             new Grid { MinHeight = 30, Children = { note, failure } },
             checkout,
             dismiss,
@@ -183,7 +185,7 @@ public sealed partial class MainWindow : Window {
     public void PresentFirstLaunch() {
         // Runs only when the current disclosure version still needs to be shown.
         if (closing || HasOpenDialog || !VpnDataConsentPolicy.RequiresDisclosure(model.DataDisclosureVersion)) return;
-        ShowPrivacy(firstLaunch: true);
+        ShowDataDisclosure(firstLaunch: true);
     }
 
     private Control Subscription() {
@@ -274,7 +276,7 @@ public sealed partial class MainWindow : Window {
         // until! relies on Remaining returning a value only when until is set. The date is
         // formatted in the app's language.
         if (PremiumPlans.Remaining(until, DateTimeOffset.UtcNow) is { } left) {
-            TextBlock expires = Atlas.Text(LocalText.F("plans.remaining_fmt", LocalText.F(left.Key, left.Arguments)) + "  ·  " + until!.Value.ToLocalTime().ToString("d MMMM yyyy", Culture()), 13, weight: FontWeight.Medium);
+            TextBlock expires = Atlas.Text(LocalText.F("plans.remaining_fmt", LocalText.F(left.Key, left.Args)) + "  ·  " + until!.Value.ToLocalTime().ToString("d MMMM yyyy", Culture()), 13, weight: FontWeight.Medium);
             AutomationProperties.SetAutomationId(expires, "premium_remaining");
             copy.Children.Add(expires);
         }
@@ -287,7 +289,7 @@ public sealed partial class MainWindow : Window {
         } else {
             var renew = Atlas.Button(LocalText.T("plans.button.renew_premium"), () => {
                 ShowPaywall();
-            }, primary: true);
+            }, prominent: true);
             renew.HorizontalAlignment = HorizontalAlignment.Left;
             AutomationProperties.SetAutomationId(renew, "renew_premium");
             copy.Children.Add(renew);

@@ -24,7 +24,7 @@ public sealed partial class MainWindow : Window
         var unread = NotificationStyle.Unread(item);
         var style = KindIcon(NotificationStyle.Kind(item));
         var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto"), ColumnSpacing = 14 };
-        grid.Children.Add(Atlas.IconTile(style.Icon, style.Brush, 40));
+        grid.Children.Add(Atlas.IconTile(style.Icon, style.Tint, 40));
         var title = Atlas.Text(JsonFields.String(item, "title") ?? "", 14, weight: unread ? FontWeight.SemiBold : FontWeight.Medium);
         var body = Atlas.Text(JsonFields.String(item, "body") ?? "", 12, Atlas.Muted);
         body.MaxLines = 2;
@@ -88,15 +88,15 @@ public sealed partial class MainWindow : Window
                     dialog?.Close();
                     switch (target)
                     {
-                        case NotificationTarget.Save:
+                        case NotificationTarget.Promo:
                             // After OpenPromo, no promo means the subscription screen; otherwise
                             // the connection screen.
                             Run(async () => { await model.OpenPromo(); Navigate(model.Promo is null ? "subscription" : "connection"); });
                             break;
-                        case NotificationTarget.Renew:
+                        case NotificationTarget.Plans:
                             Navigate("subscription");
                             break;
-                        case NotificationTarget.Ticket:
+                        case NotificationTarget.Support:
                             Navigate("support");
                             // The ticket opens only for a signed-in user and only when the item
                             // carries a ticket id; otherwise support just shows its list.
@@ -112,7 +112,7 @@ public sealed partial class MainWindow : Window
         }
         // Horizontal scrolling is off so the body wraps to the dialog width.
         var scroll = new ScrollViewer { Content = stack, HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled };
-        dialog = Modal(JsonFields.String(item, "title") ?? LocalText.T("notifications.title"), scroll, 480, 620, kind.Icon, kind.Brush, actions);
+        dialog = Modal(JsonFields.String(item, "title") ?? LocalText.T("notifications.title"), scroll, 480, 620, kind.Icon, kind.Tint, actions);
         // The re-render is posted to the UI queue rather than run inside the Closed handler.
         dialog.Closed += (_, _) => Dispatcher.UIThread.Post(Render);
 
@@ -179,7 +179,7 @@ public sealed partial class MainWindow : Window
     {
         var kind = KindIcon(NotificationStyle.Kind(item));
         var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto"), ColumnSpacing = 12 };
-        var tile = Atlas.IconTile(kind.Icon, kind.Brush, 36);
+        var tile = Atlas.IconTile(kind.Icon, kind.Tint, 36);
         tile.VerticalAlignment = VerticalAlignment.Center;
         grid.Children.Add(tile);
         var title = Atlas.Text(JsonFields.String(item, "title") ?? LocalText.T("notifications.title"), 13.5, weight: FontWeight.SemiBold);
@@ -299,6 +299,7 @@ public sealed partial class MainWindow : Window
         // Campaign copy always wins over the localized defaults. The eyebrow is null when there is
         // neither copy nor a last day, and the fine print has no fallback. A percent campaign tags
         // 30 as "−30%", with a minus sign rather than a hyphen.
+        string? Copy(string field) => ServerText(field, offer, Money.Usd(regular), offer.EndsAt);
         return new PromoTexts(
             Copy("eyebrow") ?? (lastDay is null ? null : LocalText.F(offer.IsGift ? "save_offer.gift.eyebrow_fmt" : "save_offer.promo.until_fmt", lastDay)),
             percentCampaign

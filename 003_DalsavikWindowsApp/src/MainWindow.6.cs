@@ -201,7 +201,7 @@ public sealed partial class MainWindow : Window
     {
         // With no FAQ entries, the whole section, including its title and search, is left out.
         if (faq.Count == 0) return [];
-        var list = new StackPanel();
+        var list = faqList = new StackPanel();
         // ClipToBounds keeps the rows inside the rounded corners.
         var box = new Border
         {
@@ -228,8 +228,8 @@ public sealed partial class MainWindow : Window
             VerticalAlignment = VerticalAlignment.Center
         };
         AutomationProperties.SetAutomationId(find, "faq_search");
-        find.TextChanged += (_, _) => { faqQuery = find.Text ?? ""; RebuildFaq(); };
-        RebuildFaq();
+        find.TextChanged += (_, _) => { faqQuery = find.Text ?? ""; RenderFaq(); };
+        RenderFaq();
 
         var subtitle = Atlas.Text(LocalText.T("support.faq.subtitle"), 12, Atlas.Muted);
         // The negative bottom margin pulls the subtitle closer to the search field than the
@@ -293,20 +293,14 @@ public sealed partial class MainWindow : Window
         // anything is typed. This throws if SupportTopics.All is empty.
         topics[0].RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
-        var composer = Composer("support.new_ticket.message_placeholder", "support.new_ticket.create", upload: true,
+        var composer = Composer("support.new_ticket.message_placeholder", "support.new_ticket.create", wide: true,
             send: async (text, attachment) =>
             {
-                // The ticket is created first and the attachment is posted as a separate message
-                // to the new id. If that upload fails, the ticket already exists but is not
-                // opened.
-                var created = await model.Api.PostJson("support/tickets",
-                    SupportChat.Subject(topic, LocalText.T(SupportTopics.TitleKey(topic))),
-                    text, plain: false);
-                var newId = JsonFields.Long(created, "id");
-                if (attachment is not null)
-                    _ = await model.Api.Multipart($"support/tickets/{newId}/messages",
-                        [new MultipartFormDataContent("uploaded") { { new ByteArrayContent(attachment), "attachments[]" } }]);
-                await OpenTicket(newId);
+                // OpenNewTicket creates the ticket, posts the attachment as a separate message to
+                // the new id, opens it and offers the connection log for a technical topic.
+                newTicketTopic = topic;
+                await OpenNewTicket(text, attachment);
+                if (ticketId is not { } newId) return;
                 // The activity notice is raised only after the new thread has opened.
                 model.Activity(LocalText.T("support.ticket_sent"), kind: "success", section: "support", focus: newId);
             });

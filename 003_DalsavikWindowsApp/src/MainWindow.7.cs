@@ -55,7 +55,7 @@ public sealed partial class MainWindow : Window
                 "support.reopen_ticket",
                 async () =>
                 {
-                    await model.ReopenTicket(myReopenId);
+                    await new TicketVisit { window = this, reopenId = myReopenId }.ReopenTicket();
                     // The UI may no longer be presentable once the reopen finishes, so the
                     // re-render is skipped in that case.
                     if (model.CanPresentUi) ShowChatSwift();
@@ -67,7 +67,7 @@ public sealed partial class MainWindow : Window
         else if (!SupportChat.IsClosed(ticket) && ticketId is { } myCloseId)
         {
             var close = Atlas.Action(
-                "support.close_ticket", async () => await CloseCurrentTicket(myCloseId), false);
+                "support.close_ticket", async () => await CancelSupportClose(myCloseId), false);
             close.Padding = new Thickness(14, 8);
             headerAction = close;
         }
@@ -101,7 +101,7 @@ public sealed partial class MainWindow : Window
                 false,
                 async (text, image) =>
                 {
-                    await model.ReplyToTicket(ticketIdValue, text, image);
+                    await new TicketVisit { window = this, id = ticketIdValue }.SendReply(text, image);
                 });
         }
         else
@@ -166,7 +166,7 @@ public sealed partial class MainWindow : Window
         };
         // TicketChat rebuilds its bubbles on each render, so a cached bitmap avoids downloading
         // the same URL again.
-        if (attachmentImages.TryGetValue(url, out var cached)) { image.Source = cached; return image; }
+        if (imageCache.TryGetValue(url, out var cached)) { image.Source = cached; return image; }
         // A URL that fails to parse or is not trusted gives an empty image, and nothing is
         // fetched.
         if (!Uri.TryCreate(url, UriKind.Absolute, out var uri) || !model.Api.TrustedUrl(uri)) return image;
@@ -180,7 +180,7 @@ public sealed partial class MainWindow : Window
             { return; }
             using var stream = new MemoryStream(bytes);
             var bitmap = new Bitmap(stream);
-            attachmentImages[url] = bitmap;
+            imageCache[url] = bitmap;
             image.Source = bitmap;
         });
         return image;
@@ -302,7 +302,7 @@ public sealed partial class MainWindow : Window
             Minimum = 0, Maximum = 1, Height = 4, Foreground = Atlas.Mint,
             IsVisible = false
         };
-        Window? dialog = null; var busy = false; Control? go = null; Control? later = null;
+        OverlayDialog? dialog = null; var busy = false; Control? go = null; Control? later = null;
         go = Atlas.Primary(LocalText.T("app_update.action"), async () =>
         {
             // go is built before dialog is assigned, so a click that arrives before Modal returns

@@ -45,8 +45,8 @@ public sealed partial class MainWindow : Window
         var content = new StackPanel { Spacing = 14, Children = {
             Atlas.Text(LocalText.T("privacy.body"), 14, Atlas.SoftText),
             Atlas.Row("", LocalText.T("privacy.share"), "", diagnostics, null),
-            Atlas.Row("", LocalText.T("privacy.open_privacy"), "", Atlas.Text(LocalText.T("privacy.view"), 13, Atlas.Mint), () => Open(PrivacyUrl)),
-            Atlas.Row("", LocalText.T("privacy.open_terms"), "", Atlas.Text(LocalText.T("privacy.view"), 13, Atlas.Mint), () => Open(TermsUrl)),
+            Row("doc", LocalText.T("privacy.open_privacy"), LocalText.T("privacy.view"), "external", () => Open(PrivacyUrl)),
+            Row("doc", LocalText.T("privacy.open_terms"), LocalText.T("privacy.view"), "external", () => Open(TermsUrl)),
             save
         } };
         dialog = new OverlayDialog(this, LocalText.T("privacy.title"), content, false);
@@ -203,11 +203,11 @@ public sealed partial class MainWindow : Window
                     SetAuthBusy(true); failure.Text = "";
                     try
                     {
-                        var response = await new GoogleDesktopSignIn(model.Api).SignIn(uri =>
+                        var response = await model.Api.Post("auth/google", new { id_token = await new GoogleDesktopSignIn(googleConfig!, new HttpClient()).SignIn(uri =>
                         {
                             Process.Start(new ProcessStartInfo(uri.AbsoluteUri) { UseShellExecute = true });
                             return Task.CompletedTask;
-                        }, authCancellation.Token);
+                        }, authCancellation.Token) }, authCancellation.Token);
                         authCancellation.Token.ThrowIfCancellationRequested();
                         await model.Accept(response, authCancellation.Token);
                         dialog!.Close();
@@ -231,12 +231,12 @@ public sealed partial class MainWindow : Window
                 }
             }
             if (preauth != null) {
-                content.Children.Add(QuietLink("login.resend_code", ResendAsync, null));
+                content.Children.Add(QuietAction("login.resend_code", ResendAsync, null));
             }
             if (mode == "login") {
-                content.Children.Add(QuietLink("login.forgot_password", ForgotPassword, null));
+                content.Children.Add(QuietAction("login.forgot_password", ForgotPassword, null));
             }
-            content.Children.Add(QuietLink(mode == "login" ? "login.no_account" : "login.have_account", SwitchMode, Atlas.Mint));
+            content.Children.Add(QuietAction(mode == "login" ? "login.no_account" : "login.have_account", SwitchMode, Atlas.Mint));
             // Cancel is recreated on every rebuild, so the busy exemption in SetAuthBusy always
             // refers to the current button.
             cancel = Atlas.Quiet(LocalText.T("common.cancel"), () => dialog!.Close()); cancel.MinHeight = 38;
