@@ -10,14 +10,14 @@ namespace Dalsavik.Windows.Core;
 /// </summary>
 public sealed class AppleDesktopSignIn(ControlPlane api) {
   public const string FileName = "apple-signin.json";
-  /// <summary>A missing file is not configured; a file without client_id or an https authorize_url throws.</summary>
+  /// <summary>A missing file is not configured; a file without client_id or an https authorize_url throws an IOException.</summary>
   public static bool IsConfigured(string baseDirectory) =>
     File.Exists(Path.Combine(baseDirectory, FileName)) && Read(baseDirectory).ClientId.Length > 0;
   private static (string ClientId, string Authorize) Read(string baseDirectory) {
     JsonNode? file = JsonNode.Parse(File.ReadAllText(Path.Combine(baseDirectory, FileName)));
-    return (JsonFields.String(file!, "client_id") is { Length: > 0 } id ? id : throw new InvalidDataException("client_id"),
+    return (JsonFields.String(file!, "client_id") is { Length: > 0 } id ? id : throw new IOException("client_id"),
       Uri.TryCreate(JsonFields.String(file!, "authorize_url"), UriKind.Absolute, out Uri? authorize) && authorize.Scheme == Uri.UriSchemeHttps
-        ? authorize.GetLeftPart(UriPartial.Path) : throw new InvalidDataException("authorize_url"));
+        ? authorize.GetLeftPart(UriPartial.Path) : throw new IOException("authorize_url"));
   }
   /// <summary>The control plane's answer to auth/apple, carrying the session token.</summary>
   public async Task<JsonNode> SignIn(Func<Uri, Task> openBrowser, CancellationToken ct) {
