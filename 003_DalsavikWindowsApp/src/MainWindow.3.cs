@@ -111,6 +111,7 @@ public sealed partial class MainWindow : Window {
                 ? model.CheckoutWaiting ? LocalText.T("paywall.row.waiting") : LocalText.T("paywall.network_note")
                 : string.Empty;
             failure.Text = checkoutFailure == null ? string.Empty : LocalText.F("checkout.subscribe_failed_fmt", checkoutFailure);
+            failure.IsVisible = checkoutFailure != null;
             footer.InvalidateMeasure();
             plans.Content = PlanPicker();
             checkout.Content = CheckoutPanel();
