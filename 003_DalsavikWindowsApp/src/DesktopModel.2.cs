@@ -27,8 +27,8 @@ public sealed partial class DesktopModel
 		State = ConnectionState.Connecting; ConnectStartedAt = DateTimeOffset.UtcNow; Stage = ConnectStage.Preparing; StageIndex = 0; StageTotal = 0; Notify();
 		try
 		{
-			// Without a pick, the first region the plan allows is picked.
-			Region? region = Selected ??= Regions.FirstOrDefault(r => r.CanSelect(Premium));
+			// Without a pick, the first region the plan allows is used; the choice stays automatic.
+			Region? region = Selected ?? Regions.FirstOrDefault(r => r.CanSelect(Premium));
 			await EnsureTunnelService(current.Token);
 			Stage = ConnectStage.ResolvingRoutes; Notify();
 			var (candidates, policy) = await Routes(region, current.Token);
@@ -152,7 +152,7 @@ public sealed partial class DesktopModel
 		string? given = Nodes.OfType<JsonObject>().FirstOrDefault(n => JsonFields.Long(n, "id") == JsonFields.Long(config, "node_id")) is { } node
 			? JsonFields.String(node, "country") : offline?.Region ?? region?.Country;
 		ActiveRegion = given;
-		RegionNotice.Report(region?.Country, given);
+		RegionNotice.Report(Selected?.Country, given);
 		// The route id names the tier: ingress:node:tier:transport.
 		activeRequiresPremium = (JsonFields.String(config, "route_id")?.Split(':') is [_, _, var tier, _] ? tier : region?.Tier ?? "free") != "free";
 		sessionId = JsonFields.Long(config, "session_id") is > 0 and var id ? id : null;
