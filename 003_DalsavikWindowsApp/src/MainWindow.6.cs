@@ -214,9 +214,9 @@ public sealed partial class MainWindow : Window
         };
         AutomationProperties.SetAutomationId(box, "faq_list");
 
-        var find = Atlas.Field("support.faq.search");
+        var find = faqFind = Atlas.Field("support.faq.search");
         // The saved query is restored before TextChanged is subscribed, so this assignment does
-        // not trigger a rebuild. The explicit RebuildFaq below fills the list instead.
+        // not trigger a rebuild. The explicit RenderFaq below fills the list instead.
         find.Text = faqQuery;
         find.CornerRadius = new CornerRadius(10);
         find.Padding = new Thickness(8, 9, 12, 9);
@@ -228,7 +228,7 @@ public sealed partial class MainWindow : Window
             VerticalAlignment = VerticalAlignment.Center
         };
         AutomationProperties.SetAutomationId(find, "faq_search");
-        find.TextChanged += (_, _) => { faqQuery = find.Text ?? ""; RenderFaq(); };
+        find.TextChanged += FaqFindChanged;
         RenderFaq();
 
         var subtitle = Atlas.Text(LocalText.T("support.faq.subtitle"), 12, Atlas.Muted);
@@ -268,8 +268,7 @@ public sealed partial class MainWindow : Window
 
     Control NewRequest()
     {
-        var topics = new List<AtlasButton>();
-        var topic = "";
+        var topics = newTicketTopics = new List<AtlasButton>();
         foreach (var item in SupportTopics.All)
         {
             // The action is a no-op because selection is handled by the Click handler below, which
@@ -278,39 +277,30 @@ public sealed partial class MainWindow : Window
             button.Tag = item;
             button.Padding = new Thickness(14, 8);
             button.CornerRadius = new CornerRadius(18);
-            button.Click += (_, _) =>
-            {
-                topic = item;
-                foreach (var other in topics)
-                {
-                    var on = (string?)other.Tag == item;
-                    other.Background = on ? Atlas.MintTint : Atlas.Fill;
-                }
-            };
+            button.Click += (_, _) => PickNewTicketTopic(item);
             topics.Add(button);
         }
-        // Raising Click on the first button selects the first topic and highlights it before
-        // anything is typed. This throws if SupportTopics.All is empty.
-        topics[0].RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
         var composer = Composer("support.new_ticket.message_placeholder", "support.new_ticket.create", wide: true,
             send: async (text, attachment) =>
             {
                 // OpenNewTicket creates the ticket, posts the attachment as a separate message to
                 // the new id, opens it and offers the connection log for a technical topic.
-                newTicketTopic = topic;
                 await OpenNewTicket(text, attachment);
                 if (ticketId is not { } newId) return;
                 // The activity notice is raised only after the new thread has opened.
                 model.Activity(LocalText.T("support.ticket_sent"), kind: "success", section: "support", focus: newId);
             });
 
-        var hint = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*"), ColumnSpacing = 8 };
+        var hint = newTicketHint = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*"), ColumnSpacing = 8 };
         hint.Children.Add(new AtlasIcon("doc", Atlas.Muted)
         { Width = 14, Height = 14, VerticalAlignment = VerticalAlignment.Top, Margin = new Thickness(0, 1, 0, 0) });
         var hintText = Atlas.Text(LocalText.T("support.new_ticket.log_hint"), 11.5, Atlas.Muted);
         Grid.SetColumn(hintText, 1);
         hint.Children.Add(hintText);
+        // Raising Click on the first button selects the first topic, highlights it and shows the
+        // hint for it before anything is typed. This throws if SupportTopics.All is empty.
+        topics[0].RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
         var form = new StackPanel { Spacing = 12 };
         form.Children.Add(Atlas.Text(LocalText.T("support.new_ticket.topic"), 12, Atlas.Muted, FontWeight.SemiBold));

@@ -53,13 +53,13 @@ public sealed partial class MainWindow : Window
         {
             var reopen = Atlas.Action(
                 "support.reopen_ticket",
-                async () =>
+                () => Run(async () =>
                 {
                     await new TicketVisit { window = this, reopenId = myReopenId }.ReopenTicket();
                     // The UI may no longer be presentable once the reopen finishes, so the
                     // re-render is skipped in that case.
                     if (model.CanPresentUi) ShowChatSwift();
-                },
+                }),
                 true);
             reopen.Padding = new Thickness(14, 8);
             headerAction = reopen;
@@ -67,7 +67,7 @@ public sealed partial class MainWindow : Window
         else if (!SupportChat.IsClosed(ticket) && ticketId is { } myCloseId)
         {
             var close = Atlas.Action(
-                "support.close_ticket", async () => await CancelSupportClose(myCloseId), false);
+                "support.close_ticket", new TicketCloseVisit { closeId = myCloseId, ticket = new TicketVisit { window = this } }.Close, false);
             close.Padding = new Thickness(14, 8);
             headerAction = close;
         }
@@ -204,76 +204,32 @@ public sealed partial class MainWindow : Window
             body.TextChanged += (_, _) => chatDraft = body.Text ?? "";
         }
         var preview = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, IsVisible = false };
-        void RenderPreview()
-        {
-            preview.Children.Clear();
-            foreach (var image in attachmentImages)
-            {
-                preview.Children.Add(new Border
-                {
-                    Width = 42, Height = 42, CornerRadius = new CornerRadius(8), ClipToBounds = true,
-                    Background = Atlas.GlassFill, Child = new Image
-                    { Source = image.Value, Stretch = Stretch.Uniform }
-                });
-            }
-            preview.IsVisible = preview.Children.Count > 0;
-        }
-        RenderPreview();
+        // One picked image waits in pendingImage; images viewed in the thread stay in their own
+        // cache and are never sent.
+        RefreshSupportPreview(preview);
         var attach = Atlas.IconButton(
             "attach", LocalText.T("support.attach.image"), () => _ = Task.CompletedTask, 42, Atlas.Ink);
         attach.VerticalAlignment = VerticalAlignment.Bottom;
         attach.Click += async (_, _) =>
         {
-            try
-            {
-                var options = new Avalonia.Platform.Storage.FilePickerOpenOptions
-                {
-                    AllowMultiple = true,
-                    FileTypeFilter =
-                    [
-                        new Avalonia.Platform.Storage.FilePickerFileType("Supported images")
-                        { Patterns = ["*.jpg", "*.jpeg", "*.png", "*.heif"], MimeTypes = ["image/jpeg", "image/png", "image/heic", "image/heif"] }
-                    ]
-                };
-                foreach (var file in await StorageProvider.OpenFilePickerAsync(options))
-                    await using (var source = await file.OpenReadAsync())
-                        attachmentImages[file.Name] = new Bitmap(source);
-                RenderPreview();
-            }
-            catch { Notify(LocalText.T("common.error"), LocalText.T("common.error"), "#F59C9C", Atlas.Rose, "error"); }
+            try { await AttachSupportImage(preview); }
+            catch (Exception caught) { Report(caught); }
         };
         // As with attach, sending happens in the Click handler below, not in this action.
         var send_button = Atlas.Action(sendKey, () => _ = Task.CompletedTask, true);
         send_button.VerticalAlignment = VerticalAlignment.Bottom;
         send_button.MinHeight = 42; send_button.Padding = new Thickness(18, 8);
-        var sending = false;
+        var sending = new System.Runtime.CompilerServices.StrongBox<bool>();
         send_button.Click += async (_, _) =>
         {
-            // This flag stops a second send while the first is still awaited. finally resets it
-            // whether the send succeeds or fails.
-            if (sending) return;
-            sending = true;
-            // Every bitmap in attachmentImages is encoded and sent, not only the ones picked in
-            // this composer.
-            var images = attachmentImages.Values.Select(image =>
-            {
-                using var memory = new MemoryStream();
-                image.Save(memory);
-                return memory.ToArray();
-            }).ToArray();
+            // SendSupport drops a second click while one is in flight, and clears the text and
+            // image only after a successful send. On failure both stay for a retry.
             try
             {
-                await send(body.Text ?? "", Core.Images.Envelope(images));
-                // The draft and attachments are cleared only after a successful send. On failure
-                // the text and images stay for a retry.
-                chatDraft = "";
-                body.Text = "";
-                attachmentImages.Clear();
-                RenderPreview();
+                await SendSupport(body, preview, send, sending, send_button, wide);
                 ShowChatSwift();
             }
             catch (Exception caught) { Report(caught); }
-            finally { sending = false; }
         };
         var composer = new Grid
         {

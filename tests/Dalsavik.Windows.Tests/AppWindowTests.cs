@@ -18,7 +18,7 @@ namespace Dalsavik.Windows.Tests;
 public class AppWindowTests
 {
     public static AppBuilder BuildAvaloniaApp() =>
-        AppBuilder.Configure<App.App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+        AppBuilder.Configure<App.App>().UseHeadless(new AvaloniaHeadlessPlatformOptions()).With(SupportJobTests.Picker);
 
     [AvaloniaFact]
     public async Task ConnectionPageListsTheStandInsRegions()
