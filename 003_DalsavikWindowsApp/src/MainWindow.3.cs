@@ -353,7 +353,7 @@ public sealed partial class MainWindow : Window {
                 // "Read all" is offered only when at least one item is unread.
                 if (all.Any(NotificationStyle.Unread)) {
                     AtlasButton readAll = Atlas.Action("notifications.read_all", () =>
-                        Run(() => model.MarkAllNotificationsRead()), false);
+                        Run(async () => { await model.MarkAllNotificationsRead(); lastSection = ""; Render(); }), false);
                     readAll.HorizontalAlignment = HorizontalAlignment.Left;
                     copy.Children.Add(readAll);
                 }

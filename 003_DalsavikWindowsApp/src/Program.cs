@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Styling;
+using Avalonia.Threading;
 using Avalonia.Themes.Fluent;
 using Dalsavik.Windows.Core;
 
@@ -9,11 +10,13 @@ namespace Dalsavik.Windows.App;
 public static class Program
 {
     /// <summary>
-    /// Crashes are kept in the journal and sent by the model on the next start.
+    /// Crashes are kept in the journal and sent by the model on the next start. A start with a
+    /// dalsavik:// link while the app runs hands the link over and leaves.
     /// </summary>
     [STAThread]
     public static void Main(string[] args)
     {
+        if (args.Any(LinkHandoff.IsLink) && LinkHandoff.Send(args.Where(LinkHandoff.IsLink))) return;
         DesktopModel.Crashes = new CrashJournal(OperatingSystem.IsWindows()
             ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Dalsavik", "crashes.json")
             : null);
@@ -41,7 +44,8 @@ public sealed class App : Application
 
     /// <summary>
     /// Creates the model and its window. The autostart launch keeps the window hidden once it has
-    /// started the model; dalsavik:// arguments are handed to the window once it is open.
+    /// started the model; dalsavik:// arguments, and those of later starts, are handed to the window
+    /// once it is open.
     /// </summary>
     public override void OnFrameworkInitializationCompleted()
     {
@@ -59,6 +63,7 @@ public sealed class App : Application
                 if (background) window.Hide();
                 foreach (var link in args.Where(arg => arg.StartsWith("dalsavik://", StringComparison.OrdinalIgnoreCase)))
                     window.OpenedByLink(link);
+                _ = Task.Run(() => LinkHandoff.Listen(link => Dispatcher.UIThread.Post(() => window.OpenedByLink(link))));
             }
             window.Opened += FirstOpened;
             desktop.MainWindow = window;

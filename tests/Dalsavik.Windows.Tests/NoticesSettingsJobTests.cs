@@ -1,0 +1,153 @@
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json.Nodes;
+using Avalonia.Automation;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using Dalsavik.Windows.App;
+using Dalsavik.Windows.Core;
+using Xunit;
+
+namespace Dalsavik.Windows.Tests;
+
+/// <summary>
+/// The inbox, settings, data disclosure, app updates and links, through the window and its model
+/// against the control-plane stand-in.
+/// </summary>
+public class NoticesSettingsJobTests
+{
+    static async Task Until(Func<Task<bool>> done)
+    {
+        for (var i = 0; i < 100 && !await done(); i++) { Dispatcher.UIThread.RunJobs(); await Task.Delay(100); }
+        Assert.True(await done());
+    }
+
+    /// <summary>A button of the window by its automation id, name or label; null when there is none.</summary>
+    static AtlasButton? Find(Window window, string key) => window.GetVisualDescendants().OfType<AtlasButton>().FirstOrDefault(b =>
+        AutomationProperties.GetAutomationId(b) == key || AutomationProperties.GetName(b) == key || b.Content is TextBlock { Text: var text } && text == key);
+
+    static async Task Click(Window window, string key)
+    {
+        await Until(() => Task.FromResult(Find(window, key) is not null));
+        Find(window, key)!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+    }
+
+    static async Task<DesktopModel> SignedIn()
+    {
+        var vault = new UserVault(null);
+        vault.Write(new SavedSession(DeviceIdentity.Create(), await StubServer.SignedUp(StubServer.Api(), StubServer.Email())));
+        return new DesktopModel(null, vault) { DataDisclosureVersion = 2 };
+    }
+
+    /// <summary>Runs on preferences of its own and puts the user's file back after.</summary>
+    static async Task WithPreferences(Func<Task> test)
+    {
+        var file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Dalsavik", "preferences.json");
+        var kept = File.Exists(file) ? File.ReadAllBytes(file) : null;
+        (Preferences.Read() with { DataDisclosureVersion = 0, AutoReconnect = true }).Save();
+        try { await test(); }
+        finally { if (kept is null) File.Delete(file); else File.WriteAllBytes(file, kept); }
+    }
+
+    [AvaloniaFact]
+    public async Task InboxListsTheStandInsNotificationsAndMarksOneThenAllRead()
+    {
+        using var model = await SignedIn();
+        var window = new MainWindow(model);
+        window.Show();
+        await Until(() => Task.FromResult(model.Inbox.Count == 2));
+        // A fresh account is offered a discount first.
+        await Click(window, LocalText.T("save_offer.later"));
+        await Click(window, "nav_notifications");
+        async Task<int> Read() => JsonFields.Array((await model.Api.GetAuthenticated("notifications", model.Api.Token!, default))!, "items")
+            .Count(n => n!["read_at"] is not null);
+        await Click(window, "Your account is ready");
+        await Until(async () => await Read() == 1);
+        await Click(window, LocalText.T("common.ok"));
+        await Click(window, LocalText.T("notifications.read_all"));
+        await Until(async () => await Read() == 2);
+        await Until(() => Task.FromResult(Find(window, LocalText.T("notifications.read_all")) is null));
+    }
+
+    [AvaloniaFact]
+    public Task DisclosureShowsOnFirstStartOnlyAndTheChoiceIsKept() => WithPreferences(async () =>
+    {
+        using (var model = new DesktopModel())
+        {
+            var window = new MainWindow(model);
+            window.Show();
+            await Click(window, LocalText.T("privacy.vpn_data.continue"));
+        }
+        using var restarted = new DesktopModel();
+        Assert.True(restarted.StatisticsAllowed);
+        var again = new MainWindow(restarted);
+        again.Show();
+        await Task.Delay(500);
+        Dispatcher.UIThread.RunJobs();
+        Assert.Null(Find(again, LocalText.T("privacy.vpn_data.continue")));
+    });
+
+    [AvaloniaFact]
+    public Task SettingIsKeptAcrossARestart() => WithPreferences(async () =>
+    {
+        using (var model = new DesktopModel { DataDisclosureVersion = 2 })
+        {
+            var window = new MainWindow(model);
+            window.Show();
+            await Click(window, "nav_settings");
+            AtlasSwitch? Reconnect() => window.GetVisualDescendants().OfType<AtlasSwitch>().FirstOrDefault(s => AutomationProperties.GetName(s) == LocalText.T("mac.reconnect"));
+            await Until(() => Task.FromResult(Reconnect() is not null));
+            Reconnect()!.IsChecked = false;
+        }
+        using var restarted = new DesktopModel();
+        Assert.False(restarted.AutoReconnect);
+    });
+
+    [AvaloniaFact]
+    public async Task SignedFeedIsOfferedOnlyWhenNewer()
+    {
+        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        var (keys, feed) = (AppUpdate.TrustedKeys, DesktopModel.UpdateFeed);
+        AppUpdate.TrustedKeys = [Convert.ToBase64String(key.ExportSubjectPublicKeyInfo())];
+        JsonNode? Signed(string version)
+        {
+            var latest = new JsonObject { ["version"] = version, ["downloadUrl"] = "https://updates.example/downloads/windows/DalsavikVPN-Setup.exe",
+                ["sha256"] = new string('a', 64), ["sizeBytes"] = 1024, ["mandatory"] = false };
+            latest["signature"] = Convert.ToBase64String(key.SignData(Encoding.UTF8.GetBytes(AppUpdate.SignedText(latest)), HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence));
+            return latest;
+        }
+        try
+        {
+            using var model = new DesktopModel { DataDisclosureVersion = 2 };
+            DesktopModel.UpdateFeed = _ => Task.FromResult(Signed(DesktopModel.AppVersion));
+            await model.CheckForUpdate();
+            Assert.Null(model.Update);
+            DesktopModel.UpdateFeed = _ => Task.FromResult(Signed("99.0.0"));
+            await model.CheckForUpdate();
+            Assert.Equal("99.0.0", model.Update?.Version);
+            var window = new MainWindow(model);
+            window.Show();
+            await Until(() => Task.FromResult(Find(window, "update_now") is not null));
+        }
+        finally { (AppUpdate.TrustedKeys, DesktopModel.UpdateFeed) = (keys, feed); }
+    }
+
+    [AvaloniaFact]
+    public async Task CheckoutLinkOfASecondStartReachesTheModel()
+    {
+        using var model = await SignedIn();
+        var window = new MainWindow(model);
+        window.Show();
+        _ = Task.Run(() => LinkHandoff.Listen(link => Dispatcher.UIThread.Post(() => window.OpenedByLink(link))));
+        await model.StartCheckout("1m");
+        model.WatchCheckout();
+        await StubServer.Api().Post($"stub/checkout/{model.CheckoutSessionId}/paid", new { });
+        Assert.True(LinkHandoff.Send(["dalsavik://checkout?session=" + model.CheckoutSessionId]));
+        // Without the link the watcher would look again only after its 5 s poll.
+        for (var i = 0; i < 30 && !model.PurchaseArrived; i++) { Dispatcher.UIThread.RunJobs(); await Task.Delay(100); }
+        Assert.True(model.PurchaseArrived);
+    }
+}
