@@ -119,7 +119,7 @@ public static class NotificationFields
 
     public static string? FullDate(string? at, CultureInfo culture)
         => DateTimeOffset.TryParse(at, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var when)
-            ? when.ToLocalTime().ToString("d MMMM yyyy, t", culture) : null;
+            ? when.ToLocalTime().ToString("d MMMM yyyy, ", culture) + when.ToLocalTime().ToString("t", culture) : null;
 
     public static long? TicketId(JsonObject item)
         => JsonFields.Long(item["data"], "ticket_id") is > 0 and var id ? id : JsonFields.Long(item, "ticket_id") is > 0 and var top ? top : null;
