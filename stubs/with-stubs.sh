@@ -16,7 +16,7 @@ stub=$!
 trap 'kill $stub 2>/dev/null || true' EXIT
 for _ in $(seq 60); do
   curl -fsS --cacert "$certs/cert.pem" "${DALSAVIK_CONTROL_PLANE}regions/catalog" >/dev/null 2>&1 && break
-  kill -0 $stub 2>/dev/null || { cat /tmp/control-plane-stub.log; exit 1; }
+  kill -0 $stub 2>/dev/null || { cat "${DALSAVIK_STUB_LOG:-/tmp/control-plane-stub.log}"; exit 1; }
   sleep 0.5
 done
 "$@"

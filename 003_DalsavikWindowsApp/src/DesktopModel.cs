@@ -539,6 +539,7 @@ public sealed partial class DesktopModel : IDisposable
 			State = ConnectionState.Disconnecting; Notify();
 			if (OperatingSystem.IsWindows())
 			{
+				// On a disconnect, KillSwitch asks the service to lift its block as well.
 				TunnelStatus status = await tunnel.Send(new TunnelRequest("disconnect", KillSwitch: true), lifetime.Token);
 				Apply(status);
 			}

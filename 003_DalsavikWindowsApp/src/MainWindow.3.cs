@@ -28,7 +28,7 @@ public sealed partial class MainWindow : Window {
                 signedIn: () => {
                     selectedPeriod = period;
                     ShowPaywall();
-                    // ShowPaywall does nothing while another dialog is open, so Buy runs only if
+                    // ShowPaywall does nothing while another dialog is open, so BeginCheckout runs only if
                     // the paywall really reopened.
                     if (paywall != null) BeginCheckout();
                 }

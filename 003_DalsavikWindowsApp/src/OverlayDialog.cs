@@ -138,13 +138,13 @@ public sealed class OverlayDialog : Border
     }
 
     /// <summary>
-    /// Keeps 24 px clear on each side, with floors of 240 by 200. For example, an 800×500 window
-    /// with wantedHeight 600 gives MaxWidth 752 and MaxHeight 452.
-    /// </summary>
-    /// <summary>
     /// Fits the dialog to its host again after its content changed.
     /// </summary>
     public void RefreshWidth() { if (host is not null) { Fit(host.Bounds.Size); InvalidateMeasure(); } }
+    /// <summary>
+    /// Keeps 24 px clear on each side, with floors of 240 by 200. For example, an 800×500 window
+    /// with wantedHeight 600 gives MaxWidth 752 and MaxHeight 452.
+    /// </summary>
     internal void Fit(Size window) { MaxWidth = Math.Max(240, window.Width - 48); MaxHeight = Math.Max(200, Math.Min(wantedHeight, window.Height - 48)); }
     /// <summary>
     /// Focuses the first enabled, visible, focusable TextBox in visual order, or else the dialog
