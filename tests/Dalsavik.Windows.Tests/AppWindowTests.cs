@@ -2,7 +2,6 @@ using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
-using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Dalsavik.Windows.App;
 using Dalsavik.Windows.Core;
@@ -29,14 +28,8 @@ public class AppWindowTests
         var model = new DesktopModel();
         var window = new MainWindow(model);
         window.Show();
-        string[] rows = [];
-        for (var i = 0; i < 150 && !rows.Any(offered.Contains); i++)
-        {
-            await Task.Delay(100);
-            Dispatcher.UIThread.RunJobs();
-            rows = window.GetVisualDescendants().OfType<AtlasButton>().Select(AutomationProperties.GetAutomationId)
-                .OfType<string>().Where(id => id.StartsWith("region_") && id != "region_auto").ToArray();
-        }
+        var rows = await WindowDriver.Until(() => window.GetVisualDescendants().OfType<AtlasButton>().Select(AutomationProperties.GetAutomationId)
+            .OfType<string>().Where(id => id.StartsWith("region_") && id != "region_auto").ToArray() is var ids && ids.Any(offered.Contains) ? ids : null);
         model.Dispose();
         Assert.NotEmpty(rows);
         Assert.All(rows, id => Assert.Contains(id, offered));

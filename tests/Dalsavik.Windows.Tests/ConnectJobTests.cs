@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using Avalonia.Headless.XUnit;
 using Dalsavik.Windows.App;
 using Dalsavik.Windows.Core;
@@ -67,11 +65,7 @@ public class ConnectJobTests
         }
         var saved = vault.ReadRoutes().Select(r => JsonFields.String(r.Config, "ingress_id")).ToHashSet();
         Assert.NotEmpty(saved);
-        var closed = new TcpListener(IPAddress.Loopback, 0);
-        closed.Start();
-        var port = ((IPEndPoint)closed.LocalEndpoint).Port;
-        closed.Stop();
-        using var model = new DesktopModel(new ControlPlane(null, [new Uri($"https://127.0.0.1:{port}/")]), vault);
+        using var model = new DesktopModel(new ControlPlane(null, [StubServer.DeadEndpoint()]), vault);
         await model.Start();
         var start = DateTimeOffset.UtcNow;
         await model.Toggle();

@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using Dalsavik.Windows.Core;
 using Xunit;
 
@@ -7,19 +5,10 @@ namespace Dalsavik.Windows.Tests;
 
 public class ControlPlaneTests
 {
-    static Uri DeadEndpoint()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return new Uri($"https://127.0.0.1:{port}/");
-    }
-
     [Fact]
     public async Task SafeRequestFailsOverAndTheEndpointThatAnsweredLeadsAfterwards()
     {
-        var dead = DeadEndpoint();
+        var dead = StubServer.DeadEndpoint();
         var book = new EndpointBook([dead, StubServer.Base], null);
         using var api = new ControlPlane(null, null, book);
         var catalog = await api.Get("regions/catalog", CancellationToken.None);
@@ -30,7 +19,7 @@ public class ControlPlaneTests
     [Fact]
     public async Task UnsafeRequestGoesOnlyToTheFirstEndpoint()
     {
-        using var api = new ControlPlane(null, null, new EndpointBook([DeadEndpoint(), StubServer.Base], null));
+        using var api = new ControlPlane(null, null, new EndpointBook([StubServer.DeadEndpoint(), StubServer.Base], null));
         await Assert.ThrowsAnyAsync<Exception>(() => api.Post("auth/login", new { email = "a@example.test", password = "x" }, CancellationToken.None));
     }
 

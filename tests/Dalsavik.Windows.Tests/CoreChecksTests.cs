@@ -8,7 +8,7 @@ namespace Dalsavik.Windows.Tests;
 
 public class CoreChecksTests
 {
-    static JsonObject Feed(string version) => new()
+    internal static JsonObject Feed(string version) => new()
     {
         ["version"] = version,
         ["downloadUrl"] = "https://updates.example/downloads/windows/DalsavikVPN-Setup.exe",
@@ -17,6 +17,9 @@ public class CoreChecksTests
         ["mandatory"] = false,
         ["minimumVersion"] = "",
     };
+
+    internal static string Sign(ECDsa signer, JsonNode feed) => Convert.ToBase64String(signer.SignData(
+        Encoding.UTF8.GetBytes(AppUpdate.SignedText(feed)), HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence));
 
     [Fact]
     public void UpdateFeedIsOfferedOnlyWithAValidSignatureFromATrustedKey()
@@ -27,8 +30,6 @@ public class CoreChecksTests
         AppUpdate.TrustedKeys = [Convert.ToBase64String(key.ExportSubjectPublicKeyInfo())];
         try
         {
-            string Sign(ECDsa signer, JsonNode feed) => Convert.ToBase64String(signer.SignData(
-                Encoding.UTF8.GetBytes(AppUpdate.SignedText(feed)), HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence));
             var feed = Feed("2.0.0");
             Assert.Null(AppUpdate.Offered(feed, "1.0.0"));
             feed["signature"] = Sign(other, feed);

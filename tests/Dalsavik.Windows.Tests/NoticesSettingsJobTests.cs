@@ -1,15 +1,13 @@
 using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json.Nodes;
 using Avalonia.Automation;
-using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
-using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Dalsavik.Windows.App;
 using Dalsavik.Windows.Core;
 using Xunit;
+using static Dalsavik.Windows.Tests.WindowDriver;
 
 namespace Dalsavik.Windows.Tests;
 
@@ -19,29 +17,6 @@ namespace Dalsavik.Windows.Tests;
 /// </summary>
 public class NoticesSettingsJobTests
 {
-    static async Task Until(Func<Task<bool>> done)
-    {
-        for (var i = 0; i < 100 && !await done(); i++) { Dispatcher.UIThread.RunJobs(); await Task.Delay(100); }
-        Assert.True(await done());
-    }
-
-    /// <summary>A button of the window by its automation id, name or label; null when there is none.</summary>
-    static AtlasButton? Find(Window window, string key) => window.GetVisualDescendants().OfType<AtlasButton>().FirstOrDefault(b =>
-        AutomationProperties.GetAutomationId(b) == key || AutomationProperties.GetName(b) == key || b.Content is TextBlock { Text: var text } && text == key);
-
-    static async Task Click(Window window, string key)
-    {
-        await Until(() => Task.FromResult(Find(window, key) is not null));
-        Find(window, key)!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-    }
-
-    static async Task<DesktopModel> SignedIn()
-    {
-        var vault = new UserVault(null);
-        vault.Write(new SavedSession(DeviceIdentity.Create(), await StubServer.SignedUp(StubServer.Api(), StubServer.Email())));
-        return new DesktopModel(null, vault) { DataDisclosureVersion = 2 };
-    }
-
     /// <summary>Runs on preferences of its own and puts the user's file back after.</summary>
     static async Task WithPreferences(Func<Task> test)
     {
@@ -55,10 +30,10 @@ public class NoticesSettingsJobTests
     [AvaloniaFact]
     public async Task InboxListsTheStandInsNotificationsAndMarksOneThenAllRead()
     {
-        using var model = await SignedIn();
+        using var model = await StubServer.SignIn(new DesktopModel { DataDisclosureVersion = 2 });
         var window = new MainWindow(model);
         window.Show();
-        await Until(() => Task.FromResult(model.Inbox.Count == 2));
+        await Until(() => model.Inbox.Count == 2);
         // A fresh account is offered a discount first.
         await Click(window, LocalText.T("save_offer.later"));
         await Click(window, "nav_notifications");
@@ -69,7 +44,7 @@ public class NoticesSettingsJobTests
         await Click(window, LocalText.T("common.ok"));
         await Click(window, LocalText.T("notifications.read_all"));
         await Until(async () => await Read() == 2);
-        await Until(() => Task.FromResult(Find(window, LocalText.T("notifications.read_all")) is null));
+        await Until(() => ButtonOf(window, LocalText.T("notifications.read_all")) is null);
     }
 
     [AvaloniaFact]
@@ -87,7 +62,7 @@ public class NoticesSettingsJobTests
         again.Show();
         await Task.Delay(500);
         Dispatcher.UIThread.RunJobs();
-        Assert.Null(Find(again, LocalText.T("privacy.vpn_data.continue")));
+        Assert.Null(ButtonOf(again, LocalText.T("privacy.vpn_data.continue")));
     });
 
     [AvaloniaFact]
@@ -99,8 +74,7 @@ public class NoticesSettingsJobTests
             window.Show();
             await Click(window, "nav_settings");
             AtlasSwitch? Reconnect() => window.GetVisualDescendants().OfType<AtlasSwitch>().FirstOrDefault(s => AutomationProperties.GetName(s) == LocalText.T("mac.reconnect"));
-            await Until(() => Task.FromResult(Reconnect() is not null));
-            Reconnect()!.IsChecked = false;
+            (await Until(Reconnect)).IsChecked = false;
         }
         using var restarted = new DesktopModel();
         Assert.False(restarted.AutoReconnect);
@@ -114,9 +88,8 @@ public class NoticesSettingsJobTests
         AppUpdate.TrustedKeys = [Convert.ToBase64String(key.ExportSubjectPublicKeyInfo())];
         JsonNode? Signed(string version)
         {
-            var latest = new JsonObject { ["version"] = version, ["downloadUrl"] = "https://updates.example/downloads/windows/DalsavikVPN-Setup.exe",
-                ["sha256"] = new string('a', 64), ["sizeBytes"] = 1024, ["mandatory"] = false };
-            latest["signature"] = Convert.ToBase64String(key.SignData(Encoding.UTF8.GetBytes(AppUpdate.SignedText(latest)), HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence));
+            var latest = CoreChecksTests.Feed(version);
+            latest["signature"] = CoreChecksTests.Sign(key, latest);
             return latest;
         }
         try
@@ -130,7 +103,7 @@ public class NoticesSettingsJobTests
             Assert.Equal("99.0.0", model.Update?.Version);
             var window = new MainWindow(model);
             window.Show();
-            await Until(() => Task.FromResult(Find(window, "update_now") is not null));
+            await Find(window, "update_now");
         }
         finally { (AppUpdate.TrustedKeys, DesktopModel.UpdateFeed) = (keys, feed); }
     }
@@ -138,7 +111,7 @@ public class NoticesSettingsJobTests
     [AvaloniaFact]
     public async Task CheckoutLinkOfASecondStartReachesTheModel()
     {
-        using var model = await SignedIn();
+        using var model = await StubServer.SignIn(new DesktopModel { DataDisclosureVersion = 2 });
         var window = new MainWindow(model);
         window.Show();
         _ = Task.Run(() => LinkHandoff.Listen(link => Dispatcher.UIThread.Post(() => window.OpenedByLink(link))));
@@ -147,7 +120,7 @@ public class NoticesSettingsJobTests
         await StubServer.Api().Post($"stub/checkout/{model.CheckoutSessionId}/paid", new { });
         Assert.True(LinkHandoff.Send(["dalsavik://checkout?session=" + model.CheckoutSessionId]));
         // Without the link the watcher would look again only after its 5 s poll.
-        for (var i = 0; i < 30 && !model.PurchaseArrived; i++) { Dispatcher.UIThread.RunJobs(); await Task.Delay(100); }
+        await Until(() => model.PurchaseArrived, 30);
         Assert.True(model.PurchaseArrived);
     }
 }

@@ -1,4 +1,3 @@
-using System.Text.Json.Nodes;
 using Dalsavik.Windows.App;
 using Dalsavik.Windows.Core;
 using Xunit;
@@ -11,22 +10,10 @@ namespace Dalsavik.Windows.Tests;
 /// </summary>
 public class PremiumJobTests
 {
-    static async Task<DesktopModel> SignedIn()
-    {
-        var model = new DesktopModel();
-        await model.Accept(new JsonObject { ["token"] = await StubServer.SignedUp(StubServer.Api(), StubServer.Email()) });
-        return model;
-    }
-
-    static async Task Until(Func<bool> done, int tenths)
-    {
-        for (var i = 0; i < tenths && !done(); i++) await Task.Delay(100);
-    }
-
     [Fact]
     public async Task CheckoutOpensAndStaysUnpaid()
     {
-        using var model = await SignedIn();
+        using var model = await StubServer.SignIn(new DesktopModel());
         var interval = DesktopModel.CheckoutPollInterval;
         DesktopModel.CheckoutPollInterval = TimeSpan.FromMilliseconds(100);
         try
@@ -47,7 +34,7 @@ public class PremiumJobTests
     [Fact]
     public async Task PaidSessionTurnsPremiumOnTheReturnLink()
     {
-        using var model = await SignedIn();
+        using var model = await StubServer.SignIn(new DesktopModel());
         await model.StartCheckout("3m");
         model.WatchCheckout();
         var session = model.CheckoutSessionId!;
@@ -55,7 +42,7 @@ public class PremiumJobTests
         Assert.False(model.Premium);
         // The return link wakes the watcher before its 5 s poll.
         Assert.True(model.CheckoutReturned(WebCheckout.ReturnedSession("dalsavik://checkout?session=" + session)));
-        await Until(() => model.Premium, 30);
+        await StubServer.Until(() => Task.FromResult(model.Premium), 30);
         Assert.True(model.Premium);
         Assert.False(model.CheckoutWaiting);
         Assert.True(model.PurchaseArrived);
@@ -64,7 +51,7 @@ public class PremiumJobTests
     [Fact]
     public async Task PromoCodeMakesTheAccountPremium()
     {
-        using var model = await SignedIn();
+        using var model = await StubServer.SignIn(new DesktopModel());
         await model.Api.Post("promos/redeem", new { code = "welcome7" });
         await model.Refresh();
         Assert.True(model.Premium);
@@ -73,9 +60,9 @@ public class PremiumJobTests
     [Fact]
     public async Task InviteCodeIsAcceptedAndABadOneRefused()
     {
-        using var inviter = await SignedIn();
+        using var inviter = await StubServer.SignIn(new DesktopModel());
         await inviter.RefreshInvite(true);
-        using var friend = await SignedIn();
+        using var friend = await StubServer.SignIn(new DesktopModel());
         Assert.Equal("invalid_code", await friend.AcceptInvite("nosuch123"));
         Assert.Null(await friend.AcceptInvite(inviter.Invite!.Code!));
         Assert.True(friend.InviteReminder.CodeAccepted);
@@ -86,7 +73,7 @@ public class PremiumJobTests
     [Fact]
     public async Task SaveOfferIsFetchedAndDismissed()
     {
-        using var model = await SignedIn();
+        using var model = await StubServer.SignIn(new DesktopModel());
         await model.RefreshPromo("plans");
         Assert.Equal(30, model.Promo?.DiscountPercent);
         model.DismissPromo(true);

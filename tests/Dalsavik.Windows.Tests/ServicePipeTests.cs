@@ -1,8 +1,6 @@
 using System.Diagnostics;
 using System.IO.Pipes;
-using System.Net;
 using System.Net.NetworkInformation;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -59,16 +57,9 @@ public sealed class ServicePipeTests : IDisposable
             Directory.CreateDirectory(Path.Combine(work, label, "cdn-cgi"));
             File.WriteAllText(Path.Combine(work, label, "cdn-cgi", "trace"), "ip=198.51.100.7\n");
         }
-        var port = FreePort();
+        var port = StubServer.FreePort();
         started.Add(Process.Start(new ProcessStartInfo("openssl", ["s_server", "-quiet", "-accept", $"127.0.0.1:{port}", "-cert", "cert.pem", "-key", "key.pem", "-WWW"]) { WorkingDirectory = work })!);
         return port;
-    }
-
-    static int FreePort()
-    {
-        using var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        return ((IPEndPoint)listener.LocalEndpoint).Port;
     }
 
     static ConnectionPolicy Probes(int port) => new()
@@ -156,7 +147,7 @@ public sealed class ServicePipeTests : IDisposable
     public async Task ConnectWhoseProbesFailReportsTrafficVerificationFailed()
     {
         Start();
-        var failed = await Send(Connect(FreePort()));
+        var failed = await Send(Connect(StubServer.FreePort()));
         Assert.Equal(("traffic_verification_failed", TunnelFailurePhase.TrafficProbe), (failed.Error, failed.FailurePhase));
         Assert.Contains("a:", failed.Probes);
     }
@@ -172,7 +163,7 @@ public sealed class ServicePipeTests : IDisposable
         File.WriteAllText(manifest, altered.ToJsonString());
         try
         {
-            var failed = await Send(Connect(FreePort()));
+            var failed = await Send(Connect(StubServer.FreePort()));
             Assert.Equal(("runtime_integrity_failed", TunnelFailurePhase.RuntimeCheck), (failed.Error, failed.FailurePhase));
         }
         finally { File.WriteAllText(manifest, shipped); }

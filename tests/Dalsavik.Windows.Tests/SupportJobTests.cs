@@ -1,16 +1,14 @@
 using System.Reflection;
-using System.Text.Json.Nodes;
 using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Controls.Platform;
 using Avalonia.Headless.XUnit;
-using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.Platform.Storage;
-using Avalonia.Threading;
 using Dalsavik.Windows.App;
 using Dalsavik.Windows.Core;
 using Xunit;
+using static Dalsavik.Windows.Tests.WindowDriver;
 
 namespace Dalsavik.Windows.Tests;
 
@@ -27,8 +25,8 @@ public class SupportJobTests
         LocalText.Language = "ru";
         try
         {
-            Click(await Find(window, "nav_support"));
-            Click(await Find(window, "Не подключается"));
+            await Click(window, "nav_support");
+            await Click(window, "Не подключается");
             await Until(() => window.GetLogicalDescendants().OfType<SelectableTextBlock>().FirstOrDefault(x => x.Text!.StartsWith("Смените регион")));
         }
         finally { LocalText.Language = "system"; model.Dispose(); }
@@ -38,20 +36,20 @@ public class SupportJobTests
     public async Task NewTicketIsAnsweredAndOffersTheConnectionLog()
     {
         var (model, window) = Open();
-        await SignIn(model);
+        await StubServer.SignIn(model);
         model.ConnectionLog.Record(new(DateTimeOffset.UtcNow.ToString("O"), "connect", Guid.NewGuid().ToString("N"), "failed"));
-        Click(await Find(window, "nav_support"));
-        Click(await Find(window, "support_new"));
+        await Click(window, "nav_support");
+        await Click(window, "support_new");
         (await Until(() => window.GetLogicalDescendants().OfType<TextBox>().FirstOrDefault(x => x.Watermark == LocalText.T("support.new_ticket.message_placeholder")))).Text = "It does not connect";
-        Click(await Find(window, LocalText.T("support.new_ticket.create")));
-        Click(await Find(window, LocalText.T("connection_log.send")));
+        await Click(window, LocalText.T("support.new_ticket.create"));
+        await Click(window, LocalText.T("connection_log.send"));
         var id = model.OpenTicketId!.Value;
         await Said(window, $"Got your message #1 on ticket #{id}");
         using var api = StubServer.Api();
         await Until(async () => JsonFields.Array((await api.Get("stub/received/connection-logs"))!, "items").FirstOrDefault(x => JsonFields.Long(x!, "ticket_id") == id));
         await Said(window, "Connection log CL-");
         // Back from the chat, the list holds the new ticket.
-        Click(await Find(window, LocalText.T("common.back")));
+        await Click(window, LocalText.T("common.back"));
         await Find(window, "ticket_" + id);
         model.Dispose();
     }
@@ -60,19 +58,19 @@ public class SupportJobTests
     public async Task ReplyCarriesThePickedImageOnlyAndTheTicketClosesAndReopens()
     {
         var (model, window) = Open();
-        await SignIn(model);
+        await StubServer.SignIn(model);
         var id = JsonFields.Long((await model.Api.Post("support/tickets", new { subject = "Slow", topic = "connection", body = "It is slow" }))!["ticket"]!, "id");
-        Click(await Find(window, "nav_support"));
-        Click(await Find(window, "ticket_" + id));
-        Click(await Find(window, LocalText.T("support.attach.image")));
+        await Click(window, "nav_support");
+        await Click(window, "ticket_" + id);
+        await Click(window, LocalText.T("support.attach.image"));
         await Reply(window, "see this");
         await Said(window, "Got your message #2 on ticket #" + id + ": 8 characters, 1 image(s)");
         // The image is shown in the thread, and the next message goes out without it.
         await Until(() => window.GetLogicalDescendants().OfType<Image>().FirstOrDefault(x => x.Source != null && x.GetLogicalAncestors().OfType<ScrollViewer>().Any(a => AutomationProperties.GetAutomationId(a) == "chat_thread")));
         await Reply(window, "thanks");
         await Said(window, "Got your message #3 on ticket #" + id + ": 6 characters, 0 image(s)");
-        Click(await Find(window, LocalText.T("support.close_ticket")));
-        Click(await Find(window, LocalText.T("support.reopen_ticket")));
+        await Click(window, LocalText.T("support.close_ticket"));
+        await Click(window, LocalText.T("support.reopen_ticket"));
         await Find(window, LocalText.T("support.close_ticket"));
         Assert.Equal("open", JsonFields.String((await model.Api.Get($"support/tickets/{id}"))!["ticket"]!, "status"));
         model.Dispose();
@@ -93,36 +91,14 @@ public class SupportJobTests
         return (model, window);
     }
 
-    static async Task SignIn(DesktopModel model) =>
-        await model.Accept(new JsonObject { ["token"] = await StubServer.SignedUp(model.Api, StubServer.Email()) });
-
     static async Task Reply(Window window, string text)
     {
         (await Until(() => window.GetLogicalDescendants().OfType<TextBox>().FirstOrDefault(x => x.Watermark == LocalText.T("support.input.placeholder")))).Text = text;
-        Click(await Find(window, LocalText.T("support.send")));
+        await Click(window, LocalText.T("support.send"));
     }
 
     static Task<SelectableTextBlock> Said(Window window, string text) =>
         Until(() => window.GetLogicalDescendants().OfType<SelectableTextBlock>().FirstOrDefault(x => x.Text?.StartsWith(text) == true));
-
-    /// <summary>A button by its automation id, accessible name or label.</summary>
-    static Task<Button> Find(Window window, string name) => Until(() => window.GetLogicalDescendants().OfType<Button>().FirstOrDefault(x =>
-        x.IsEnabled && (AutomationProperties.GetAutomationId(x) == name || AutomationProperties.GetName(x) == name || (x.Content as TextBlock)?.Text == name)));
-
-    static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-
-    static Task<T> Until<T>(Func<T?> probe) where T : class => Until(() => Task.FromResult(probe()));
-
-    static async Task<T> Until<T>(Func<Task<T?>> probe) where T : class
-    {
-        for (var i = 0; i < 150; i++)
-        {
-            Dispatcher.UIThread.RunJobs();
-            if (await probe() is { } found) return found;
-            await Task.Delay(100);
-        }
-        throw new TimeoutException();
-    }
 
     /// <summary>An interface answered by one function of the member's name, for the file picker.</summary>
     public class Fake : DispatchProxy
