@@ -97,7 +97,11 @@ public sealed class TunnelWorker : Microsoft.Extensions.Hosting.BackgroundServic
                 // reported state untouched; Connect, Disconnect and Applying are recorded as the
                 // running operation before dispatch.
                 if (request != null) lastClient = DateTimeOffset.UtcNow;
-                stateOperation = request?.Command is TunnelCommand.Connect or TunnelCommand.Disconnect or TunnelCommand.Applying ? request.Command : null;
+                var command = request?.Command is TunnelCommand.Connect or TunnelCommand.Disconnect or TunnelCommand.Applying ? request.Command : null;
+                // These commands hold the watchdog's gate until their connection ends, so a tick and
+                // a command never overlap; stateOperation is set only once the gate is held.
+                if (command != null) await gate.WaitAsync(watch.Token);
+                stateOperation = command;
                 if (stateOperation != null) status = new TunnelStatus(ConnectionState.Starting, null, Operation: stateOperation);
                 try
                 {
@@ -188,10 +192,12 @@ public sealed class TunnelWorker : Microsoft.Extensions.Hosting.BackgroundServic
                     status = new TunnelStatus(ConnectionState.Error, message, FailurePhase: phase, Detail: error is TimeoutException ? TunnelFailureDetail.Timeout(phase, lastProbeFailure) : TunnelFailureDetail.Describe(error), RestrictedNetworkMode: restrictedProbes, PreferredExit: policy.PreferredExitCountryCode, Probes: lastProbes, Runtime: RuntimeKind, TechnicalCode: message);
                 }
             }
-            finally { try { if (!System.Threading.Volatile.Read(ref clientGone)) pipe.Disconnect(); } catch (IOException) { } catch (ObjectDisposedException) { } catch (InvalidOperationException) { } var used = pipe; pipe = Listen(); used.Dispose(); }
+            finally { if (stateOperation != null) gate.Release(); try { if (!System.Threading.Volatile.Read(ref clientGone)) pipe.Disconnect(); } catch (IOException) { } catch (ObjectDisposedException) { } catch (InvalidOperationException) { } var used = pipe; pipe = Listen(); used.Dispose(); }
         }
         pipe.Dispose();
-        await watchdog;
+        // Once the pipe loop and the watchdog have ended, the tunnel is torn down as a disconnect does.
+        try { await watchdog; }
+        finally { await Stop(); }
     }
 
     [System.Runtime.Versioning.SupportedOSPlatform("windows")]

@@ -48,9 +48,11 @@ public sealed class ServicePipeTests : IDisposable
     }
 
     // An https server on this machine for the connect probes; both paths report the exit address.
-    int Https()
+    int Https() => Https(out _);
+
+    int Https(out Process server)
     {
-        Run("openssl", "req", "-x509", "-newkey", "rsa:2048", "-nodes", "-days", "1", "-subj", "/CN=127.0.0.1", "-addext", "subjectAltName=IP:127.0.0.1",
+        if (!File.Exists(Path.Combine(work, "cert.pem"))) Run("openssl", "req", "-x509", "-newkey", "rsa:2048", "-nodes", "-days", "1", "-subj", "/CN=127.0.0.1", "-addext", "subjectAltName=IP:127.0.0.1",
             "-keyout", Path.Combine(work, "key.pem"), "-out", Path.Combine(work, "cert.pem"));
         foreach (var label in new[] { "a", "b" })
         {
@@ -58,7 +60,7 @@ public sealed class ServicePipeTests : IDisposable
             File.WriteAllText(Path.Combine(work, label, "cdn-cgi", "trace"), "ip=198.51.100.7\n");
         }
         var port = StubServer.FreePort();
-        started.Add(Process.Start(new ProcessStartInfo("openssl", ["s_server", "-quiet", "-accept", $"127.0.0.1:{port}", "-cert", "cert.pem", "-key", "key.pem", "-WWW"]) { WorkingDirectory = work })!);
+        started.Add(server = Process.Start(new ProcessStartInfo("openssl", ["s_server", "-quiet", "-accept", $"127.0.0.1:{port}", "-cert", "cert.pem", "-key", "key.pem", "-WWW"]) { WorkingDirectory = work })!);
         return port;
     }
 
@@ -141,6 +143,46 @@ public sealed class ServicePipeTests : IDisposable
         }
         Assert.Equal(ConnectionState.Stopped, (await Send(new TunnelRequest(TunnelCommand.Disconnect, KillSwitch: true))).State);
         Assert.DoesNotContain(NetworkInterface.GetAllNetworkInterfaces(), n => n.Name == "Dalsavik");
+    }
+
+    [RootFact]
+    public async Task StoppingTheServiceTearsTheTunnelDownSoAConnectAfterARestartSucceeds()
+    {
+        var state = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "DalsavikWindowsTunnel");
+        string[] RunFolders() => Directory.Exists(state) ? Directory.GetDirectories(state, "run-*") : [];
+        var before = RunFolders();
+        var port = Https();
+        Start();
+        Assert.Equal(ConnectionState.Connected, (await Send(Connect(port))).State);
+        Run("kill", "-TERM", started[^1].Id.ToString());
+        Assert.True(started[^1].WaitForExit(30000));
+        Assert.DoesNotContain(NetworkInterface.GetAllNetworkInterfaces(), n => n.Name == "Dalsavik");
+        Assert.Equal(before, RunFolders());
+        Start();
+        Assert.Equal(ConnectionState.Connected, (await Send(Connect(port))).State);
+        Assert.Equal(ConnectionState.Stopped, (await Send(new TunnelRequest(TunnelCommand.Disconnect, KillSwitch: true))).State);
+    }
+
+    // The first health probe starts 4.75 to 10.5 s after a connect; against a stopped server it hangs
+    // for the 15 s probe timeout, and its verdict must not fall on the tunnel that replaced it.
+    [RootFact]
+    public async Task AConnectMadeWhileTheLastTunnelsHealthProbeHangsStaysConnected()
+    {
+        var first = Https(out var hung);
+        var second = Https();
+        TunnelRequest Slow(int port) => Connect(port) with { Policy = Probes(port) with { ProbeResourceTimeout = 15 } };
+        Start();
+        Assert.Equal(ConnectionState.Connected, (await Send(Slow(first))).State);
+        var clock = Stopwatch.StartNew();
+        Run("kill", "-STOP", hung.Id.ToString());
+        await Task.Delay(11000);
+        Assert.Equal(ConnectionState.Connected, (await Send(Slow(second))).State);
+        do
+        {
+            await Task.Delay(2000);
+            Assert.Equal(ConnectionState.Connected, (await Send(new TunnelRequest(TunnelCommand.Status))).State);
+        } while (clock.Elapsed < TimeSpan.FromSeconds(27));
+        Assert.Equal(ConnectionState.Stopped, (await Send(new TunnelRequest(TunnelCommand.Disconnect, KillSwitch: true))).State);
     }
 
     [RootFact]
