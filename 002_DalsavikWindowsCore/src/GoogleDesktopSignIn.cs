@@ -109,8 +109,8 @@ public sealed class GoogleDesktopSignIn(GoogleDesktopClient config, HttpClient h
       }
       // A reply is always attempted: 400 unless a code was accepted.
       byte[] body = Encoding.UTF8.GetBytes(code is null
-        ? "This sign-in response could not be accepted. Return to WelviRio."
-        : "Sign-in received. Return to WelviRio.");
+        ? "This sign-in response could not be accepted. Return to Dalsavik."
+        : "Sign-in received. Return to Dalsavik.");
       try {
         byte[] status = Encoding.ASCII.GetBytes(
           $"HTTP/1.1 {(code is null ? "400 Bad Request" : "200 OK")}\r\nContent-Type: text/plain; charset=utf-8\r\nContent-Length: {body.Length}\r\nCache-Control: no-store\r\nContent-Security-Policy: default-src 'none'\r\nReferrer-Policy: no-referrer\r\nConnection: close\r\n\r\n");

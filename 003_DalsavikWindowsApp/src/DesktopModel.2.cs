@@ -62,8 +62,7 @@ public sealed partial class DesktopModel
 				TunnelStatus? status = null;
 				try
 				{
-					status = await tunnel.Send(new TunnelRequest("connect", config, LocalNetworksDirect, false, offlineValidUntil, ChinaServicesDirect,
-						policy, KillSwitch, final, planner?.PolicyCountry, policy.FastFailoverEnabled), current.Token);
+					status = await tunnel.Send(ConnectRequest(config, offlineValidUntil, policy, final), current.Token);
 					if (status.State != ConnectionState.Connected) throw new TunnelConnectFailure(status);
 				}
 				catch (Exception ex) when (!current.IsCancellationRequested)
@@ -107,6 +106,11 @@ public sealed partial class DesktopModel
 			Notify();
 		}
 	}
+
+	/// <summary>The connect request for one candidate. Split tunnelling needs Premium, so a free user's switches stay out of it.</summary>
+	internal TunnelRequest ConnectRequest(JsonObject config, DateTimeOffset? offlineValidUntil, ConnectionPolicy policy, bool final)
+		=> new("connect", config, LocalNetworksDirect && Premium, false, offlineValidUntil, ChinaServicesDirect && Premium,
+			policy, KillSwitch, final, planner?.PolicyCountry, policy.FastFailoverEnabled);
 
 	/// <summary>
 	/// The candidates for one connect, with the connection policy to run them under. The quota must

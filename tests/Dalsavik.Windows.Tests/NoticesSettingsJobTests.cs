@@ -1,7 +1,9 @@
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
 using Avalonia.Automation;
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Platform;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Dalsavik.Windows.App;
@@ -18,7 +20,7 @@ namespace Dalsavik.Windows.Tests;
 public class NoticesSettingsJobTests
 {
     /// <summary>Runs on preferences of its own and puts the user's file back after.</summary>
-    static async Task WithPreferences(Func<Task> test)
+    internal static async Task WithPreferences(Func<Task> test)
     {
         var file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Dalsavik", "preferences.json");
         var kept = File.Exists(file) ? File.ReadAllBytes(file) : null;
@@ -45,6 +47,10 @@ public class NoticesSettingsJobTests
         await Click(window, LocalText.T("notifications.read_all"));
         await Until(async () => await Read() == 2);
         await Until(() => ButtonOf(window, LocalText.T("notifications.read_all")) is null);
+        // A notification that arrives while the page is open joins its list.
+        await model.Api.Post("promos/redeem", new { code = "welcome7" });
+        await model.RefreshInbox();
+        await Find(window, LocalText.T("notifications.read_all"));
     }
 
     [AvaloniaFact]
@@ -81,7 +87,7 @@ public class NoticesSettingsJobTests
     });
 
     [AvaloniaFact]
-    public async Task SignedFeedIsOfferedOnlyWhenNewer()
+    public async Task SignedFeedThatArrivesAfterStartIsOfferedOnlyWhenNewer()
     {
         using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
         var (keys, feed) = (AppUpdate.TrustedKeys, DesktopModel.UpdateFeed);
@@ -95,14 +101,18 @@ public class NoticesSettingsJobTests
         try
         {
             using var model = new DesktopModel { DataDisclosureVersion = 2 };
+            var window = new MainWindow(model);
+            window.Show();
+            // The feed arrives after the start and the window's offer that follows it.
+            await Until(() => model.Regions.Count > 0);
+            await Task.Delay(500);
+            Dispatcher.UIThread.RunJobs();
             DesktopModel.UpdateFeed = _ => Task.FromResult(Signed(DesktopModel.AppVersion));
             await model.CheckForUpdate();
             Assert.Null(model.Update);
             DesktopModel.UpdateFeed = _ => Task.FromResult(Signed("99.0.0"));
             await model.CheckForUpdate();
             Assert.Equal("99.0.0", model.Update?.Version);
-            var window = new MainWindow(model);
-            window.Show();
             await Find(window, "update_now");
         }
         finally { (AppUpdate.TrustedKeys, DesktopModel.UpdateFeed) = (keys, feed); }
@@ -123,4 +133,38 @@ public class NoticesSettingsJobTests
         await Until(() => model.PurchaseArrived, 30);
         Assert.True(model.PurchaseArrived);
     }
+}
+
+/// <summary>Changes the app's language, so it runs apart from the tests that read texts in English.</summary>
+[CollectionDefinition(nameof(LanguageJobTests), DisableParallelization = true)]
+[Collection(nameof(LanguageJobTests))]
+public class LanguageJobTests
+{
+    [AvaloniaFact]
+    public Task ChoosingDeutschShowsGermanTextsOnEveryPage() => NoticesSettingsJobTests.WithPreferences(async () =>
+    {
+        var keys = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, string>>(AssetLoader.Open(new Uri("avares://Dalsavik.Windows/Assets/Locales/en.json")))!.Keys;
+        string[] Table(string code) { LocalText.Language = code; return keys.Select(LocalText.T).ToArray(); }
+        var (english, german) = (Table("en"), Table("de"));
+        var englishOnly = english.Where((text, i) => text != german[i]).ToHashSet();
+        using var model = new DesktopModel { DataDisclosureVersion = 2 };
+        var window = new MainWindow(model);
+        window.Show();
+        try
+        {
+            await Click(window, "nav_settings");
+            var picker = await Until(() => window.GetVisualDescendants().OfType<ComboBox>().FirstOrDefault(c => AutomationProperties.GetAutomationId(c) == "settings_language"));
+            picker.SelectedItem = picker.Items.OfType<LocalText.Choice>().Single(c => c.Code == "de");
+            foreach (var page in new[] { "connection", "subscription", "promo", "notifications", "support", "settings", "account" })
+            {
+                await Click(window, "nav_" + page);
+                await Task.Delay(300);
+                Dispatcher.UIThread.RunJobs();
+                var shown = window.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text).ToList();
+                Assert.Contains(shown, german.Except(english).Contains);
+                Assert.DoesNotContain(shown, englishOnly.Contains);
+            }
+        }
+        finally { LocalText.Language = "system"; }
+    });
 }

@@ -49,12 +49,15 @@ public class PremiumJobTests
     }
 
     [Fact]
-    public async Task PromoCodeMakesTheAccountPremium()
+    public async Task PromoCodeMakesTheAccountPremiumAndOnlyThenSplitTunnellingReachesTheTunnel()
     {
-        using var model = await StubServer.SignIn(new DesktopModel());
+        using var model = await StubServer.SignIn(new DesktopModel { LocalNetworksDirect = true, ChinaServicesDirect = true });
+        (bool, bool) Split() => model.ConnectRequest(new(), null, ConnectionPolicy.Standard, false) is var r ? (r.LocalNetworksDirect, r.ChinaServicesDirect) : default;
+        Assert.Equal((false, false), Split());
         await model.Api.Post("promos/redeem", new { code = "welcome7" });
         await model.Refresh();
         Assert.True(model.Premium);
+        Assert.Equal((true, true), Split());
     }
 
     [Fact]

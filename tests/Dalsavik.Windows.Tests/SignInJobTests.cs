@@ -68,6 +68,7 @@ public class SignInJobTests
         using var provider = await browser.GetAsync(authorize.AbsoluteUri + "&login_hint=" + Uri.EscapeDataString(email));
         using var back = await browser.GetAsync(provider.Headers.Location);
         back.EnsureSuccessStatusCode();
+        Assert.Contains("Return to Dalsavik.", await back.Content.ReadAsStringAsync());
     }
 
     /// <summary>Google's token address, which the flow names itself, answered by the stand-in's google/token.</summary>
