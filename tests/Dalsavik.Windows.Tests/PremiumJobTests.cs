@@ -52,7 +52,11 @@ public class PremiumJobTests
     public async Task PromoCodeMakesTheAccountPremiumAndOnlyThenSplitTunnellingReachesTheTunnel()
     {
         using var model = await StubServer.SignIn(new DesktopModel { LocalNetworksDirect = true, ChinaServicesDirect = true });
-        (bool, bool) Split() => model.ConnectRequest(new(), null, ConnectionPolicy.Standard, false) is var r ? (r.LocalNetworksDirect, r.ChinaServicesDirect) : default;
+        (bool, bool) Split()
+        {
+            var request = model.ConnectRequest(new(), null, ConnectionPolicy.Standard, false);
+            return (request.LocalNetworksDirect, request.ChinaServicesDirect);
+        }
         Assert.Equal((false, false), Split());
         await model.Api.Post("promos/redeem", new { code = "welcome7" });
         await model.Refresh();
