@@ -178,21 +178,25 @@ public sealed class CandidatePreflight : IDisposable
             // abandon or die: a normal non-answer either way
         }
 
-        // a settle after Freeze is not this preflight's observation
-        if (frozen || stop.IsCancellationRequested)
+        // a settle after Freeze is not this preflight's observation; the check and the store hold
+        // the lock Freeze takes, so no verdict lands once it has returned
+        lock (states)
         {
-            return;
-        }
+            if (frozen || stop.IsCancellationRequested)
+            {
+                return;
+            }
 
-        // before the state flips, so a waiter woken by the flip reads the elapsed value
-        elapsed[key] = clock.ElapsedMilliseconds;
-        states[key] = outcome ? CandidateReachability.Ok : CandidateReachability.Fail;
+            // before the state flips, so a waiter woken by the flip reads the elapsed value
+            elapsed[key] = clock.ElapsedMilliseconds;
+            states[key] = outcome ? CandidateReachability.Ok : CandidateReachability.Fail;
+        }
     }
 
     static async Task Connect(string host, int port, CancellationToken ct)
     {
         IPAddress address = IPAddress.TryParse(host, out var literal) ? literal
-            : (await Dns.GetHostAddressesAsync(host, ct)).FirstOrDefault(x => x.AddressFamily == AddressFamily.InterNetwork)
+            : (await Dns.GetHostAddressesAsync(host, ct)).OrderBy(x => x.AddressFamily != AddressFamily.InterNetwork).FirstOrDefault()
                 ?? throw new SocketException(11001);
         // Disposed once the dial settles, including on cancellation.
         using var socket = new Socket(address.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
@@ -242,7 +246,7 @@ public sealed class CandidatePreflight : IDisposable
     public void Freeze()
     {
         // Set before cancelling, so a Run woken by the cancel already sees frozen.
-        frozen = true;
+        lock (states) frozen = true;
         try
         {
             stop.Cancel();

@@ -132,7 +132,7 @@ public static class ClientDiagnostic
             ["app_platform"] = "windows",
             ["app_version"] = Cut(appVersion, 32),
             ["installation_id"] = Cut(installationId.ToLowerInvariant(), 128),
-            ["occurred_at"] = at.UtcDateTime.ToString("yyyy-MM-ddTHH:mm:ssZ"),
+            ["occurred_at"] = at.UtcDateTime.ToString("yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture),
             ["meta"] = meta,
         };
         if (failStage && !string.IsNullOrEmpty(code))

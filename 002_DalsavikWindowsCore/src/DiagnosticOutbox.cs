@@ -249,7 +249,7 @@ public sealed class DiagnosticOutbox
             // own opener's key.
             body["stage"] = "connect_finished";
             body["failure_stage"] = "info";
-            body["occurred_at"] = now.UtcDateTime.ToString("yyyy-MM-ddTHH:mm:ssZ");
+            body["occurred_at"] = now.UtcDateTime.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture);
             var meta = body["meta"] as JsonObject ?? new JsonObject();
             body["meta"] = meta;
             meta["attempt_outcome"] = "interrupted";
@@ -374,7 +374,7 @@ public sealed class DiagnosticOutbox
             };
 
             // Atomic: a partially written spool must not supersede a valid one.
-            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
             File.WriteAllText(path + ".tmp", root.ToJsonString());
             File.Move(path + ".tmp", path, overwrite: true);
         }

@@ -246,7 +246,7 @@ public sealed partial class DesktopModel
 
 	/// <summary>
 	/// After a guest signs in, the account's offline routes and invite state replace the guest's.
-	/// The sign-in dialog's token is already cancelled as it closes, so this runs on the model's lifetime.
+	/// It runs on the model's lifetime, past the sign-in dialog that starts it.
 	/// </summary>
 	public async Task SyncUserData(CancellationToken ct = default)
 	{

@@ -924,6 +924,8 @@ public sealed partial class DesktopModel : IDisposable
 				// been published.
 				if (arrived) try { await Refresh(); } catch (Exception ex) when (ex is ApiFailure or HttpRequestException or OperationCanceledException or ObjectDisposedException) { }
 			}
+			// Ended, its source leaves the lifetime token; checkout no longer points at it.
+			watch.Dispose();
 		}
 	}
 	public void CancelCheckout()

@@ -371,7 +371,7 @@ public sealed partial class MainWindow : Window
             if (wasGuest && model.User != null)
             {
                 Navigate("home");
-                _ = model.SyncUserData(authToken);
+                _ = model.SyncUserData(CancellationToken.None);
             }
             // Runs on every close, including cancel, whether or not sign-in happened.
             signedIn?.Invoke();
@@ -494,12 +494,13 @@ public sealed partial class MainWindow : Window
                     catch (WebCheckout.FlowException error)
                     {
                         failure.Text = LocalText.T(WebCheckout.FailureKey(error.Reason));
-                        code = null;
+                        code = WebCheckout.FailureKey(error.Reason);
                     }
                     catch (Exception error)
                     {
                         DebugLog.Write("error", "auth_flow", new { method = mode, error = error.GetType().Name });
                         failure.Text = LocalText.T("login.error.generic");
+                        code = "login.error.generic";
                     }
                     finally
                     {

@@ -277,7 +277,7 @@ public sealed partial class MainWindow : Window
         dialog = Modal(LocalText.T("invite.title"), scroll, 440, 520, "share",
             Atlas.Mint, actions, null, false, 28, true);
         // Re-render after close so a claim made just now is reflected on the page.
-        dialog.Closed += (_, _) => Dispatcher.UIThread.Post(Render);
+        dialog.Closed += (_, _) => Dispatcher.UIThread.Post(() => { lastSection = ""; Render(); });
         dialog.ShowDialog(this);
     }
 

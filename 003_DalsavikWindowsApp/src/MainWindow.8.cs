@@ -55,8 +55,8 @@ public sealed partial class MainWindow : Window
     }
 
     /// <summary>
-    /// A non-empty message opens the register form with the email and password fields empty and the
-    /// password field hidden; with awaitingCode it is also used as the preauth id.
+    /// A non-empty message opens the register form with the email and password fields empty; with
+    /// awaitingCode it is also used as the preauth id, and the password field is hidden for that code.
     /// </summary>
     private void ShowLogin(bool awaitingCode, string message = "")
     {
@@ -120,7 +120,7 @@ public sealed partial class MainWindow : Window
                     await model.Accept(accepted.Json!, authCancellation.Token);
                     dialog!.Close(); Navigate("connection");
                 }
-                else { preauth = accepted.PreauthId; failure.Text = preauth ?? LocalText.T("login.error.generic"); Rebuild(); }
+                else { preauth = accepted.PreauthId; sentReset = mode == "reset"; Rebuild(); }
             }
             catch (OperationCanceledException) { failure.Text = ""; }
             catch (Exception exception) { failure.Text = LocalText.Error(exception); }
@@ -173,7 +173,9 @@ public sealed partial class MainWindow : Window
             content.Children.Add(Atlas.Text(LocalText.T(preauth != null ? "login.subtitle.signup_code" : mode == "register" ? "login.subtitle.signup_form" : mode == "reset" ? "login.subtitle.forgot_email" : "login.subtitle.signin"), 13, Atlas.Muted));
             content.Children.Add(email);
             email.IsEnabled = preauth == null && !sentReset;
-            // A reset asks only for the email until the code has been sent.
+            // A reset asks only for the email until the code has been sent. The password hidden
+            // while an opening code is awaited shows once the form leaves that step.
+            password.IsVisible |= preauth == null;
             if (mode != "reset" || sentReset) {
                 content.Children.Add(password);
             }

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -72,4 +73,22 @@ public class CoreChecksTests
     }
 
     static byte[] JsonSerializer(object value) => System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(value);
+
+    [Fact]
+    public void ConnectDiagnosticKeepsAnIsoUtcTimeUnderAnyCultureAndSpoolsBesideABareFileName()
+    {
+        var culture = CultureInfo.CurrentCulture;
+        var spool = $"outbox-{Guid.NewGuid():N}.json";
+        try
+        {
+            // th-TH counts years on the Buddhist calendar.
+            CultureInfo.CurrentCulture = new CultureInfo("th-TH");
+            var body = ClientDiagnostic.Payload("connect_attempt_started", "attempt-1", null, null, null, null, "DE", false, "1.0.0", "device-1", null, false, false,
+                new DateTimeOffset(2026, 12, 14, 5, 30, 0, TimeSpan.Zero));
+            Assert.Equal("2026-12-14T05:30:00Z", JsonFields.String(body, "occurred_at"));
+            Assert.True(new DiagnosticOutbox(spool).Enqueue(body));
+            Assert.Single(new DiagnosticOutbox(spool).Pending());
+        }
+        finally { CultureInfo.CurrentCulture = culture; File.Delete(spool); }
+    }
 }
