@@ -46,7 +46,7 @@ public sealed class TunnelWorker : Microsoft.Extensions.Hosting.BackgroundServic
     private IReadOnlyList<ProbeTarget> probeTargets = Array.Empty<ProbeTarget>();
     private bool restrictedProbes;
     private string? lastProbes;
-    private string RuntimeKind = "sing-box";
+    private string runtimeKind = "sing-box";
     private RuntimePlan? activePlan;
     private System.Net.IPAddress? activeEndpoint;
     private string? activeXrayPath;
@@ -164,7 +164,7 @@ public sealed class TunnelWorker : Microsoft.Extensions.Hosting.BackgroundServic
                         TimeoutException => "connect_timeout",
                         _ => "connect_failed"
                     };
-                    status = new TunnelStatus(ConnectionState.Error, message, FailurePhase: phase, Detail: error is TimeoutException ? TunnelFailureDetail.Timeout(phase, lastProbeFailure) : TunnelFailureDetail.Describe(error), RestrictedNetworkMode: restrictedProbes, PreferredExit: policy.PreferredExitCountryCode, Probes: lastProbes, Runtime: RuntimeKind, RuntimeExit: runtimeExit, RuntimeLog: runtimeLog, Adapter: adapter, TechnicalCode: message);
+                    status = new TunnelStatus(ConnectionState.Error, message, FailurePhase: phase, Detail: error is TimeoutException ? TunnelFailureDetail.Timeout(phase, lastProbeFailure) : TunnelFailureDetail.Describe(error), RestrictedNetworkMode: restrictedProbes, PreferredExit: policy.PreferredExitCountryCode, Probes: lastProbes, Runtime: runtimeKind, RuntimeExit: runtimeExit, RuntimeLog: runtimeLog, Adapter: adapter, TechnicalCode: message);
                     if (!Volatile.Read(ref clientGone)) await WriteStatus(pipe, status, watch.Token);
                     await StopWatching(watch, watcher);
                 }
@@ -189,7 +189,7 @@ public sealed class TunnelWorker : Microsoft.Extensions.Hosting.BackgroundServic
                         TimeoutException => "connect_timeout",
                         _ => "connect_failed"
                     };
-                    status = new TunnelStatus(ConnectionState.Error, message, FailurePhase: phase, Detail: error is TimeoutException ? TunnelFailureDetail.Timeout(phase, lastProbeFailure) : TunnelFailureDetail.Describe(error), RestrictedNetworkMode: restrictedProbes, PreferredExit: policy.PreferredExitCountryCode, Probes: lastProbes, Runtime: RuntimeKind, TechnicalCode: message);
+                    status = new TunnelStatus(ConnectionState.Error, message, FailurePhase: phase, Detail: error is TimeoutException ? TunnelFailureDetail.Timeout(phase, lastProbeFailure) : TunnelFailureDetail.Describe(error), RestrictedNetworkMode: restrictedProbes, PreferredExit: policy.PreferredExitCountryCode, Probes: lastProbes, Runtime: runtimeKind, TechnicalCode: message);
                 }
             }
             finally { if (stateOperation != null) gate.Release(); try { if (!System.Threading.Volatile.Read(ref clientGone)) pipe.Disconnect(); } catch (IOException) { } catch (ObjectDisposedException) { } catch (InvalidOperationException) { } var used = pipe; pipe = Listen(); used.Dispose(); }
@@ -253,7 +253,7 @@ public sealed class TunnelWorker : Microsoft.Extensions.Hosting.BackgroundServic
             boundInterface = FindOutboundInterface(endpoint, plan.Port);
             plan.BindXrayToInterface(boundInterface);
         }
-        RuntimeKind = plan.Xray != null ? "xray" : "sing-box";
+        runtimeKind = plan.Xray != null ? "xray" : "sing-box";
         // Each connect gets its own run directory, which Stop deletes.
         runDirectory = Path.Combine(stateDirectory, "run-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(runDirectory);
@@ -308,7 +308,7 @@ public sealed class TunnelWorker : Microsoft.Extensions.Hosting.BackgroundServic
         lastProbes = TrafficReadiness.Summary(probeResults);
         // A runtime that died during the probes must not be reported as Connected.
         if (singBox.HasExited || xray?.HasExited == true) throw new IOException("runtime_exited");
-        status = new TunnelStatus(ConnectionState.Connected, null, probeResults.FirstOrDefault(r => r.Exit != null)?.Exit, Probes: lastProbes, Runtime: RuntimeKind);
+        status = new TunnelStatus(ConnectionState.Connected, null, probeResults.FirstOrDefault(r => r.Exit != null)?.Exit, Probes: lastProbes, Runtime: runtimeKind);
         lastClient = DateTimeOffset.UtcNow;
         lastHealthProbe = DateTimeOffset.UtcNow;
         // The active values are set only after full success. RebindXrayIfNeeded does nothing while
@@ -556,7 +556,7 @@ public sealed class TunnelWorker : Microsoft.Extensions.Hosting.BackgroundServic
     {
         await Stop(!block);
         // The reported kill-switch flag reflects whether the block survived Stop.
-        status = new TunnelStatus(ConnectionState.Stopped, error, null, null, shield != null, null, null, RuntimeKind, error);
+        status = new TunnelStatus(ConnectionState.Stopped, error, null, null, shield != null, null, null, runtimeKind, error);
         activePlan = null;
         activeEndpoint = null;
         activeXrayPath = null;
@@ -711,9 +711,9 @@ public sealed class TunnelWorker : Microsoft.Extensions.Hosting.BackgroundServic
                         && (DateTimeOffset.UtcNow - lastHealthProbe) >= TimeSpan.FromSeconds(policy.HealthCheckInterval) - TimeSpan.FromMilliseconds(250))
                     {
                         lastHealthProbe = DateTimeOffset.UtcNow;
-                        try { var exit = await HealthProbe(ct); failedProbes = 0; status = new TunnelStatus(ConnectionState.Connected, null, exit, Probes: lastProbes, Runtime: RuntimeKind); }
+                        try { var exit = await HealthProbe(ct); failedProbes = 0; status = new TunnelStatus(ConnectionState.Connected, null, exit, Probes: lastProbes, Runtime: runtimeKind); }
                         catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
-                        catch { if (++failedProbes >= policy.HealthFailuresBeforeRecovery) await Lost("traffic_verification_failed", killSwitch); else status = new TunnelStatus(ConnectionState.Degraded, null, Probes: lastProbes, Runtime: RuntimeKind); continue; }
+                        catch { if (++failedProbes >= policy.HealthFailuresBeforeRecovery) await Lost("traffic_verification_failed", killSwitch); else status = new TunnelStatus(ConnectionState.Degraded, null, Probes: lastProbes, Runtime: runtimeKind); continue; }
                     }
                 }
                 finally { gate.Release(); }
@@ -748,7 +748,7 @@ public sealed class TunnelWorker : Microsoft.Extensions.Hosting.BackgroundServic
             var exit = await HealthProbe(ct);
             failedProbes = 0;
             lastHealthProbe = DateTimeOffset.UtcNow;
-            status = new TunnelStatus(ConnectionState.Connected, null, exit, Probes: lastProbes, Runtime: RuntimeKind);
+            status = new TunnelStatus(ConnectionState.Connected, null, exit, Probes: lastProbes, Runtime: runtimeKind);
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
         catch (Exception) { await Lost("network_changed", killSwitch); }
