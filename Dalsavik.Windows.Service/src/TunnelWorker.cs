@@ -40,7 +40,7 @@ public sealed class TunnelWorker : Microsoft.Extensions.Hosting.BackgroundServic
     /// <summary>
     /// AdapterReady and Probe identify the tunnel adapter by this address alone.
     /// </summary>
-    private static readonly System.Net.IPAddress TunAddress = System.Net.IPAddress.Parse("172.30.77.1");
+    private static readonly System.Net.IPAddress TunAddress = System.Net.IPAddress.Parse(KillSwitchRules.TunnelV4);
     private TunnelFailurePhase? failurePhase;
     private Exception? lastProbeFailure;
     private IReadOnlyList<ProbeTarget> probeTargets = Array.Empty<ProbeTarget>();
