@@ -175,8 +175,7 @@ public sealed class TunnelWorker : Microsoft.Extensions.Hosting.BackgroundServic
             {
                 // stateOperation is set only after the request parses. A malformed or oversized
                 // line therefore leaves the stored status unchanged.
-                var operation = stateOperation;
-                if (operation != null)
+                if (stateOperation != null)
                 {
                     await Stop();
                     var phase = failurePhase;
