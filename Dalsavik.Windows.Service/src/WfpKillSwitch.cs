@@ -41,10 +41,10 @@ internal sealed class WfpKillSwitch : IDisposable
                 FwpmEngineOpen0(null, uint.MaxValue, nint.Zero, ref session, out protection.engine),
                 "engine_open");
             Check(FwpmTransactionBegin0(protection.engine, 0), "transaction_begin");
-            var sublayer = Guid.NewGuid();
+            var sublayerKey = Guid.NewGuid();
             var subLayer = new SubLayer
             {
-                key = sublayer,
+                key = sublayerKey,
                 display = new DisplayData { name = Text("Dalsavik VPN kill switch", strings) },
                 weight = ushort.MaxValue,
             };
@@ -58,7 +58,7 @@ internal sealed class WfpKillSwitch : IDisposable
                     display = new DisplayData
                     { name = Text($"Dalsavik VPN kill switch: {(rule.Permit ? "permit" : "block")} {rule.Kind}", strings) },
                     layer = Layer(rule),
-                    subLayer = sublayer,
+                    subLayer = sublayerKey,
                     weight = new Value { type = 1, value = new Union8 { u8 = (byte)(rule.Permit ? 15 : 0) } },
                     action = new FilterAction { type = rule.Permit ? 0x00001002u : 0x00001001u },
                 };
