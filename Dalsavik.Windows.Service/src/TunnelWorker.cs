@@ -92,7 +92,7 @@ public sealed class TunnelWorker : Microsoft.Extensions.Hosting.BackgroundServic
                 var line = await ReadBoundedLine(pipe, watch.Token);
                 watcher = WatchClient(pipe, watch.Token, () => { clientGone = true; try { watch.Cancel(); } catch (ObjectDisposedException) { } });
                 if (!pipe.IsConnected || Volatile.Read(ref clientGone)) { await StopWatching(watch, watcher); watch.Dispose(); continue; }
-                var request = System.Text.Json.JsonSerializer.Deserialize<TunnelRequest>(line);
+                var request = JsonSerializer.Deserialize<TunnelRequest>(line);
                 // Any request shows the client is alive. Status and the AwaitClient heartbeat leave the
                 // reported state untouched; Connect, Disconnect and Applying are recorded as the
                 // running operation before dispatch.
@@ -160,7 +160,7 @@ public sealed class TunnelWorker : Microsoft.Extensions.Hosting.BackgroundServic
                         TunnelVerificationFailedException => "traffic_verification_failed",
                         InvalidDataException invalidData => invalidData.Message,
                         FileNotFoundException => "runtime_missing",
-                        System.ComponentModel.Win32Exception => "adapter_missing",
+                        Win32Exception => "adapter_missing",
                         TimeoutException => "connect_timeout",
                         _ => "connect_failed"
                     };
@@ -184,14 +184,14 @@ public sealed class TunnelWorker : Microsoft.Extensions.Hosting.BackgroundServic
                         TunnelVerificationFailedException => "traffic_verification_failed",
                         InvalidDataException invalidData => invalidData.Message,
                         FileNotFoundException => "runtime_missing",
-                        System.ComponentModel.Win32Exception => "adapter_missing",
+                        Win32Exception => "adapter_missing",
                         TimeoutException => "connect_timeout",
                         _ => "connect_failed"
                     };
                     status = new TunnelStatus(ConnectionState.Error, message, FailurePhase: phase, Detail: error is TimeoutException ? TunnelFailureDetail.Timeout(phase, lastProbeFailure) : TunnelFailureDetail.Describe(error), RestrictedNetworkMode: restrictedProbes, PreferredExit: policy.PreferredExitCountryCode, Probes: lastProbes, Runtime: runtimeKind, TechnicalCode: message);
                 }
             }
-            finally { if (stateOperation != null) gate.Release(); try { if (!System.Threading.Volatile.Read(ref clientGone)) pipe.Disconnect(); } catch (IOException) { } catch (ObjectDisposedException) { } catch (InvalidOperationException) { } var used = pipe; pipe = Listen(); used.Dispose(); }
+            finally { if (stateOperation != null) gate.Release(); try { if (!Volatile.Read(ref clientGone)) pipe.Disconnect(); } catch (IOException) { } catch (ObjectDisposedException) { } catch (InvalidOperationException) { } var used = pipe; pipe = Listen(); used.Dispose(); }
         }
         pipe.Dispose();
         // Once the pipe loop and the watchdog have ended, the tunnel is torn down as a disconnect does.
@@ -241,7 +241,7 @@ public sealed class TunnelWorker : Microsoft.Extensions.Hosting.BackgroundServic
         // Only the first non-loopback IPv4 address is used. An IPv6-only host fails with
         // endpoint_unresolved.
         var endpoint = (await System.Net.Dns.GetHostAddressesAsync(host, ct))
-            .FirstOrDefault(x => x.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork && !System.Net.IPAddress.IsLoopback(x))
+            .FirstOrDefault(x => x.AddressFamily == AddressFamily.InterNetwork && !System.Net.IPAddress.IsLoopback(x))
             ?? throw new InvalidDataException("endpoint_unresolved");
         failurePhase = TunnelFailurePhase.Runtime;
         var plan = RuntimePlan.Build(issued, endpoint, SocksPort, request.LocalNetworksDirect, request.RussianSitesDirect, request.ChinaServicesDirect);
@@ -349,11 +349,11 @@ public sealed class TunnelWorker : Microsoft.Extensions.Hosting.BackgroundServic
             one.CancelAfter(TimeSpan.FromSeconds(1));
             try
             {
-                using var client = new System.Net.Sockets.TcpClient();
+                using var client = new TcpClient();
                 await client.ConnectAsync(System.Net.IPAddress.Loopback, SocksPort, one.Token);
                 return;
             }
-            catch (System.Net.Sockets.SocketException) { }
+            catch (SocketException) { }
             catch (OperationCanceledException) when (!ct.IsCancellationRequested) { }
             await Task.Delay(100, ct);
         }
@@ -428,7 +428,7 @@ public sealed class TunnelWorker : Microsoft.Extensions.Hosting.BackgroundServic
                     socket.Bind(new System.Net.IPEndPoint(TunAddress, 0));
                     var address = System.Net.IPAddress.TryParse(context.DnsEndPoint.Host, out var literal)
                         ? literal
-                        : (await System.Net.Dns.GetHostAddressesAsync(context.DnsEndPoint.Host, token)).First(x => x.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork);
+                        : (await System.Net.Dns.GetHostAddressesAsync(context.DnsEndPoint.Host, token)).First(x => x.AddressFamily == AddressFamily.InterNetwork);
                     await socket.ConnectAsync(new System.Net.IPEndPoint(address, context.DnsEndPoint.Port), token);
                     return new NetworkStream(socket, ownsSocket: true);
                 }
@@ -565,7 +565,7 @@ public sealed class TunnelWorker : Microsoft.Extensions.Hosting.BackgroundServic
     internal static string[] ShieldPrograms()
     {
         var root = AppContext.BaseDirectory;
-        return new[] { Environment.ProcessPath ?? Path.Combine(root, "Dalsavik.Windows.Service.exe"), Path.Combine(root, "runtime", "xray.exe"), Path.Combine(root, "runtime", "sing-box.exe"), System.IO.Path.GetFullPath(Path.Combine(root, "..", "app", "Dalsavik.Windows.exe")) };
+        return new[] { Environment.ProcessPath ?? Path.Combine(root, "Dalsavik.Windows.Service.exe"), Path.Combine(root, "runtime", "xray.exe"), Path.Combine(root, "runtime", "sing-box.exe"), Path.GetFullPath(Path.Combine(root, "..", "app", "Dalsavik.Windows.exe")) };
     }
 
     /// <summary>Reads the optional kill-switch host allow list.</summary>
@@ -665,7 +665,7 @@ public sealed class TunnelWorker : Microsoft.Extensions.Hosting.BackgroundServic
     private static async Task WriteStatus(Stream stream, TunnelStatus value, CancellationToken ct)
     {
         // Replies are newline-delimited JSON, matching ReadBoundedLine.
-        var bytes = System.Text.Encoding.UTF8.GetBytes(System.Text.Json.JsonSerializer.Serialize(value) + "\n");
+        var bytes = System.Text.Encoding.UTF8.GetBytes(JsonSerializer.Serialize(value) + "\n");
         await stream.WriteAsync(bytes, ct);
         await stream.FlushAsync(ct);
     }
@@ -766,7 +766,7 @@ public sealed class TunnelWorker : Microsoft.Extensions.Hosting.BackgroundServic
             return new InterfaceChoice.Candidate(n.Name,
                 n.NetworkInterfaceType == NetworkInterfaceType.Ethernet ? 0 : n.NetworkInterfaceType == NetworkInterfaceType.Wireless80211 ? 1 : 2,
                 n.OperationalStatus == OperationalStatus.Up,
-                p.UnicastAddresses.Any(a => a.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork && !System.Net.IPAddress.IsLoopback(a.Address) && !a.Address.ToString().StartsWith("169.254.", StringComparison.Ordinal)),
-                p.GatewayAddresses.Any(g => g.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork && !g.Address.Equals(System.Net.IPAddress.Any)));
+                p.UnicastAddresses.Any(a => a.Address.AddressFamily == AddressFamily.InterNetwork && !System.Net.IPAddress.IsLoopback(a.Address) && !a.Address.ToString().StartsWith("169.254.", StringComparison.Ordinal)),
+                p.GatewayAddresses.Any(g => g.Address.AddressFamily == AddressFamily.InterNetwork && !g.Address.Equals(System.Net.IPAddress.Any)));
         }).ToList();
 }
