@@ -345,12 +345,12 @@ public sealed class TunnelWorker : Microsoft.Extensions.Hosting.BackgroundServic
         while (clock.Elapsed < TimeSpan.FromSeconds(15))
         {
             if (xray.HasExited) throw new IOException("proxy_runtime_exited");
-            using var one = CancellationTokenSource.CreateLinkedTokenSource(ct);
-            one.CancelAfter(TimeSpan.FromSeconds(1));
+            using var attempt = CancellationTokenSource.CreateLinkedTokenSource(ct);
+            attempt.CancelAfter(TimeSpan.FromSeconds(1));
             try
             {
                 using var client = new TcpClient();
-                await client.ConnectAsync(System.Net.IPAddress.Loopback, SocksPort, one.Token);
+                await client.ConnectAsync(System.Net.IPAddress.Loopback, SocksPort, attempt.Token);
                 return;
             }
             catch (SocketException) { }
