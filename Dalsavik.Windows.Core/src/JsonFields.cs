@@ -25,15 +25,15 @@ namespace Dalsavik.Windows.Core
 			{
 				return 0L;
 			}
-			if (value.TryGetValue<long>(out var result))
+			if (value.TryGetValue<long>(out var longValue))
 			{
-				return result;
+				return longValue;
 			}
-			if (!value.TryGetValue<int>(out var result2))
+			if (!value.TryGetValue<int>(out var intValue))
 			{
 				return 0L;
 			}
-			return result2;
+			return intValue;
 		}
 		public static JsonArray Array(this JsonNode node, string key)
 		{
