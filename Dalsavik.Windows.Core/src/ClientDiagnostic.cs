@@ -85,16 +85,16 @@ public static class ClientDiagnostic
             meta["strategy_profile"] = Cut(profile, 64);
         }
 
-        var country2 = JsonFields.String(config, "desktop_policy_country");
-        if (country2 is { Length: 2 })
+        var policyCountry = JsonFields.String(config, "desktop_policy_country");
+        if (policyCountry is { Length: 2 })
         {
-            meta["effective_policy_country"] = country2;
+            meta["effective_policy_country"] = policyCountry;
         }
 
-        var profile2 = JsonFields.String(config, "desktop_profile");
-        if (profile2 is { Length: > 0 })
+        var uaProfile = JsonFields.String(config, "desktop_profile");
+        if (uaProfile is { Length: > 0 })
         {
-            meta["ua_profile"] = profile2;
+            meta["ua_profile"] = uaProfile;
         }
 
         // Only a JSON true sets this flag. A false value, a "true" string or a missing key all
