@@ -53,16 +53,16 @@ public static class CandidatePreflightPolicy
     {
         try
         {
-            var host0 = config is null ? null : JsonFields.String(config["server"], "host");
+            var host = config is null ? null : JsonFields.String(config["server"], "host");
             var xray = JsonFields.String(config, "xray_json");
             // Oversized xray_json (over 1 MiB) is refused before parsing.
-            if (host0 is null || xray is null || xray.Length > 1_048_576)
+            if (host is null || xray is null || xray.Length > 1_048_576)
             {
                 return null;
             }
 
-            var outlist = JsonFields.Array(JsonNode.Parse(xray), "outbounds").OfType<JsonObject>().ToArray();
-            var pick = outlist.FirstOrDefault(x => JsonFields.String(x, "tag") == "proxy") ?? outlist.FirstOrDefault();
+            var outbounds = JsonFields.Array(JsonNode.Parse(xray), "outbounds").OfType<JsonObject>().ToArray();
+            var pick = outbounds.FirstOrDefault(x => JsonFields.String(x, "tag") == "proxy") ?? outbounds.FirstOrDefault();
             var proto = JsonFields.String(pick, "protocol");
             var settings = pick?["settings"];
             var first = (proto == "vless" ? JsonFields.Array(settings, "vnext") : JsonFields.Array(settings, "servers"))
@@ -72,10 +72,10 @@ public static class CandidatePreflightPolicy
                 return null;
             }
 
-            var t = JsonFields.String(config, "transport");
+            var transport = JsonFields.String(config, "transport");
             // A present but uncheckable transport field overrides the protocol. An absent one
             // defers to the protocol.
-            return t is not null && !IsCheckable(t) ? null : TargetKey(host0, (int)JsonFields.Long(first, "port"), proto);
+            return transport is not null && !IsCheckable(transport) ? null : TargetKey(host, (int)JsonFields.Long(first, "port"), proto);
         }
         catch (Exception e) when (e is JsonException or InvalidOperationException or FormatException)
         {
