@@ -197,7 +197,7 @@ public sealed class CandidatePreflight : IDisposable
     {
         IPAddress address = IPAddress.TryParse(host, out var literal) ? literal
             : (await Dns.GetHostAddressesAsync(host, ct)).OrderBy(x => x.AddressFamily != AddressFamily.InterNetwork).FirstOrDefault()
-                ?? throw new SocketException(11001);
+                ?? throw new SocketException((int)SocketError.HostNotFound);
         // Disposed once the dial settles, including on cancellation.
         using var socket = new Socket(address.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
         await socket.ConnectAsync(new IPEndPoint(address, port), ct);
