@@ -315,8 +315,8 @@ public sealed class DiagnosticOutbox
                     KeyOf(body),
                     (JsonObject)body.DeepClone()));
             }
-            var js = root?["journeys"] as JsonArray ?? new JsonArray();
-            foreach (var item in js.OfType<JsonObject>())
+            var savedJourneys = root?["journeys"] as JsonArray ?? new JsonArray();
+            foreach (var item in savedJourneys.OfType<JsonObject>())
             {
                 var start = item["start"] as JsonObject;
                 if (start is null) continue;
@@ -334,8 +334,8 @@ public sealed class DiagnosticOutbox
                     journeyCreated,
                     (JsonObject)start.DeepClone()));
             }
-            var ps = root?["sent"] as JsonArray ?? new JsonArray();
-            foreach (var item in ps.OfType<JsonValue>())
+            var savedSent = root?["sent"] as JsonArray ?? new JsonArray();
+            foreach (var item in savedSent.OfType<JsonValue>())
                 if (item.TryGetValue(out string? k)) sent.Add(k);
             // A spool written under older limits or clock times is brought within bounds before
             // first use. The trimmed state reaches disk only at the next Save.
