@@ -174,7 +174,7 @@ public sealed record ConnectionPolicy
         if (!normalised.Any(x => JsonFields.Bool(x, "global"))) return null;
         // DeepClone is needed because a JsonNode can belong to only one parent, and the kept
         // probes still belong to the incoming list.
-        return new JsonArray(normalised.Select(x => (JsonNode)x.DeepClone()).ToArray());
+        return new JsonArray(normalised.Select(x => x.DeepClone()).ToArray());
     }
 
     private static bool ProbeIsValid(JsonObject probe)
@@ -187,11 +187,11 @@ public sealed record ConnectionPolicy
         if (uri.Scheme != Uri.UriSchemeHttps || string.IsNullOrEmpty(uri.Host)) return false;
         // The status code list is accepted under the snake_case or camelCase key and must not be
         // empty.
-        var c = (probe["accepted_status_codes"] ?? probe["acceptedStatusCodes"]) as JsonArray;
-        if (c is not { Count: > 0 }) return false;
+        var codes = (probe["accepted_status_codes"] ?? probe["acceptedStatusCodes"]) as JsonArray;
+        if (codes is not { Count: > 0 }) return false;
         // A code must be an integer literal from 100 to 599. Forms like 200.0 fail int.TryParse
         // and reject the whole probe.
-        return c.All(node => node is JsonValue v
+        return codes.All(node => node is JsonValue v
                              && v.GetValueKind() == System.Text.Json.JsonValueKind.Number
                              && int.TryParse(v.ToJsonString(), out var value)
                              && value is >= 100 and <= 599);
@@ -239,8 +239,8 @@ public sealed record ConnectionPolicy
             // The snake_case key wins when both spellings are present. The fallback turns
             // "fast_probe_request_timeout" into "fastProbeRequestTimeout".
             if (entry[snake] is { } node) return node;
-            var p = snake.Split('_');
-            return entry[p[0] + string.Concat(p.Skip(1).Select(x => char.ToUpperInvariant(x[0]) + x[1..]))];
+            var parts = snake.Split('_');
+            return entry[parts[0] + string.Concat(parts.Skip(1).Select(x => char.ToUpperInvariant(x[0]) + x[1..]))];
         }
 
         // Only JSON numbers count. A string such as "4" yields null, which keeps the baseline
