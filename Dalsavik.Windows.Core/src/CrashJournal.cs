@@ -143,7 +143,7 @@ public sealed class CrashJournal
     {
         if (path is null) return;
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        File.WriteAllText(path, new JsonArray(reports.Select(r => (JsonNode?)r.DeepClone()).ToArray()).ToJsonString());
+        File.WriteAllText(path, new JsonArray(reports.Select(r => r.DeepClone()).ToArray()).ToJsonString());
     }
 
     /// <summary>
