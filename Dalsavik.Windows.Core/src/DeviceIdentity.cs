@@ -9,7 +9,7 @@ namespace Dalsavik.Windows.Core
 			// The secret is 32 random bytes, written as 64 lowercase hex characters.
 			return new DeviceIdentity(Guid.NewGuid().ToString(), Convert.ToHexString(RandomNumberGenerator.GetBytes(32)).ToLowerInvariant());
 		}
-		public object Request(string region = null)
+		public object Request(string? region = null)
 		{
 			// With no region, the property is left out rather than sent as null.
 			if (region == null)
@@ -26,7 +26,7 @@ namespace Dalsavik.Windows.Core
 				device_id = DeviceId,
 				device_secret = DeviceSecret,
 				platform = "windows",
-				region = region
+				region
 			};
 		}
 	}
