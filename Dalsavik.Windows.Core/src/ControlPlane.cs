@@ -9,7 +9,7 @@ public sealed class ControlPlane : IDisposable
 {
     private readonly HttpClient http;
     public EndpointBook Endpoints { get; }
-    private Uri[] endpoints => Endpoints.Ordered();
+    private Uri[] OrderedEndpoints => Endpoints.Ordered();
     public string? Token { get; set; }
 
     public ControlPlane(HttpClient? client = null, Uri[]? baseUrls = null, EndpointBook? book = null)
@@ -91,7 +91,7 @@ public sealed class ControlPlane : IDisposable
 
     public bool TrustedUrl(Uri url)
         => url.IsAbsoluteUri && url.Scheme == Uri.UriSchemeHttps && string.IsNullOrEmpty(url.UserInfo)
-           && endpoints.Any(e => string.Equals(e.Host, url.Host, StringComparison.OrdinalIgnoreCase) && e.Port == url.Port);
+           && OrderedEndpoints.Any(e => string.Equals(e.Host, url.Host, StringComparison.OrdinalIgnoreCase) && e.Port == url.Port);
 
     private async Task<JsonNode?> Send(HttpMethod method, string path, object? body, CancellationToken ct,
         string? requestToken = null, KeyValuePair<string, string>? header = null, bool anonymous = false)
@@ -103,7 +103,7 @@ public sealed class ControlPlane : IDisposable
         var bearer = header is null && !anonymous ? requestToken ?? Token : null;
         // Endpoints are ordered again on each access, so one snapshot is taken and both paths use
         // the same list.
-        var ordered = endpoints;
+        var ordered = OrderedEndpoints;
         // Racing needs at least two endpoints. With one endpoint, a safe request still goes
         // through Sequential, which retries nothing further.
         return retrySafe && ordered.Length > 1
