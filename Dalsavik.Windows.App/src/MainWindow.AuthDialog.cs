@@ -790,7 +790,7 @@ public sealed partial class MainWindow : Window
             var choices = PremiumPlans.Choices(model.BillingCatalog, ChosenPeriod, model.CheckoutBusy)
                 .Select(choice => choice with { Title = LocalText.T(choice.Code) })
                 .ToArray();
-            var portrait = ContentReady;
+            var portrait = IsPortrait;
             // In portrait the list order is used as it is, otherwise it is reversed. The first
             // entry becomes bestPerDay and the last becomes saving. With periods [A,B,C], portrait
             // gives best A and saving C, and the other layout gives best C and saving A. With one
