@@ -170,7 +170,7 @@ public sealed partial class MainWindow : Window
         // An active boost overrides exhaustion, so exhausted visuals need no boost running.
         var exhaustedVisual = quota?.Exhausted == true && boostVisual is null;
         var warningColor = Brush.Parse("#FF857A");
-        var planAction = premium
+        var planIcon = premium
             ? "crown"
             : boostVisual is not null
                 ? "bolt"
@@ -180,10 +180,10 @@ public sealed partial class MainWindow : Window
         var planColor = exhaustedVisual ? warningColor : Atlas.Mint;
         if (premium)
         {
-            planAction = "crown";
+            planIcon = "crown";
             planColor = Atlas.Mint;
         }
-        Border tile = Atlas.IconTile(planAction, planColor, 36);
+        Border tile = Atlas.IconTile(planIcon, planColor, 36);
         tile.VerticalAlignment = VerticalAlignment.Center;
         grid.Children.Add(tile);
         // The title order is premium, then boost end time, then guest when there is no user, else
