@@ -169,7 +169,7 @@ public sealed partial class MainWindow : Window
         var boostVisual = quota?.BoostActiveUntil(DateTimeOffset.UtcNow);
         // An active boost overrides exhaustion, so exhausted visuals need no boost running.
         var exhaustedVisual = quota?.Exhausted == true && boostVisual is null;
-        var warningColor = Brush.Parse("#FF857A");
+        var warningColor = Atlas.Danger;
         var planIcon = premium
             ? "crown"
             : boostVisual is not null
