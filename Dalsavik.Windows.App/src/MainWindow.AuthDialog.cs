@@ -541,11 +541,11 @@ public sealed partial class MainWindow : Window
                         {
                             await Blocking(async () =>
                             {
-                                var value = CleanEmail();
-                                var value2 = password.Text ?? "";
+                                var address = CleanEmail();
+                                var typedPassword = password.Text ?? "";
                                 // The mismatch is caught before consent is recorded or any request
                                 // is sent.
-                                if (mode == "register" && value2 != (repeated.Text ?? ""))
+                                if (mode == "register" && typedPassword != (repeated.Text ?? ""))
                                 {
                                     throw new AuthenticationFailure("login.error.passwords_mismatch");
                                 }
@@ -557,19 +557,19 @@ public sealed partial class MainWindow : Window
                                 }
                                 if (mode == "login")
                                 {
-                                    await model.Login(value, value2);
+                                    await model.Login(address, typedPassword);
                                     // The close is posted to the UI thread instead of being called
                                     // directly, because this code follows an await inside
                                     // Blocking.
                                     Dispatcher.UIThread.Post(() => dialog.Close());
                                     return;
                                 }
-                                var full = await model.BeginEmailSignup(value, value2);
-                                DebugLog.Write("info", "auth_step", new { step = full ? "verification_required" : "checkout_required" });
+                                var verificationRequired = await model.BeginEmailSignup(address, typedPassword);
+                                DebugLog.Write("info", "auth_step", new { step = verificationRequired ? "verification_required" : "checkout_required" });
                                 // false means no email verification is needed, so the dialog
                                 // closes straight away, which the log above labels as
                                 // checkout_required.
-                                if (!full)
+                                if (!verificationRequired)
                                 {
                                     Dispatcher.UIThread.Post(() => dialog.Close());
                                     return;
@@ -577,7 +577,7 @@ public sealed partial class MainWindow : Window
                                 // The signup password is kept so that the verify step and the
                                 // resend-code action can send it again. The password field itself
                                 // may be cleared later.
-                                preauth = value2;
+                                preauth = typedPassword;
                                 mode = "verifySignup";
                                 code.Text = "";
                                 Render();
