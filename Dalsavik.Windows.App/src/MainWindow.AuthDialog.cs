@@ -622,8 +622,8 @@ public sealed partial class MainWindow : Window
                     case "resetConfirm":
                         await Blocking(async () =>
                         {
-                            var value = password.Text ?? "";
-                            if (value != (repeated.Text ?? ""))
+                            var newPassword = password.Text ?? "";
+                            if (newPassword != (repeated.Text ?? ""))
                             {
                                 throw new AuthenticationFailure("login.error.passwords_mismatch");
                             }
@@ -633,8 +633,8 @@ public sealed partial class MainWindow : Window
                             // submitted a second time and only the poll is repeated.
                             if (preauth == null)
                             {
-                                await model.CompletePasswordReset(email.Text?.Trim() ?? "", code.Text?.Trim() ?? "", value);
-                                preauth = value;
+                                await model.CompletePasswordReset(email.Text?.Trim() ?? "", code.Text?.Trim() ?? "", newPassword);
+                                preauth = newPassword;
                             }
                             await model.PollPasswordReset(email.Text?.Trim() ?? "", preauth, autostart: true);
                             Dispatcher.UIThread.Post(() => dialog.Close());
