@@ -472,10 +472,10 @@ public sealed partial class MainWindow : Window
                     return;
                 }
                 // Blocking sets authBusy for the length of the work and turns exceptions into text
-                // in the failure card. It then writes one auth_submit log entry. Its code
-                // parameter hides the code field. A cancellation after the dialog has closed is
+                // in the failure card. It then writes one auth_submit log entry with the failure
+                // key. A cancellation after the dialog has closed is
                 // swallowed and logged with no failure key.
-                async Task Blocking(Func<Task> work, string? code = null)
+                async Task Blocking(Func<Task> work, string? failureKey = null)
                 {
                     authBusy = true;
                     try
@@ -484,32 +484,32 @@ public sealed partial class MainWindow : Window
                     }
                     catch (TaskCanceledException) when (authToken.IsCancellationRequested)
                     {
-                        code = null;
+                        failureKey = null;
                     }
-                    catch (AuthenticationFailure failureValue)
+                    catch (AuthenticationFailure authFailure)
                     {
-                        failure.Text = LocalText.T(failureValue.Key);
-                        code = failureValue.Key;
+                        failure.Text = LocalText.T(authFailure.Key);
+                        failureKey = authFailure.Key;
                     }
                     catch (WebCheckout.FlowException error)
                     {
                         failure.Text = LocalText.T(WebCheckout.FailureKey(error.Reason));
-                        code = WebCheckout.FailureKey(error.Reason);
+                        failureKey = WebCheckout.FailureKey(error.Reason);
                     }
                     catch (Exception error)
                     {
                         DebugLog.Write("error", "auth_flow", new { method = mode, error = error.GetType().Name });
                         failure.Text = LocalText.T("login.error.generic");
-                        code = "login.error.generic";
+                        failureKey = "login.error.generic";
                     }
                     finally
                     {
                         authBusy = false;
                     }
                     DebugLog.Write(
-                        code == null ? "info" : "error",
+                        failureKey == null ? "info" : "error",
                         "auth_submit",
-                        new { mode, failure = code ?? "success" });
+                        new { mode, failure = failureKey ?? "success" });
                 }
 
                 string CleanEmail()
