@@ -33,16 +33,16 @@ public sealed partial class MainWindow : Window
         // The grid declares two rows, so it is laid out for four entries.
         for (var i = 0; i < rows.Length; i++)
         {
-            var stack = new Grid { ColumnDefinitions = new ColumnDefinitions("20,*"), ColumnSpacing = 10 };
+            var entry = new Grid { ColumnDefinitions = new ColumnDefinitions("20,*"), ColumnSpacing = 10 };
             // The icon is aligned to the top with a 1-pixel offset, so it stays beside the first
             // line when the text wraps.
-            stack.Children.Add(new AtlasIcon(rows[i].Item1, Atlas.Mint) { Width = 17, Height = 17, VerticalAlignment = VerticalAlignment.Top, Margin = new Thickness(0, 1, 0, 0) });
+            entry.Children.Add(new AtlasIcon(rows[i].Item1, Atlas.Mint) { Width = 17, Height = 17, VerticalAlignment = VerticalAlignment.Top, Margin = new Thickness(0, 1, 0, 0) });
             var text = Atlas.Text(LocalText.T(rows[i].Item2));
             Grid.SetColumn(text, 1);
-            stack.Children.Add(text);
-            Grid.SetColumn(stack, i % 2);
-            Grid.SetRow(stack, i / 2);
-            grid.Children.Add(stack);
+            entry.Children.Add(text);
+            Grid.SetColumn(entry, i % 2);
+            Grid.SetRow(entry, i / 2);
+            grid.Children.Add(entry);
         }
         return new StackPanel { Spacing = 16, Children = { grid } };
     }
