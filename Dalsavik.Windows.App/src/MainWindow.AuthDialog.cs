@@ -802,7 +802,7 @@ public sealed partial class MainWindow : Window
             {
                 var pill = Atlas.Text(choice.Label, 15, weight: FontWeight.Bold);
                 var caption = Atlas.Text(choice.Title, 14.5, weight: FontWeight.SemiBold);
-                var selectedButton = (Button?)null;
+                Button? planButton = null;
                 Border? tag = null;
                 if (choice.Code == bestPerDay)
                 {
@@ -833,7 +833,7 @@ public sealed partial class MainWindow : Window
                         }, enabled: choice.IsEnabled, selected: choice.IsSelected, height: PaywallLayout.PlanRowHeight, padding: PaywallLayout.PlanRowPadding);
                         captionButton.Padding = PaywallLayout.PlanRowPadding;
                         AutomationProperties.SetLabeledBy(captionButton, caption);
-                        selectedButton = captionButton;
+                        planButton = captionButton;
                     }
                     else
                     {
@@ -851,17 +851,17 @@ public sealed partial class MainWindow : Window
                             Build();
                         }, enabled: choice.IsEnabled, selected: choice.IsSelected, height: PaywallLayout.PlanRowHeight, padding: PaywallLayout.PlanRowPadding);
                         badgeButton.Padding = PaywallLayout.PlanRowPadding;
-                        selectedButton = badgeButton;
+                        planButton = badgeButton;
                     }
                 }
-                if (selectedButton == null)
+                if (planButton == null)
                 {
                     pill.HorizontalAlignment = HorizontalAlignment.Center;
                     var stack = new StackPanel { Spacing = 2 };
                     stack.Children.Add(pill);
                     stack.Children.Add(caption);
                     caption.TextAlignment = TextAlignment.Center;
-                    var WithPlanSavingBadgeButton = Atlas.PlanButton(new Grid
+                    var stackButton = Atlas.PlanButton(new Grid
                     {
                         ColumnDefinitions = new ColumnDefinitions("*,Auto"),
                         ColumnSpacing = 16,
@@ -871,14 +871,14 @@ public sealed partial class MainWindow : Window
                         selectedPeriod = choice.Code;
                         Build();
                     }, enabled: choice.IsEnabled, selected: choice.IsSelected, height: PaywallLayout.PlanRowHeight, padding: PaywallLayout.PlanRowPadding);
-                    WithPlanSavingBadgeButton.Padding = PaywallLayout.PlanRowPadding;
-                    WithPlanSavingBadgeButton.SetValue(Border.TagProperty, tag);
-                    selectedButton = WithPlanSavingBadgeButton;
+                    stackButton.Padding = PaywallLayout.PlanRowPadding;
+                    stackButton.SetValue(Border.TagProperty, tag);
+                    planButton = stackButton;
                 }
-                AutomationProperties.SetLabeledBy(selectedButton, pill);
-                AutomationProperties.SetHelpText(selectedButton, LocalText.T(choice.Code));
-                AutomationProperties.SetAutomationId(selectedButton, $"plan_{choice.Code.Replace('1', 'm').Replace('3', 'q').Replace("12", "y")}");
-                list.Children.Add(selectedButton);
+                AutomationProperties.SetLabeledBy(planButton, pill);
+                AutomationProperties.SetHelpText(planButton, LocalText.T(choice.Code));
+                AutomationProperties.SetAutomationId(planButton, $"plan_{choice.Code.Replace('1', 'm').Replace('3', 'q').Replace("12", "y")}");
+                list.Children.Add(planButton);
             }
         }
         Build();
