@@ -197,7 +197,7 @@ public sealed partial class MainWindow : Window {
         if (model.Premium) {
             content.Add(PremiumStateCard());
         } else {
-        var content2 = new StackPanel { Spacing = 16 };
+        var premiumOffer = new StackPanel { Spacing = 16 };
         var head = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*"), ColumnSpacing = 14 };
         Border badge = Atlas.IconTile("crown", Atlas.Gold, 44);
         badge.VerticalAlignment = VerticalAlignment.Center;
@@ -205,12 +205,12 @@ public sealed partial class MainWindow : Window {
         var title = new StackPanel { Spacing = 3, VerticalAlignment = VerticalAlignment.Center, Children = { Atlas.Text(LocalText.T("plans.premium.title"), 19, weight: FontWeight.SemiBold), Atlas.Text(LocalText.T("plans.premium.full_access"), 12.5, Atlas.Muted) } };
         Grid.SetColumn(title, 1);
         head.Children.Add(title);
-        content2.Children.Add(head);
-        content2.Children.Add(PremiumBenefits());
+        premiumOffer.Children.Add(head);
+        premiumOffer.Children.Add(PremiumBenefits());
         // The unavailable note appears only once a catalog has loaded and no period can be chosen,
         // not while the catalog is missing.
         if (ChosenPeriod == null && model.BillingCatalog != null)
-            content2.Children.Add(Atlas.Text(LocalText.T("plans.premium.temporarily_unavailable"), 12, Atlas.Muted));
+            premiumOffer.Children.Add(Atlas.Text(LocalText.T("plans.premium.temporarily_unavailable"), 12, Atlas.Muted));
         var chooser = PlanPicker();
         // The plans are read-only while the purchase is in flight.
         if (model.CheckoutWaiting) {
@@ -220,18 +220,18 @@ public sealed partial class MainWindow : Window {
         var premiumCheckoutProblem = Atlas.Text(string.Empty, 11.5, Atlas.Gold);
         premiumCheckoutProblem.TextAlignment = TextAlignment.Center;
         AutomationProperties.SetAutomationId(premiumCheckoutProblem, "checkout_problem");
-        content2.Children.Add(chooser);
-        content2.Children.Add(CheckoutPanel(premiumCheckoutProblem));
+        premiumOffer.Children.Add(chooser);
+        premiumOffer.Children.Add(CheckoutPanel(premiumCheckoutProblem));
         // The text starts empty, so this check depends on CheckoutPanel having been called with
         // the same TextBlock first.
         if (!string.IsNullOrEmpty(premiumCheckoutProblem.Text))
-            content2.Children.Add(premiumCheckoutProblem);
+            premiumOffer.Children.Add(premiumCheckoutProblem);
         else {
             TextBlock note = Atlas.Text(LocalText.T("paywall.network_note"), 11, Atlas.Muted);
             note.TextAlignment = TextAlignment.Center;
-            content2.Children.Add(note);
+            premiumOffer.Children.Add(note);
         }
-        content.Add(Atlas.Glass(content2, 14, new Thickness(20)));
+        content.Add(Atlas.Glass(premiumOffer, 14, new Thickness(20)));
         var freeAccount = new StackPanel { Spacing = 3, VerticalAlignment = VerticalAlignment.Center,
             Children = { Atlas.Text(LocalText.T("plans.free_guest.title"), 14.5, weight: FontWeight.SemiBold),
                 Atlas.Text(LocalText.T("plans.free_guest.subtitle"), 12, Atlas.Muted),
