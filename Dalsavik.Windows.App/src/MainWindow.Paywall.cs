@@ -191,9 +191,9 @@ public sealed partial class MainWindow : Window {
 
     private Control Subscription() {
         var content = new List<Control>();
-        SaveOffer? localizedPromo = model.Promo;
-        if (localizedPromo != null && !model.PromoCardHidden)
-            content.Add(PromoCard(localizedPromo, false));
+        SaveOffer? promo = model.Promo;
+        if (promo != null && !model.PromoCardHidden)
+            content.Add(PromoCard(promo, false));
         if (model.Premium) {
             content.Add(PremiumStateCard());
         } else {
