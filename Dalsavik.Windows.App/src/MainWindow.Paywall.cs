@@ -129,7 +129,7 @@ public sealed partial class MainWindow : Window {
         });
         dismiss.MinHeight = 38;
         dismiss.Padding = new Thickness(16, 8);
-        var panel = footer = new StackPanel { Spacing = 5, Children = {
+        footer = new StackPanel { Spacing = 5, Children = {
             new Grid { MinHeight = 30, Children = { note, failure } },
             checkout,
             dismiss,
@@ -141,7 +141,7 @@ public sealed partial class MainWindow : Window {
             LocalText.T("plans.premium.title"),
             new ScrollViewer { Content = copy, HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled },
             width: 460, height: 640, icon: "crown", tint: Atlas.Gold,
-            footer: panel,
+            footer: footer,
             showHeader: false, margin: 20, closable: !model.CheckoutWaiting);
         AutomationProperties.SetAutomationId(dialog, "paywall");
         // Clearing both fields lets ShowPaywall open again and stops refreshes aimed at a closed
