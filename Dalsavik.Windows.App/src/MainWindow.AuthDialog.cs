@@ -244,7 +244,7 @@ public sealed partial class MainWindow : Window
                 Autostart.Apply(value);
                 model.SavePreferences();
             }));
-        var inbox = model.UnreadCount > 0
+        var unreadBadge = model.UnreadCount > 0
             ? Atlas.Badge(model.UnreadCount > 99 ? "99+" : model.UnreadCount.ToString(System.Globalization.CultureInfo.InvariantCulture), Atlas.Mint)
             : null;
         panels.Add(Atlas.SectionTitle(LocalText.T("settings.preferences_section")));
@@ -253,7 +253,7 @@ public sealed partial class MainWindow : Window
                 language),
             startup,
             Row("notifications", LocalText.T("settings.notifications"), LocalText.T("settings.notifications_hint"),
-                "chevron", () => Navigate("notifications"), "settings_inbox", inbox)));
+                "chevron", () => Navigate("notifications"), "settings_inbox", unreadBadge)));
 
         // Connection.
         Control protocol;
