@@ -31,24 +31,19 @@ namespace Dalsavik.Windows.Core
 		{
 			// Blank program paths are dropped. Paths that differ only by letter case collapse to
 			// one rule.
-			string[] ap = programs.Where((string p) => !string.IsNullOrWhiteSpace(p)).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
+			string[] apps = programs.Where((string p) => !string.IsNullOrWhiteSpace(p)).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
 			// Null means no extra hosts. Only IPv4 literals survive; hostnames and IPv6 are
 			// dropped. The first 8 distinct addresses are kept.
 			string[] extra = (from h in extraHosts ?? Array.Empty<string>()
 				select h.Trim() into h
-				where IPAddress.TryParse(h, out var ip2) && ip2.AddressFamily == AddressFamily.InterNetwork
+				where IPAddress.TryParse(h, out var address) && address.AddressFamily == AddressFamily.InterNetwork
 				select h).Distinct().Take(8).ToArray();
 			var list = new List<KillSwitchRule>();
-			bool[] array = new bool[2] { false, true };
-			for (int j = 0; j < array.Length; j++)
+			foreach (bool v6 in new bool[2] { false, true })
 			{
-				bool v6 = array[j];
-				bool[] array2 = new bool[2] { false, true };
-				for (int k = 0; k < array2.Length; k++)
+				foreach (bool inbound in new bool[2] { false, true })
 				{
-					bool inbound = array2[k];
-					string[] array3 = ap;
-					foreach (string path in array3)
+					foreach (string path in apps)
 					{
 						list.Add(new KillSwitchRule(v6, inbound, Permit: true, "app", path));
 					}
@@ -63,27 +58,24 @@ namespace Dalsavik.Windows.Core
 					list.Add(new KillSwitchRule(v6, inbound, Permit: true, "remote_port", v6 ? "547" : "67"));
 					if (v6)
 					{
-						string[] housekeepingV = HousekeepingV6;
-						foreach (string value in housekeepingV)
+						foreach (string net in HousekeepingV6)
 						{
-							list.Add(new KillSwitchRule(v6, inbound, Permit: true, "remote_net", value));
+							list.Add(new KillSwitchRule(v6, inbound, Permit: true, "remote_net", net));
 						}
 					}
 					if (localDirect)
 					{
-						string[] array4 = ((!v6) ? PrivateV4 : PrivateV6);
-						foreach (string value2 in array4)
+						foreach (string net in v6 ? PrivateV6 : PrivateV4)
 						{
-							list.Add(new KillSwitchRule(v6, inbound, Permit: true, "remote_net", value2));
+							list.Add(new KillSwitchRule(v6, inbound, Permit: true, "remote_net", net));
 						}
 					}
 					// Extra hosts are IPv4-only, so they appear only in the IPv4 groups.
 					if (!v6)
 					{
-						string[] array5 = extra;
-						foreach (string value3 in array5)
+						foreach (string host in extra)
 						{
-							list.Add(new KillSwitchRule(v6, inbound, Permit: true, "remote", value3));
+							list.Add(new KillSwitchRule(v6, inbound, Permit: true, "remote", host));
 						}
 					}
 					// Added last, after all allows of this direction and family.
