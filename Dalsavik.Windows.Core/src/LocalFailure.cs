@@ -20,7 +20,7 @@ namespace Dalsavik.Windows.Core
 		{
 			// Non-local failures never stop the attempt. A local one stops it only once two local
 			// failures were already counted.
-			return Is(ex) && localFailuresSoFar >= 2;
+			return Is(ex) && localFailuresSoFar >= Tries;
 		}
 		public static string TextKey(Exception ex)
 		{

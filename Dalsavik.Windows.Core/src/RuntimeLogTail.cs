@@ -50,14 +50,14 @@ namespace Dalsavik.Windows.Core
 				{
 					return null;
 				}
-				string text = string.Join(" | ", tail);
-				if (text.Length <= 300)
+				string joined = string.Join(" | ", tail);
+				if (joined.Length <= MaxLength)
 				{
-					return text;
+					return joined;
 				}
 				// Keeps the end, where the newest lines are. Example: four 160-char lines plus
 				// three " | " make 489 chars, and the last 300 are returned.
-				return text.Substring(text.Length - 300);
+				return joined.Substring(joined.Length - MaxLength);
 			}
 		}
 		public static string Clean(string line)
