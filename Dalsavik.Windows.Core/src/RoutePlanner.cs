@@ -209,7 +209,7 @@ public sealed class RoutePlanner(ControlPlane api, ConnectionPolicyStore? polici
             }
             catch (Exception ex) when (ex is ApiFailure or InvalidDataException && AdaptiveFallback)
             {
-                if (ex is ApiFailure api) LastError = api;
+                if (ex is ApiFailure failure) LastError = failure;
                 if (ex is ApiFailure refused && Refused(refused)) throw;
             }
         }
