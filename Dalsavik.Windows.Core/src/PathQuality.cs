@@ -8,9 +8,6 @@ namespace Dalsavik.Windows.Core;
 /// download of a configured size gives the throughput.
 public static class PathQuality
 {
-    /// <summary>
-    /// Parse raises a lower value to 120 s and keeps it an int, so 150.9 becomes 150.
-    /// </summary>
     public const double FirstDelaySeconds = 20;
     private static Settings current = new();
 
@@ -25,6 +22,7 @@ public static class PathQuality
         if (node is not JsonObject value)
             return baseline;
         bool enabled = flag("enabled") ?? baseline.Enabled;
+        // A ping interval below 120 s is raised to 120.
         // Fractional numbers are truncated toward zero, so 150.9 becomes 150.
         var ping = Math.Max(120, number("ping_interval_s") ?? baseline.PingIntervalSeconds);
         var download = Math.Max(600, number("download_interval_s") ?? baseline.DownloadIntervalSeconds);

@@ -3,7 +3,7 @@ using System.Text.Json.Nodes;
 
 namespace Dalsavik.Windows.Core;
 
-/// <summary>当前机器已同步到控制面的 relay 授权快照。</summary>
+/// <summary>Relay ingress ids the control plane has revoked, as last synced to this machine.</summary>
 public sealed class RouteRevocations
 {
     private readonly string? path;
@@ -15,7 +15,7 @@ public sealed class RouteRevocations
         this.path = path;
     }
 
-    /// <summary>当前授权 relay 快照。</summary>
+    /// <summary>The revoked ingress ids currently known.</summary>
     public IReadOnlyCollection<string> Current
     {
         get
@@ -25,7 +25,7 @@ public sealed class RouteRevocations
         }
     }
 
-    /// <summary>以控制面授权 ingress 全集重建本地快照。</summary>
+    /// <summary>Rebuilds the local list from the control plane's full list of revoked ingress ids.</summary>
     public void Replace(JsonArray? list)
     {
         // A null list keeps the current snapshot, while an empty array clears it.
@@ -40,7 +40,7 @@ public sealed class RouteRevocations
         }
     }
 
-    /// <summary>立即撤销一个 relay 地址。</summary>
+    /// <summary>Drops one ingress id from the revoked list.</summary>
     public void Forget(string ingress)
     {
         if (string.IsNullOrWhiteSpace(ingress)) return;
