@@ -32,7 +32,7 @@ public sealed partial class MainWindow : Window
                 body.Children.Add(Text(LocalText.T("connection_log.failure.body"), 13, null, FontWeight.Medium));
             }
             else body.Children.Add(Text(LocalText.T("connection_log.ticket.body"), 13, Muted));
-            var count = tc.model.ConnectionLog.AttemptCount();
+            var count = window.model.ConnectionLog.AttemptCount();
             // The count template uses "%d", rewritten to "{0}" for string.Format, so a count of 3
             // fills in "3". A count of 0 shows the plain note instead.
             body.Children.Add(Glass(Text("🔒  " + (count > 0 ? string.Format(LocalText.T("connection_log.note.count").Replace("%d", "{0}"), count) : LocalText.T("connection_log.note")), 11.5, Muted), 10, new Thickness(12, 10)));
@@ -47,11 +47,11 @@ public sealed partial class MainWindow : Window
                 send.Content = Text(LocalText.T("connection_log.sending"), 13, Base, FontWeight.Medium);
                 try
                 {
-                    var id = await tc.model.UploadConnectionLog(failure ? "connect_failure" : "ticket", ticketId);
+                    var id = await window.model.UploadConnectionLog(failure ? "connect_failure" : "ticket", ticketId);
                     // Marked sent before the page changes, and only once the upload has returned
                     // an id.
                     sent = true;
-                    tc.model.LogOffer.Sent();
+                    window.model.LogOffer.Sent();
                     // After a failed connect the dialog turns into a thanks page. From a ticket,
                     // the button shows the id for 1.6 seconds and the dialog then closes.
                     if (failure) Thanks(id);
@@ -74,7 +74,7 @@ public sealed partial class MainWindow : Window
         {
             // The dialog closes before the connect toggle runs again.
             dialog?.Close();
-            tc.Run(tc.model.Toggle);
+            window.Run(window.model.Toggle);
         }
 
         internal void Thanks(string id)
