@@ -58,7 +58,7 @@ public sealed partial class MainWindow : Window
                     await new TicketVisit { window = this, reopenId = myReopenId }.ReopenTicket();
                     // The UI may no longer be presentable once the reopen finishes, so the
                     // re-render is skipped in that case.
-                    if (model.CanPresentUi) ShowChatSwift();
+                    if (model.CanPresentUi) RebuildPage();
                 }),
                 true);
             reopen.Padding = new Thickness(14, 8);
@@ -227,7 +227,7 @@ public sealed partial class MainWindow : Window
             try
             {
                 await SendSupport(body, preview, send, sending, send_button, wide);
-                ShowChatSwift();
+                RebuildPage();
             }
             catch (Exception caught) { Report(caught); }
         };
