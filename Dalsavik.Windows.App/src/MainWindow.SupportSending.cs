@@ -27,7 +27,7 @@ namespace Dalsavik.Windows.App;
 
 public sealed partial class MainWindow : Window
 {
-    private async Task CancelSupportClose(long closeId)
+    private async Task CloseSupportTicket(long closeId)
     {
         await model.Api.Post($"support/tickets/{closeId}/close", new { });
         await OpenTicket(closeId);
