@@ -216,17 +216,17 @@ public sealed partial class MainWindow : Window
             catch (Exception caught) { Report(caught); }
         };
         // As with attach, sending happens in the Click handler below, not in this action.
-        var send_button = Atlas.Action(sendKey, () => _ = Task.CompletedTask, true);
-        send_button.VerticalAlignment = VerticalAlignment.Bottom;
-        send_button.MinHeight = 42; send_button.Padding = new Thickness(18, 8);
+        var sendButton = Atlas.Action(sendKey, () => _ = Task.CompletedTask, true);
+        sendButton.VerticalAlignment = VerticalAlignment.Bottom;
+        sendButton.MinHeight = 42; sendButton.Padding = new Thickness(18, 8);
         var sending = new System.Runtime.CompilerServices.StrongBox<bool>();
-        send_button.Click += async (_, _) =>
+        sendButton.Click += async (_, _) =>
         {
             // SendSupport drops a second click while one is in flight, and clears the text and
             // image only after a successful send. On failure both stay for a retry.
             try
             {
-                await SendSupport(body, preview, send, sending, send_button, wide);
+                await SendSupport(body, preview, send, sending, sendButton, wide);
                 RebuildPage();
             }
             catch (Exception caught) { Report(caught); }
@@ -237,7 +237,7 @@ public sealed partial class MainWindow : Window
         };
         composer.Children.Add(attach);
         Grid.SetColumn(body, 1); composer.Children.Add(body);
-        Grid.SetColumn(send_button, 2); composer.Children.Add(send_button);
+        Grid.SetColumn(sendButton, 2); composer.Children.Add(sendButton);
         return new StackPanel { Spacing = 8, Children = { preview, composer } };
     }
     public void OfferUpdate()
