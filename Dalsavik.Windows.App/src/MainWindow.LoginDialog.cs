@@ -144,7 +144,7 @@ public sealed partial class MainWindow : Window
             finally { if (!authCancellation.IsCancellationRequested) { SetAuthBusy(false); } }
         }
         // Offered only when preauth is set, which is why the non-null assertion holds.
-        void ResendAsync() => Run(() => model.Api.Post("auth/verify/resend", new AuthVerifyBody(preauth!), authCancellation.Token));
+        void ResendCode() => Run(() => model.Api.Post("auth/verify/resend", new AuthVerifyBody(preauth!), authCancellation.Token));
         void ForgotPassword()
         {
             if (authBusy) { return; }
@@ -233,7 +233,7 @@ public sealed partial class MainWindow : Window
                 }
             }
             if (preauth != null) {
-                content.Children.Add(QuietAction("login.resend_code", ResendAsync, null));
+                content.Children.Add(QuietAction("login.resend_code", ResendCode, null));
             }
             if (mode == "login") {
                 content.Children.Add(QuietAction("login.forgot_password", ForgotPassword, null));
