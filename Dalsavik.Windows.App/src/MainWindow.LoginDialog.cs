@@ -30,7 +30,7 @@ public sealed partial class MainWindow : Window
             if (firstLaunch) {
                 // The disclosure is recorded as accepted only on first launch; opening the dialog
                 // later from settings only saves the diagnostics choice.
-                model.DataDisclosureVersion = 2;
+                model.DataDisclosureVersion = VpnDataConsentPolicy.CurrentDisclosureVersion;
                 model.SavePreferences();
             }
             dialog?.Close();

@@ -218,7 +218,7 @@ public sealed partial class MainWindow : Window
             if (firstLaunch)
             {
                 // The disclosure version is recorded only when it is confirmed on first launch.
-                model.DataDisclosureVersion = 2;
+                model.DataDisclosureVersion = VpnDataConsentPolicy.CurrentDisclosureVersion;
                 model.SavePreferences();
             }
             dialog?.Close();
