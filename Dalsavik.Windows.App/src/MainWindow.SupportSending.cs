@@ -85,7 +85,7 @@ public sealed partial class MainWindow : Window
                 // The cap is checked before each chunk is written, so at most 8 MiB (8,388,608
                 // bytes) is ever buffered. 128 full 64 KiB reads reach the limit exactly; one more
                 // byte throws.
-                if (data.Length + count > 8_388_608) throw new InvalidDataException("support_image_too_large");
+                if (data.Length + count > SupportChat.MaxImageBytes) throw new InvalidDataException("support_image_too_large");
                 data.Write(buffer, 0, count);
             }
             var bytes = data.ToArray();
