@@ -86,9 +86,8 @@ public sealed partial class MainWindow : Window
 
         var iconA11y = LocalText.T("save_offer.promo.icon_a11y");
         var scroll = new ScrollViewer { Content = content, HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled };
-        double width = 460;
         // Gift offers get a 500 high dialog and other offers 520, both 460 wide.
-        dialog = Modal(iconA11y, scroll, width, offer.IsGift ? 500 : 520, "gift", theme.Accent, actions, theme, true, 28, true);
+        dialog = Modal(iconA11y, scroll, 460, offer.IsGift ? 500 : 520, "gift", theme.Accent, actions, theme, true, 28, true);
         dialog.ShowDialog(this);
     }
 
