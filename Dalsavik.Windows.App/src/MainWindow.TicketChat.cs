@@ -316,7 +316,7 @@ public sealed partial class MainWindow : Window
             || (text.Contains("{until}") && lastDay is null)) return null;
         return PromoCampaignPolicy.ServerText(offer, field, null, regular, lastDay);
     }
-    internal static string Orient(string value, string fallback)
+    internal static string TrimmedOr(string value, string fallback)
         => string.IsNullOrWhiteSpace(value) ? fallback : value.Trim();
     internal static Control Icon(string icon) => new AtlasIcon(icon, Atlas.Muted)
     { Width = 13, Height = 13 };
