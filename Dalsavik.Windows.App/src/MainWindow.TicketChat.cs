@@ -318,18 +318,18 @@ public sealed partial class MainWindow : Window
     }
     internal static string TrimmedOr(string value, string fallback)
         => string.IsNullOrWhiteSpace(value) ? fallback : value.Trim();
-    internal static Control Icon(string icon) => new AtlasIcon(icon, Atlas.Muted)
+    internal static Control MutedIcon(string icon) => new AtlasIcon(icon, Atlas.Muted)
     { Width = 13, Height = 13 };
     internal static AtlasButton Row(string icon, string title, string subtitle, string trailing,
         Action action, string? id = null, Control? extra = null)
     {
         var button = Atlas.RowButton(Atlas.Row(icon, title, subtitle,
             extra is null
-                ? Icon(trailing)
+                ? MutedIcon(trailing)
                 : new StackPanel
                 {
                     Orientation = Orientation.Horizontal, Spacing = 10,
-                    Children = { extra, Icon(trailing) }
+                    Children = { extra, MutedIcon(trailing) }
                 }));
         AutomationProperties.SetName(button, title);
         if (id is not null) AutomationProperties.SetAutomationId(button, id);
