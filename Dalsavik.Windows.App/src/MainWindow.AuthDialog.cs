@@ -825,7 +825,7 @@ public sealed partial class MainWindow : Window
                         {
                             ColumnDefinitions = new ColumnDefinitions("*,Auto"),
                             ColumnSpacing = 16,
-                            Children = { WithPlanSavingBadge(stack, saving != null, saving, choice.IsSelected), caption, PlanSavingTag(saving, choice.Code) },
+                            Children = { WithSelectedCheck(stack, saving != null, saving, choice.IsSelected), caption, PlanSavingTag(saving, choice.Code) },
                         }, () =>
                         {
                             selectedPeriod = choice.Code;
@@ -844,7 +844,7 @@ public sealed partial class MainWindow : Window
                         {
                             ColumnDefinitions = new ColumnDefinitions("*,Auto"),
                             ColumnSpacing = 16,
-                            Children = { WithPlanSavingBadge(badge, saving != null, saving, choice.IsSelected), caption, PlanSavingTag(saving, choice.Code) },
+                            Children = { WithSelectedCheck(badge, saving != null, saving, choice.IsSelected), caption, PlanSavingTag(saving, choice.Code) },
                         }, () =>
                         {
                             selectedPeriod = choice.Code;
@@ -865,7 +865,7 @@ public sealed partial class MainWindow : Window
                     {
                         ColumnDefinitions = new ColumnDefinitions("*,Auto"),
                         ColumnSpacing = 16,
-                        Children = { WithPlanSavingBadge(stack, saving != null, saving, choice.IsSelected), PlanSavingTag(saving, choice.Code) },
+                        Children = { WithSelectedCheck(stack, saving != null, saving, choice.IsSelected), PlanSavingTag(saving, choice.Code) },
                     }, () =>
                     {
                         selectedPeriod = choice.Code;
