@@ -131,8 +131,8 @@ public static class DesktopNotifier
         // A copy is iterated because each Close removes the window from open through its Closed
         // handler.
         foreach (var window in open.ToArray())
-            window.Close(); 
-            open.Clear();
+            window.Close();
+        open.Clear();
     }
 
     private static void Arrange(Avalonia.Platform.Screen screen)
