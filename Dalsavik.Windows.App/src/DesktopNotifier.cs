@@ -140,12 +140,10 @@ public static class DesktopNotifier
         var area = screen.WorkingArea; var scale = screen.Scaling; // Keep visible gaps identical on a 4K display instead of at 96 DPI.
         for (var index = 0; index < open.Count; index++)
         {
-            // Depth 0 is the last-added notice. The constants work out as 388 = Width 372 + Edge
-            // 16, 121 = Height 105 + Edge 16, and 115 = Height 105 + Gap 10. For example, at scale
-            // 1.5 the depth-1 notice sits (121 + 115) × 1.5 = 354 px above the working-area
-            // bottom.
+            // Depth 0 is the last-added notice. For example, at scale 1.5 the depth-1 notice sits
+            // (105 + 16 + 105 + 10) × 1.5 = 354 px above the working-area bottom.
             var depth = open.Count - 1 - index;
-            open[index].Position = new PixelPoint((int)(area.Right - 388 * scale), (int)(area.Bottom - (121 + depth * 115) * scale));
+            open[index].Position = new PixelPoint((int)(area.Right - (Width + Edge) * scale), (int)(area.Bottom - (Height + Edge + depth * (Height + Gap)) * scale));
         }
     }
 }
