@@ -7,8 +7,6 @@ using System.Threading.Tasks;
 using Avalonia.Platform;
 using Dalsavik.Windows.Core;
 
-using CoreApiError = Dalsavik.Windows.Core.ApiFailure;
-
 namespace Dalsavik.Windows.App;
 
 public static class LocalText
@@ -73,7 +71,7 @@ public static class LocalText
         // there the message already is a text key and is used as-is.
         var key = error switch
         {
-            CoreApiError api => DesktopErrorText.Key(api.Code, api.Status, api.Path),
+            ApiFailure api => DesktopErrorText.Key(api.Code, api.Status, api.Path),
             System.Net.Http.HttpRequestException or TaskCanceledException => "desktop.error.network",
             _ when LocalFailure.TextKey(error) is { } localKey => localKey,
             System.IO.InvalidDataException message when message.Message.StartsWith("login.validation.", StringComparison.Ordinal) || message.Message.StartsWith("support.", StringComparison.Ordinal) => message.Message,
