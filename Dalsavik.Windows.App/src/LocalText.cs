@@ -74,7 +74,7 @@ public static class LocalText
             ApiFailure api => DesktopErrorText.Key(api.Code, api.Status, api.Path),
             System.Net.Http.HttpRequestException or TaskCanceledException => "desktop.error.network",
             _ when LocalFailure.TextKey(error) is { } localKey => localKey,
-            System.IO.InvalidDataException message when message.Message.StartsWith("login.validation.", StringComparison.Ordinal) || message.Message.StartsWith("support.", StringComparison.Ordinal) => message.Message,
+            System.IO.InvalidDataException invalid when invalid.Message.StartsWith("login.validation.", StringComparison.Ordinal) || invalid.Message.StartsWith("support.", StringComparison.Ordinal) => invalid.Message,
             InvalidOperationException or PlatformNotSupportedException or System.IO.IOException or System.IO.InvalidDataException => DesktopErrorText.Key(error.Message),
             _ => "api.error.request_failed"
         };
