@@ -73,7 +73,7 @@ public sealed partial class DesktopModel : IDisposable
 		ShareDiagnostics = preferences.ShareDiagnostics;
 		ChinaServicesDirect = preferences.ChinaServicesDirect;
 		DataDisclosureVersion = preferences.DataDisclosureVersion;
-		Policies = new ConnectionPolicyStore(OperatingSystem.IsWindows() ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Dalsavik", "connection-policy.json") : null);
+		Policies = new ConnectionPolicyStore(OperatingSystem.IsWindows() ? Path.Combine(LocalDir, "connection-policy.json") : null);
 	}
 	public ConnectionPolicyStore Policies { get; }
 	private static string RouteKey(JsonObject config) => RecentFailedRoutes.Key(JsonFields.Long(config, "node_id"), JsonFields.String(config, "transport"), JsonFields.String(config, "ingress_id"), config["server"]?["host"]?.GetValue<string>());
