@@ -648,7 +648,7 @@ public sealed partial class DesktopModel : IDisposable
 		foreach (JsonObject item in JsonFields.Array(regions, "regions").OfType<JsonObject>().Where(r => (r["visible"]?.GetValue<bool>() ?? true) && (r["available"]?.GetValue<bool>() ?? true)))
 			Regions.Add(new(JsonFields.String(item, "region_code") ?? "", JsonFields.String(item, "tier_group") ?? "free", JsonFields.String(item["country_name"], LocalText.Effective) ?? JsonFields.String(item["country_name"], "en"), JsonFields.String(item, "flag_emoji"), JsonFields.Bool(item, "locked")));
 		// The billing catalog is optional, so its failures leave the previous value in place.
-		try { JsonNode live = await Api.Get("billing/catalog?product=vpn", lifetime.Token); BillingCatalog = live; }
+		try { BillingCatalog = await Api.Get("billing/catalog?product=vpn", lifetime.Token); }
 		catch (ApiFailure) { }
 		catch (HttpRequestException) { }
 		JsonNode? node = await Api.Get("nodes/list?active=1", lifetime.Token);
