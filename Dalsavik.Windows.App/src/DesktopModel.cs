@@ -655,9 +655,9 @@ public sealed partial class DesktopModel : IDisposable
 		if (Api.Token != accountToken) return;
 		Nodes = node["nodes"] as JsonArray ?? node["data"] as JsonArray ?? new JsonArray();
 		try {
-			var quotaJson = OperatingSystem.IsWindows() ? Quota.Parse(await Api.DesktopQuota(Device, lifetime.Token)) : null;
+			var quota = OperatingSystem.IsWindows() ? Quota.Parse(await Api.DesktopQuota(Device, lifetime.Token)) : null;
 			if (Api.Token != accountToken) return;
-			SetQuota(quotaJson);
+			SetQuota(quota);
 		}
 		catch { if (Api.Token != accountToken) return; Quota = null; Notify(); throw; }
 		// A selection that is gone, or not selectable on the current plan, is dropped.
