@@ -40,7 +40,7 @@ namespace Dalsavik.Windows.App {
         Child = content,
         CornerRadius = new CornerRadius(radius),
         Padding = padding ?? new Thickness(18),
-        Background = Brush.Parse("#DD172B36"),
+        Background = GlassFill,
         BorderBrush = Edge,
         BorderThickness = new Thickness(1),
       };
