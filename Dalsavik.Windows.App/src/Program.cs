@@ -61,7 +61,7 @@ public sealed class App : Application
             {
                 window.Opened -= FirstOpened;
                 if (background) window.Hide();
-                foreach (var link in args.Where(arg => arg.StartsWith("dalsavik://", StringComparison.OrdinalIgnoreCase)))
+                foreach (var link in args.Where(LinkHandoff.IsLink))
                     window.OpenedByLink(link);
                 _ = Task.Run(() => LinkHandoff.Listen(link => Dispatcher.UIThread.Post(() => window.OpenedByLink(link))));
             }
