@@ -12,11 +12,11 @@ public sealed record Preferences(
     bool ShareDiagnostics = false, bool RussianSitesDirect = false, bool ChinaServicesDirect = false, int DataDisclosureVersion = 0,
     bool StartWithWindows = true, bool TrayNoticeShown = false, bool KillSwitch = false)
 {
-    private static readonly string File = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Dalsavik", "preferences.json");
+    private static readonly string FilePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Dalsavik", "preferences.json");
 
     public static Preferences Read()
     {
-        try { return System.IO.File.Exists(File) ? JsonSerializer.Deserialize<Preferences>(System.IO.File.ReadAllText(File)) ?? new() : new(); }
+        try { return File.Exists(FilePath) ? JsonSerializer.Deserialize<Preferences>(File.ReadAllText(FilePath)) ?? new() : new(); }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException) { return new(); }
     }
 
@@ -25,9 +25,9 @@ public sealed record Preferences(
     {
         try
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(File)!);
-            System.IO.File.WriteAllText(File + ".tmp", JsonSerializer.Serialize(this));
-            System.IO.File.Move(File + ".tmp", File, overwrite: true);
+            Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
+            File.WriteAllText(FilePath + ".tmp", JsonSerializer.Serialize(this));
+            File.Move(FilePath + ".tmp", FilePath, overwrite: true);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { LabLog.Write("preferences not saved: " + ex.Message); }
     }
